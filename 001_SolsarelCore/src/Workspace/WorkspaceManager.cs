@@ -1,0 +1,9 @@
+namespace Solsarel.Core.Workspace
+{
+    public class WorkspaceManager
+    {
+        public WorkspaceManager()
+        {
+        }
+    }
+}

@@ -1,0 +1,50 @@
+namespace Solsarel.Industrial.Bus.Drivers;
+
+/// <summary>
+/// Byte-backed, so FirmwareVersion at 0xFF is the highest possible index. Values are spaced in
+/// blocks (0x0A, 0x14, 0x1E, 0x28, 0x3C) with gaps, and a new index must take an unused value.
+/// </summary>
+public enum Cs9010ObjectIndex : byte
+{
+    TargetTolerance = 0x01,
+    Kp = 0x02,
+    Ki = 0x03,
+    Kd = 0x04,
+    PwmControlBand = 0x05,
+    MotorOnDelay = 0x0A,
+    MotorOffDelay = 0x0B,
+    ValveInterlockDelay = 0x0C,
+    MotorIdleOffDelay = 0x0D,
+    ProgramTarget = 0x14,
+    EncoderSensorOffset = 0x1E,
+    EncoderCalibrationOffset = 0x1F,
+    SpindlePosition = 0x20,
+    SpindleModuloMax = 0x21,
+    SpindleModuloMin = 0x22,
+    EncoderSensorPosition = 0x23,
+    PwmMaxDutyCount = 0x28,
+    PwmMinDutyCount = 0x29,
+    PwmDutyCount = 0x2A,
+    SpindleError = 0x2B,
+    SpindleErrorIntegral = 0x2C,
+    SpindleErrorDerivative = 0x2D,
+    SpindleErrorIntegralLimit = 0x2E,
+    SpindlePositionM1 = 0x2F,
+    SpindleControlDt = 0x30,
+    ValveTimeConstantMs = 0x31,
+    Inputs = 0x3C,
+    Outputs = 0x46,
+    OutputCurrent = 0x47,
+    OutputVoltage = 0x48,
+    OutputTemperature = 0x49,
+    MotorRunTimeSeconds = 0x4A,
+    EncoderPowerStatus = 0x50,
+    InputPowerStatus = 0x51,
+    ControlWord = 0x64,
+    StatusWord = 0x65,
+    ProcessDataMask = 0x66,
+    StorageStatus = 0xFC,
+    RunTimeSeconds = 0xFD,
+    BootCount = 0xFE,
+    FirmwareVersion = 0xFF,
+}

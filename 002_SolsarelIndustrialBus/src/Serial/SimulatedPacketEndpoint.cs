@@ -1,0 +1,400 @@
+using System;
+using System.Collections.Generic;
+using System.IO.Hashing;
+using System.Threading.Tasks;
+
+namespace Solsarel.Industrial.Bus.Serial;
+
+/// <summary>
+/// Simulated packet endpoint for testing bus components without real hardware.
+/// Emulates full communication lifecycle including response, timeout, and failure scenarios.
+/// </summary>
+public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
+{
+    private const byte ObjectReadCommand = 0x10;
+    private const byte QueryAddressesCommand = 0x20;
+    private const byte ImageOpenCommand = 0xA1;
+    private const byte ImageWriteCommand = 0xA2;
+    private const byte ImageCloseCommand = 0xA4;
+    private const byte ImageReadCommand = 0xA5;
+    private const byte NodeResetCommand = 0xEE;
+
+    private const byte ControlWordIndex = 0x65;
+    private const byte StorageStatusIndex = 0xFC;
+    private const byte FirmwareVersionIndex = 0xFF;
+
+    private readonly System.Random _random = new();
+    private readonly IPacketSerializer<ChecksumPacket> _serializer;
+    private readonly List<byte> _firmwareFileBytes = new();
+    private bool _firmwareWriteInProgress;
+    private bool _activeFlashBank;
+
+    /// <inheritdoc/>
+    public event EventHandler<PacketWithWireData<ChecksumPacket>>? PacketReceived;
+
+    /// <inheritdoc/>
+    public event EventHandler<bool>? ConnectionStatusChanged;
+
+    /// <inheritdoc/>
+    public bool Connected { get; private set; }
+
+    /// <inheritdoc/>
+    public bool WireBufferEnabled
+    {
+        // Only forwarded to the serializer. GetWireBufferSnapshot and FlushWireBuffer return empty
+        // arrays whatever this is set to.
+        get => _serializer.WireBufferEnabled;
+        set => _serializer.WireBufferEnabled = value;
+    }
+
+    /// <summary>Gets or sets the simulation profile controlling response behavior and failure injection.</summary>
+    public SimulationProfile Profile { get; set; } = SimulationProfile.Reliable;
+
+    /// <summary>Gets or sets the firmware version string reported by the simulator.</summary>
+    public string SimulatedFirmwareVersion { get; set; } = "1.5.0";
+
+    /// <summary>Gets or sets the storage status value reported by the simulator.</summary>
+    public uint SimulatedStorageStatus { get; set; } = 1u;
+
+    /// <summary>Gets or sets whether to simulate firmware update failure.</summary>
+    public bool SimulateFirmwareUpdateFailure { get; set; }
+
+    /// <summary>Gets or sets whether random timeouts should be simulated.</summary>
+    public bool SimulateTimeout
+    {
+        // Reports true only for a probability of 1.0 or more, so 0.05 reads as false. The setter
+        // writes into the current Profile object, so any other holder of that instance sees the
+        // change.
+        get => Profile.TimeoutProbability >= 1.0;
+        set => Profile.TimeoutProbability = value ? 1.0 : 0.0;
+    }
+
+    /// <summary>Gets or sets whether random checksum errors should be simulated.</summary>
+    public bool SimulateChecksumFailure
+    {
+        get => Profile.ChecksumErrorProbability >= 1.0;
+        set => Profile.ChecksumErrorProbability = value ? 1.0 : 0.0;
+    }
+
+    /// <summary>
+    /// Initializes a new instance of the SimulatedPacketEndpoint class.
+    /// </summary>
+    /// <param name="serializer">The packet serializer to use for response generation.</param>
+    public SimulatedPacketEndpoint(IPacketSerializer<ChecksumPacket> serializer)
+    {
+        _serializer = serializer;
+    }
+
+    /// <inheritdoc/>
+    public Task ConnectAsync(int mstimeout)
+    {
+        // The timeout argument is ignored, and the event is raised on every call, even when
+        // already connected.
+        Connected = true;
+        ConnectionStatusChanged?.Invoke(this, true);
+        return Task.CompletedTask;
+    }
+
+    /// <inheritdoc/>
+    public Task DisconnectAsync()
+    {
+        Connected = false;
+        ConnectionStatusChanged?.Invoke(this, false);
+        return Task.CompletedTask;
+    }
+
+    /// <inheritdoc/>
+    public byte[] Send(ChecksumPacket packet)
+    {
+        // NextDouble returns values in [0, 1), so a probability of 0 never drops the reply and 1.0
+        // always does. The request bytes are returned in both cases.
+        var requestBytes = _serializer.Serialize(packet);
+
+        // Check for timeout
+        if (_random.NextDouble() < Profile.TimeoutProbability)
+            return requestBytes; // No response
+
+        // Byte 0 is the packet id echoed in the reply. An empty payload echoes 0.
+        var packetId = packet.PacketData.Length >= 1 ? packet.PacketData[0] : (byte)0;
+        
+        // Determine response delay
+        int delay;
+        // A late reply takes LateResponseDelayMs plus 0 to 99 ms, so 500 gives 500 to 599 ms.
+        if (_random.NextDouble() < Profile.LateResponseProbability)
+        {
+            delay = Profile.LateResponseDelayMs + _random.Next(0, 100);
+        }
+        else
+        {
+            // The upper bound of Random.Next is exclusive, hence the +1, so Reliable (5, 20)
+            // yields 5 to 20 ms. A MinResponseDelayMs above MaxResponseDelayMs + 1 makes
+            // Random.Next throw here, inside Send.
+            delay = _random.Next(Profile.MinResponseDelayMs, Profile.MaxResponseDelayMs + 1);
+        }
+
+        // Drawn before the task starts, so every Random call for a request happens on the calling
+        // thread.
+        var checksumFail = _random.NextDouble() < Profile.ChecksumErrorProbability;
+
+        // Generate response on background thread
+        _ = Task.Run(async () =>
+        {
+            // The reply arrives on a thread-pool thread after Send has returned. Each request
+            // draws its own delay, so two requests sent close together can be answered in either
+            // order.
+            await Task.Delay(delay);
+            
+            // Image and flash-bank state changes here, when the delayed reply is built, not when
+            // Send is called.
+            var response = GenerateResponse(packetId, packet, checksumFail);
+            // A request shorter than two bytes raises no event, which the receiver sees as a
+            // timeout.
+            if (response != null)
+            {
+                var wireBytes = _serializer.Serialize(response);
+                PacketReceived?.Invoke(this, new PacketWithWireData<ChecksumPacket>(response, wireBytes));
+            }
+        });
+
+        return requestBytes;
+    }
+
+    /// <inheritdoc/>
+    public void SendRaw(byte[] data)
+    {
+        // Accepted silently in simulation mode.
+    }
+
+    /// <inheritdoc/>
+    public byte[] GetWireBufferSnapshot() => [];
+
+    /// <inheritdoc/>
+    public byte[] FlushWireBuffer() => [];
+
+    /// <summary>
+    /// Generates a simulated response based on the request command.
+    /// </summary>
+    /// <param name="packetId">The packet ID from the request.</param>
+    /// <param name="request">The original request packet.</param>
+    /// <param name="checksumFail">Whether to simulate checksum failure.</param>
+    /// <returns>A simulated response packet.</returns>
+    private ChecksumPacket GenerateResponse(byte packetId, ChecksumPacket request, bool checksumFail)
+    {
+        if (request.PacketData.Length < 2)
+            return null;
+
+        var command = request.PacketData.Length > 1 ? request.PacketData[1] : (byte)0;
+
+        byte[] responseData;
+
+        // Object read replies are 13 bytes: packet id, command, error code, reserved, object
+        // index, a little-endian value in bytes 5 to 8, then the placeholder in bytes 9 to 12.
+        if (command == ObjectReadCommand)
+        {
+            // Object read response: echo packetId, command, errorCode=0, reserved, object index, then 4-byte value
+            var objIdx = request.PacketData.Length > 2 ? request.PacketData[2] : (byte)0;
+
+            if (objIdx == ControlWordIndex)
+            {
+                // Report active flash bank bit after a completed firmware write
+                responseData = new byte[13]; // 4 header + object index + 4 value + 4 CRC
+                responseData[0] = packetId;
+                responseData[1] = command;
+                responseData[2] = 0;
+                responseData[3] = 0;
+                responseData[4] = objIdx;
+                // After an odd number of completed image writes the word is 0x28000000, sent as 00
+                // 00 00 28.
+                uint ctrlWord = 0x20000000u; // bit 29 always set
+                if (_activeFlashBank) ctrlWord |= 0x08000000u; // bit 27 = active flash bank
+                responseData[5] = (byte)(ctrlWord & 0xFF);
+                responseData[6] = (byte)((ctrlWord >> 8) & 0xFF);
+                responseData[7] = (byte)((ctrlWord >> 16) & 0xFF);
+                responseData[8] = (byte)((ctrlWord >> 24) & 0xFF);
+            }
+            else if (objIdx == StorageStatusIndex)
+            {
+                responseData = new byte[13];
+                responseData[0] = packetId;
+                responseData[1] = command;
+                responseData[2] = 0;
+                responseData[3] = 0;
+                responseData[4] = objIdx;
+                responseData[5] = (byte)(SimulatedStorageStatus & 0xFF);
+                responseData[6] = (byte)((SimulatedStorageStatus >> 8) & 0xFF);
+                responseData[7] = (byte)((SimulatedStorageStatus >> 16) & 0xFF);
+                responseData[8] = (byte)((SimulatedStorageStatus >> 24) & 0xFF);
+            }
+            else if (objIdx == FirmwareVersionIndex)
+            {
+                // Report the simulated firmware version (M.N.B)
+                responseData = new byte[13];
+                responseData[0] = packetId;
+                responseData[1] = command;
+                responseData[2] = 0;
+                responseData[3] = 0;
+                responseData[4] = objIdx;
+                // "1.5.0" packs to 0x00010500 (major << 16, minor << 8, build) and is sent as 00
+                // 05 01 00. A part that fails to parse adds nothing, and a minor or build above
+                // 255 spills into the next field.
+                uint fwWord = 0;
+                var fwParts = SimulatedFirmwareVersion.Split('.');
+                if (fwParts.Length >= 1 && uint.TryParse(fwParts[0], out var fwMajor)) fwWord |= fwMajor << 16;
+                if (fwParts.Length >= 2 && uint.TryParse(fwParts[1], out var fwMinor)) fwWord |= fwMinor << 8;
+                if (fwParts.Length >= 3 && uint.TryParse(fwParts[2], out var fwBuild)) fwWord |= fwBuild;
+                responseData[5] = (byte)(fwWord & 0xFF);
+                responseData[6] = (byte)((fwWord >> 8) & 0xFF);
+                responseData[7] = (byte)((fwWord >> 16) & 0xFF);
+                responseData[8] = (byte)((fwWord >> 24) & 0xFF);
+            }
+            else
+            {
+                responseData = new byte[13];
+                responseData[0] = packetId;
+                responseData[1] = command;
+                responseData[2] = 0; // error code
+                responseData[3] = 0; // reserved
+                responseData[4] = objIdx;
+                // Value bytes [5..8] left as 0
+            }
+        }
+        else if (command == ImageOpenCommand)
+        {
+            responseData = new byte[8];
+            responseData[0] = packetId;
+            responseData[1] = command;
+            responseData[2] = 0; // error code = 0 (success in real device)
+            responseData[3] = 0; // reserved
+            _firmwareFileBytes.Clear(); // Start a fresh accumulation for this upload session
+        }
+        else if (command == ImageWriteCommand)
+        {
+            responseData = new byte[8];
+            responseData[0] = packetId;
+            responseData[1] = command;
+
+            // A failed write keeps no bytes and leaves _firmwareWriteInProgress untouched, so a
+            // following close does not switch banks.
+            if (SimulateFirmwareUpdateFailure)
+            {
+                // Return 0xFF, 0xFF to indicate failure when SimulateFirmwareUpdateFailure is true
+                responseData[2] = 0xFF;
+                responseData[3] = 0xFF;
+                // Data bytes (payload after 4-byte header) are not accumulated on failure
+            }
+            else
+            {
+                // Echo the actual accepted byte count: payload bytes are in PacketData[4..end]
+                var acceptedBytes = 0;
+                if (request.PacketData.Length > 3)
+                {
+                    // Bytes 2 and 3 hold the requested count, low byte first. A count of 300 with
+                    // 256 payload bytes accepts 256 and answers 00 01.
+                    var maxCount = (request.PacketData[2] & 0xFF) | ((request.PacketData[3] & 0xFF) << 8);
+                    var payloadOffset = 4;
+                    var availableBytes = request.PacketData.Length - payloadOffset;
+                    var copyCount = Math.Min(maxCount, availableBytes);
+
+                    for (int i = 0; i < copyCount; i++)
+                        _firmwareFileBytes.Add(request.PacketData[payloadOffset + i]);
+
+                    acceptedBytes = copyCount;
+                }
+                responseData[2] = (byte)(acceptedBytes & 0xFF);
+                responseData[3] = (byte)((acceptedBytes >> 8) & 0xFF);
+                // Set even when zero bytes were accepted, so a write with an empty payload still
+                // makes the next close switch banks.
+                _firmwareWriteInProgress = true;
+            }
+        }
+        else if (command == ImageCloseCommand)
+        {
+            responseData = new byte[8];
+            responseData[0] = packetId;
+            responseData[1] = command;
+            responseData[2] = 0; // error code = success
+            responseData[3] = 0; // error code = success
+            // The bank switches once per run of successful writes. A second close with no write in
+            // between changes nothing.
+            if (_firmwareWriteInProgress)
+            {
+                _activeFlashBank = !_activeFlashBank;
+                _firmwareWriteInProgress = false;
+            }
+        }
+        else if (command == ImageReadCommand)
+        {
+            responseData = new byte[13]; // header(4) + result(1) + crc32(4) + checksum placeholder
+            responseData[0] = packetId;
+            responseData[1] = command;
+            responseData[2] = 0; // error code = success
+            responseData[3] = 0; // error code = success
+            responseData[4] = 0; // result = no error
+            // CRC32 of accumulated bytes, little-endian
+            var crc = 0u;
+            // The CRC covers the bytes kept since the last image open. It is 0 when none were kept
+            // or failure simulation is on.
+            if (!SimulateFirmwareUpdateFailure && _firmwareFileBytes.Count > 0)
+            {
+                var crcCalc = new Crc32();
+                crcCalc.Append(_firmwareFileBytes.ToArray());
+                crc = BitConverter.ToUInt32(crcCalc.GetHashAndReset());
+            }
+            responseData[5] = (byte)(crc & 0xFF);
+            responseData[6] = (byte)((crc >> 8) & 0xFF);
+            responseData[7] = (byte)((crc >> 16) & 0xFF);
+            responseData[8] = (byte)((crc >> 24) & 0xFF);
+        }
+        else if (command == QueryAddressesCommand)
+        {
+            responseData = new byte[16];
+            responseData[0] = packetId;
+            responseData[1] = command;
+            // Byte 2 carries the pair count. Bytes 4 to 11 are the addresses, and bytes 12 to 15
+            // get the placeholder below.
+            responseData[2] = 8; // pairCount = 8
+            responseData[3] = 0;
+            // byte 4..11: 8 zero addresses
+            responseData[4] = 0x00;
+            responseData[5] = 0x00;
+            responseData[6] = 0x00;
+            responseData[7] = 0x00;
+            responseData[8] = 0x00;
+            responseData[9] = 0x00;
+            responseData[10] = 0x00;
+            responseData[11] = 0x00;
+        }
+        else if (command == NodeResetCommand)
+        {
+            responseData = new byte[8];
+            responseData[0] = packetId;
+            responseData[1] = command;
+            responseData[2] = 0;
+            responseData[3] = 0;
+        }
+        else
+        {
+            // Generic response for unknown commands
+            responseData = new byte[8];
+            responseData[0] = packetId;
+            responseData[1] = command;
+            responseData[2] = 0;
+            responseData[3] = 0;
+        }
+
+        // Fill the CRC field (last 4 bytes) with a placeholder pattern.
+        if (responseData.Length >= 4)
+        {
+            // The placeholder overwrites the last four bytes of every reply, for example bytes 4
+            // to 7 of the eight-byte replies.
+            responseData[responseData.Length - 4] = 0xAA;
+            responseData[responseData.Length - 3] = 0xBB;
+            responseData[responseData.Length - 2] = 0xCC;
+            responseData[responseData.Length - 1] = 0xDD;
+        }
+
+        // The second argument is the inverse of the drawn failure flag. The reply bytes are
+        // identical either way.
+        return new ChecksumPacket(responseData, !checksumFail);
+    }
+}

@@ -1,0 +1,32 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+
+namespace Solsarel.Gui.Avalonia.VirtualKeyboard;
+
+public enum VirtualKeyboardCloseType
+{
+    Enter,
+    Cancel
+}
+/// <summary>
+/// Holds one modifier state at a time, since this enum has no Flags attribute.
+/// </summary>
+public enum VirtualKeyboardState
+{
+    Default, Shift, Capslock, AltCtrl
+}
+public enum VirtualKeyboardType
+{
+    /// <summary>
+    /// 标准键盘
+    /// </summary>
+    Standard,
+    /// <summary>
+    /// 数字键盘
+    /// </summary>
+    NumericOnly,
+    /// <summary>
+    /// 小计算器键盘
+    /// </summary>
+    SmallCalculator
+}

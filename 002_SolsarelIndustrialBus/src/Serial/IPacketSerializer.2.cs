@@ -32,7 +32,7 @@ public interface IPacketSerializer<T>
     /// </summary>
     /// <param name="data">Raw received bytes (possibly contains partial/multiple packets).</param>
     /// <returns>Decoded packets paired with source wire-byte segments.</returns>
-    List<(T Packet, byte[] WireBytes)> AppendReceivedWithWireData(byte[] data);
+    List<(T Packet, byte[] WireData)> AppendReceivedWithWireData(byte[] data);
 
     /// <summary>
     /// Returns a snapshot copy of the current wire buffer without clearing it.

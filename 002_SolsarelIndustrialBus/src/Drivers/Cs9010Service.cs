@@ -355,16 +355,16 @@ namespace Solsarel.Industrial.Bus.Drivers
             writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.ValveTimeConstantMs, ObjectDictionary.ValveTimeConstantMs, callerTag);
             if (writeResult < 0)
                 return false;
-            writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.MotorOnDelayMs, ObjectDictionary.MotorOnDelayMs, callerTag);
+            writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.MotorOnDelay, ObjectDictionary.MotorOnDelayMs, callerTag);
             if (writeResult < 0)
                 return false;
-            writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.MotorOffDelayMs, ObjectDictionary.MotorOffDelayMs, callerTag);
+            writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.MotorOffDelay, ObjectDictionary.MotorOffDelayMs, callerTag);
             if (writeResult < 0)
                 return false;
-            writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.ValveInterlockDelayMs, ObjectDictionary.ValveInterlockDelayMs, callerTag);
+            writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.ValveInterlockDelay, ObjectDictionary.ValveInterlockDelayMs, callerTag);
             if (writeResult < 0)
                 return false;
-            writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.MotorIdleOffDelayMs, ObjectDictionary.MotorIdleOffDelayMs, callerTag);
+            writeResult = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.MotorIdleOffDelay, ObjectDictionary.MotorIdleOffDelayMs, callerTag);
             if (writeResult < 0)
                 return false;
 
@@ -482,7 +482,7 @@ namespace Solsarel.Industrial.Bus.Drivers
 
             // Reusing result.Item1 keeps one variable for both read and write outcomes. Only the
             // sign is checked.
-            result.Item1 = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.PwmMinimumDutyCount, ObjectDictionary.PwmMinimumDutyCount, callerTag);
+            result.Item1 = await this.TryWriteObjectAsyncInternal(Cs9010ObjectIndex.PwmMinDutyCount, ObjectDictionary.PwmMinimumDutyCount, callerTag);
             if (result.Item1 < 0)
                 return false;
 
@@ -1357,7 +1357,7 @@ namespace Solsarel.Industrial.Bus.Drivers
 
             // Every non-Ok status becomes null. Callers map null to -5, so a timeout and a
             // transport failure cannot be told apart from the return value.
-            if (response.Status == PacketResponseStatus.Ok)
+            if (response.Status == PacketResponseStatus.Valid)
             {
                 return response.Packet;
             }

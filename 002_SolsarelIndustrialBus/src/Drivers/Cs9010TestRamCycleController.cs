@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Solsarel.Industrial.Bus.Protocols.Modbus;
 
 namespace Solsarel.Industrial.Bus.Drivers
 {

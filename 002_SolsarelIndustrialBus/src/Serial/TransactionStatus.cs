@@ -1,11 +1,11 @@
 namespace Solsarel.Industrial.Bus.Serial;
 
 /// <summary>
-/// Pending is 0; new values appended at the end keep the existing numbers.
+/// InProgress is 0 (a new transaction starts in it); new values appended at the end keep the existing numbers.
 /// </summary>
 public enum TransactionStatus
 {
-    Pending,
+    InProgress,
     Success,
     Timeout,
     QueueTimeout,

@@ -1,4 +1,4 @@
-namespace Solsarel.M50.Desktop.Drivers;
+namespace Solsarel.Industrial.Bus.Drivers;
 
 /// <summary>
 /// boot or run state

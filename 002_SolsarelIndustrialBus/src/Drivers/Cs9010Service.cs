@@ -849,7 +849,7 @@ namespace Solsarel.Industrial.Bus.Drivers
 
             // The match requires the same length and identical bytes, including the id and command
             // bytes in the first two positions.
-            bool match = responsePacket.PacketData.Length == data.Length;
+            bool match = responsePacket.PacketDataLength == data.Length;
             if (match)
             {
                 for (int i = 0; i < data.Length && match; i++)
@@ -976,7 +976,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             return errorCode;
         }
 
-        public Task<(int, uint)> TryReadObjectAsync(Cs9010ObjectIndex objectIndex, ExclusiveAccessToken? exclusiveToken = null, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
+        public Task<(int response, uint value)> TryReadObjectAsync(Cs9010ObjectIndex objectIndex, ExclusiveAccessToken? exclusiveToken = null, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
         {
             // Allow normal reads when Ready, or exclusive reads with valid token
             var state = _connectionState;
@@ -993,7 +993,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             return Task.FromResult((-5, 0u));
         }
 
-        private async Task<(int, uint)> TryReadObjectAsyncInternal(Cs9010ObjectIndex objectIndex, string? callerTag = null)
+        private async Task<(int response, uint value)> TryReadObjectAsyncInternal(Cs9010ObjectIndex objectIndex, string? callerTag = null)
         {
             byte[] data = new byte[3];
             data[0] = GetPacketId();
@@ -1372,7 +1372,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         /// <param name="progress">Progress reporter (0-100)</param>
         /// <param name="exclusiveToken">Exclusive access token - required for firmware operations</param>
         /// <returns>Result tuple (errorCode, errorMessage)</returns>
-        public async Task<(int, string)> UploadFileAsync(string localfilepath, string remotefilename, IProgress<int> progress, ExclusiveAccessToken? exclusiveToken = null, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
+        public async Task<(int response, string message)> UploadFileAsync(string localfilepath, string remotefilename, IProgress<int> progress, ExclusiveAccessToken? exclusiveToken = null, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
         {
             // Uploads require the current token. A token that expired through the timeout fails
             // here even if the caller still holds it.
@@ -1517,7 +1517,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         /// <param name="progress">Progress reporter</param>
         /// <param name="exclusiveToken">Exclusive access token - required for firmware operations</param>
         /// <returns>Result tuple (errorCode, errorMessage, fileContents)</returns>
-        public async Task<(int, string, byte[]?)> DownloadFileAsync(string remotefilename, bool useBootState, IProgress<int> progress, ExclusiveAccessToken? exclusiveToken = null, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
+        public async Task<(int, string, byte[]?)> DownloadFileAsync(string remotefilename, bool useBootState = false, IProgress<int>? progress = null, ExclusiveAccessToken? exclusiveToken = null, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
         {
             var callerTag = FormatCallerTag(callerMember, callerFile);
 

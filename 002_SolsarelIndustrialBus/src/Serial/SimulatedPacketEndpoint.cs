@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO.Hashing;
 using System.Threading.Tasks;
@@ -12,22 +13,38 @@ namespace Solsarel.Industrial.Bus.Serial;
 public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
 {
     private const byte ObjectReadCommand = 0x10;
-    private const byte QueryAddressesCommand = 0x20;
+    private const byte ObjectWriteCommand = 0x11;
+    private const byte ProcessDataCommand = 0x20;
     private const byte ImageOpenCommand = 0xA1;
     private const byte ImageWriteCommand = 0xA2;
     private const byte ImageCloseCommand = 0xA4;
     private const byte ImageReadCommand = 0xA5;
     private const byte NodeResetCommand = 0xEE;
+    private const byte CommunicationTestCommand = 0xFF;
 
     private const byte ControlWordIndex = 0x65;
     private const byte StorageStatusIndex = 0xFC;
     private const byte FirmwareVersionIndex = 0xFF;
+    private const byte ProcessDataMaskIndex = 0x66;
+
+    /// <summary>
+    /// Objects carried by process data, in the order of their mask bits (bit 0 first): spindle
+    /// position, PWM duty, inputs, outputs, current, temperature, input power, encoder power,
+    /// encoder sensor position, encoder calibration offset.
+    /// </summary>
+    private static readonly byte[] ProcessDataObjects = [0x20, 0x2A, 0x3C, 0x46, 0x47, 0x49, 0x51, 0x50, 0x23, 0x1F];
 
     private readonly System.Random _random = new();
     private readonly IPacketSerializer<ChecksumPacket> _serializer;
     private readonly List<byte> _firmwareFileBytes = new();
     private bool _firmwareWriteInProgress;
     private bool _activeFlashBank;
+
+    /// <summary>
+    /// Values written with object writes, returned by later reads and in process data. Unwritten
+    /// objects read 0; the process data mask starts with every process-data field.
+    /// </summary>
+    private readonly Dictionary<byte, uint> _objects = new() { [ProcessDataMaskIndex] = 0x3FFu };
 
     /// <inheritdoc/>
     public event EventHandler<PacketWithWireData<ChecksumPacket>>? PacketReceived;
@@ -205,8 +222,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 responseData[4] = objIdx;
                 // After an odd number of completed image writes the word is 0x28000000, sent as 00
                 // 00 00 28.
-                uint ctrlWord = 0x20000000u; // bit 29 always set
-                if (_activeFlashBank) ctrlWord |= 0x08000000u; // bit 27 = active flash bank
+                uint ctrlWord = GetStatusWord();
                 responseData[5] = (byte)(ctrlWord & 0xFF);
                 responseData[6] = (byte)((ctrlWord >> 8) & 0xFF);
                 responseData[7] = (byte)((ctrlWord >> 16) & 0xFF);
@@ -234,13 +250,13 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 responseData[2] = 0;
                 responseData[3] = 0;
                 responseData[4] = objIdx;
-                // "1.5.0" packs to 0x00010500 (major << 16, minor << 8, build) and is sent as 00
-                // 05 01 00. A part that fails to parse adds nothing, and a minor or build above
-                // 255 spills into the next field.
+                // "1.5.0" packs to 0x01050000 (major << 24, minor << 16, build in the low 16
+                // bits, as the object dictionary decodes it) and is sent as 00 00 05 01. A part
+                // that fails to parse adds nothing, and a minor above 255 spills into the next field.
                 uint fwWord = 0;
                 var fwParts = SimulatedFirmwareVersion.Split('.');
-                if (fwParts.Length >= 1 && uint.TryParse(fwParts[0], out var fwMajor)) fwWord |= fwMajor << 16;
-                if (fwParts.Length >= 2 && uint.TryParse(fwParts[1], out var fwMinor)) fwWord |= fwMinor << 8;
+                if (fwParts.Length >= 1 && uint.TryParse(fwParts[0], out var fwMajor)) fwWord |= fwMajor << 24;
+                if (fwParts.Length >= 2 && uint.TryParse(fwParts[1], out var fwMinor)) fwWord |= fwMinor << 16;
                 if (fwParts.Length >= 3 && uint.TryParse(fwParts[2], out var fwBuild)) fwWord |= fwBuild;
                 responseData[5] = (byte)(fwWord & 0xFF);
                 responseData[6] = (byte)((fwWord >> 8) & 0xFF);
@@ -255,8 +271,29 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 responseData[2] = 0; // error code
                 responseData[3] = 0; // reserved
                 responseData[4] = objIdx;
-                // Value bytes [5..8] left as 0
+                // Value bytes [5..8]: the last value written to this object, or 0
+                BinaryPrimitives.WriteUInt32LittleEndian(responseData.AsSpan(5, 4), GetObject(objIdx));
             }
+        }
+        else if (command == ObjectWriteCommand && request.PacketData.Length >= 7)
+        {
+            // Stores the value and echoes it like the device: id, command, error code, reserved,
+            // object index, value in bytes 5 to 8, then the placeholder.
+            var objIdx = request.PacketData[2];
+            var value = BinaryPrimitives.ReadUInt32LittleEndian(request.PacketData.AsSpan(3, 4));
+            lock (_objects) _objects[objIdx] = value;
+
+            responseData = new byte[13];
+            responseData[0] = packetId;
+            responseData[1] = command;
+            responseData[4] = objIdx;
+            BinaryPrimitives.WriteUInt32LittleEndian(responseData.AsSpan(5, 4), value);
+        }
+        else if (command == CommunicationTestCommand)
+        {
+            // Echoes the request unchanged; the 4 extra bytes take the placeholder.
+            responseData = new byte[request.PacketData.Length + 4];
+            request.PacketData.CopyTo(responseData, 0);
         }
         else if (command == ImageOpenCommand)
         {
@@ -345,24 +382,21 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             responseData[7] = (byte)((crc >> 16) & 0xFF);
             responseData[8] = (byte)((crc >> 24) & 0xFF);
         }
-        else if (command == QueryAddressesCommand)
+        else if (command == ProcessDataCommand)
         {
-            responseData = new byte[16];
-            responseData[0] = packetId;
-            responseData[1] = command;
-            // Byte 2 carries the pair count. Bytes 4 to 11 are the addresses, and bytes 12 to 15
-            // get the placeholder below.
-            responseData[2] = 8; // pairCount = 8
-            responseData[3] = 0;
-            // byte 4..11: 8 zero addresses
-            responseData[4] = 0x00;
-            responseData[5] = 0x00;
-            responseData[6] = 0x00;
-            responseData[7] = 0x00;
-            responseData[8] = 0x00;
-            responseData[9] = 0x00;
-            responseData[10] = 0x00;
-            responseData[11] = 0x00;
+            // id, command, error code 0, reserved, status word, mask, then one 4-byte value for
+            // each set mask bit in ProcessDataObjects order, then the placeholder.
+            var mask = GetObject(ProcessDataMaskIndex);
+            var reply = new List<byte> { packetId, command, 0, 0 };
+            reply.AddRange(BitConverter.GetBytes(GetStatusWord()));
+            reply.AddRange(BitConverter.GetBytes(mask));
+            for (int bit = 0; bit < ProcessDataObjects.Length; bit++)
+            {
+                if ((mask & (1u << bit)) != 0)
+                    reply.AddRange(BitConverter.GetBytes(GetObject(ProcessDataObjects[bit])));
+            }
+            reply.AddRange(new byte[4]);
+            responseData = reply.ToArray();
         }
         else if (command == NodeResetCommand)
         {
@@ -396,5 +430,16 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
         // The second argument is the inverse of the drawn failure flag. The reply bytes are
         // identical either way.
         return new ChecksumPacket(responseData, !checksumFail);
+    }
+
+    /// <summary>
+    /// Application CRC OK (bit 29) always; active flash bank (bit 27) after an odd number of
+    /// completed image writes.
+    /// </summary>
+    private uint GetStatusWord() => _activeFlashBank ? 0x28000000u : 0x20000000u;
+
+    private uint GetObject(byte index)
+    {
+        lock (_objects) return _objects.TryGetValue(index, out var value) ? value : 0u;
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 
-
 namespace Solsarel.Industrial.Bus.Drivers
 {
 	public class Cs9010TestRamCycleController

@@ -198,7 +198,7 @@ public partial class App : Application
         dbConfig ??= new DbConfig();
         
         dbConfig.Collation = null;
-        dbConfig.DataProviderType = DataProviderType.SQLite;
+        dbConfig.DataProviderType = DataProviderType.SqLite;
 
         var dbPath = pathProvider.GetTokenizedPath(pathProvider.GetPathForFile("db").Path);
         dbConfig.ConnectionString = $"Data Source={dbPath};";
@@ -471,11 +471,11 @@ public partial class App : Application
         
         // The serializer has no state and is shared.
         var packetSerializer = new FramedPacketSerializer(
-            startByte: 0xFE,
-            idByte:    0xFD,
-            endByte:   0xAA,
-            framedIoBuffer: [], // Empty array for now.
-            maxPacketSize: 2048);
+            0xFE,
+            0xFD,
+            0xAA,
+            [], // Empty array for now.
+            2048);
 
         // Use the simulator in debug modes, or when the configured port does not exist outside the designer.
         if (_debugFirmwareMode || _debugAppUpdatesMode || (!File.Exists(serialConfig.PortName) && !Avalonia.Controls.Design.IsDesignMode))

@@ -445,31 +445,6 @@ public partial class App : Application
         return result;
     }
 
-    private async Task WaitForControllerForUpdatesAsync()
-    {
-        var firmwareUpdateService = _serviceProvider.GetService<IFirmwareUpdateService>();
-        // Returns at once, without waiting, when no firmware update service is registered or when
-        // not on the deployed target.
-        if (firmwareUpdateService is null || !IsDeployedTarget())
-        {
-            return;
-        }
-
-        try
-        {
-            // The wait is capped at 30 s. A timeout only logs a warning and startup continues. Any
-            // other exception from WaitForReadyAsync is not caught here and reaches the caller.
-            using var readyCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            await firmwareUpdateService.WaitForReadyAsync(readyCts.Token);
-        }
-        catch (OperationCanceledException)
-        {
-            // Only a timeout lands here. The token source is disposed when the try block ends,
-            // whether or not the wait completed.
-            _logger?.LogWarning("CS9010 did not reach Ready within 30s; checking available system updates");
-        }
-    }
-
     /// Drops a sentinel file under /run after the main window's first Loaded event,
     /// signalling that the GUI actually rendered. Only on deployed ARM64.
     private void HookM50UiReadySentinel(Avalonia.Controls.Window mainWindow)

@@ -1,57 +1,28 @@
 using System;
-using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Data.Core;
-using Avalonia.Data.Core.Plugins;
-using Avalonia.LinuxFramebuffer;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using CommunityToolkit.Mvvm.DependencyInjection;
 using Solsarel.Core;
 using Solsarel.Core.Dialog;
-using Solsarel.Core.Diagnostics;
-using Solsarel.Core.Environment;
 using Solsarel.Core.Files;
 using Solsarel.Core.Navigation;
-using Solsarel.Core.Settings;
 using Solsarel.Core.Updates;
 using Solsarel.Core.Updates.Maintenance;
-using Solsarel.Core.Updates.RestartManagement;
 using Solsarel.Data;
-using Solsarel.Domain.DependencyInjection;
 using Solsarel.Gui.Avalonia.SingleWindowApplication;
-using Solsarel.Industrial.Bus.Cs9010.NetworkBridge;
 using Solsarel.Industrial.Bus.Drivers;
-using Solsarel.Industrial.Bus.Protocol.Cs9010;
 using Solsarel.M50.Desktop.Configuration;
 using Solsarel.M50.Desktop.Machine;
-using Solsarel.M50.Desktop.Mock;
-using Solsarel.M50.Desktop.PartFile;
 using Solsarel.M50.Desktop.Tech;
-using Solsarel.M50.Desktop.Tube;
 using Solsarel.M50.Desktop.ViewModels;
 using Solsarel.M50.Desktop.ViewModels.Dialogs;
-using Solsarel.M50.Desktop.ViewModels.Edit;
-using Solsarel.M50.Desktop.ViewModels.Edit.TubeProperties;
-using Solsarel.M50.Desktop.ViewModels.FileOverview;
-using Solsarel.M50.Desktop.ViewModels.MaintenanceMode;
-using Solsarel.M50.Desktop.ViewModels.Manual;
-using Solsarel.M50.Desktop.ViewModels.Recover;
-using Solsarel.M50.Desktop.ViewModels.SingleBend;
-using Solsarel.M50.Desktop.ViewModels.SingleBend.DiagnoseOrigin;
-using Solsarel.M50.Desktop.ViewModels.Startup;
-using Solsarel.M50.Desktop.ViewModels.System;
-using Solsarel.M50.Desktop.ViewModels.Tech;
-using Solsarel.M50.Desktop.ViewModels.Tech.TubeEntry;
-using Solsarel.M50.Desktop.ViewModels.TechIo;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Serilog;
@@ -61,42 +32,33 @@ namespace Solsarel.M50.Desktop
     public partial class App : Application
     {       
         /// <summary>
-        /// This is async void, so the framework does not await it. Everything after the first await
-        /// runs while the application is already live.
+        /// Runs the system update check on the UI thread, then the rest of the startup.
         /// </summary>
-        public async override void OnFrameworkInitializationCompleted()
+        private async Task CheckStartupSystemUpdatesAsync(
+            TaskCompletionSource<(bool UpdatesAvailable, bool FullInstallRequested)> startupSystemCheck,
+            SingleWindowApplicationMainWindowVm mainVm)
         {
-            var fatalErrorException = AppInitializationProblem();
-            // The main window view model is resolved before the error check so the fatal message
-            // can be shown in it.
-            var singleWindowApplicationMainWindowVm = ((App)Current!)._serviceProvider.GetRequiredService<SingleWindowApplicationMainWindowVm>();
-            if (fatalErrorException != null)
+            try
             {
-                Log.Logger.Fatal(fatalErrorException, "Application failed to start");
-                // The view locator must be registered before any dialog is shown, or the dialog
-                // view model has no view.
-                DataTemplates.Add(new ViewLocator());
-            
-                await Dispatcher.UIThread
-                    .InvokeAsync(async () =>
-                        {
-                            await singleWindowApplicationMainWindowVm.ShowDialog(new MessageBoxDialogVm
-                            {
-                                Title = "The application failed to start",
-                                Message = fatalErrorException.Message,
-
-                                CancelVisible = false
-                            });
-                        }
-                    );
-                // Shutdown is requested only after the user closes the message box, and the return
-                // skips all further startup.
-                DesktopOnShutdownRequested(null, new ShutdownRequestedEventArgs());
-                return;
+                startupSystemCheck.TrySetResult(await Dispatcher.UIThread.InvokeAsync(() => StartupSystemUpdates.CheckAsync(mainVm,
+                    _serviceProvider.GetRequiredService<IUpdateManager>(),
+                    () => _serviceProvider.GetRequiredService<IFactory<SystemUpdateDialogVm>>().Create(),
+                    WaitForControllerForUpdatesAsync)));
             }
-            
-            DataTemplates.Add(new ViewLocator());
+            catch (Exception ex)
+            {
+                _logger?.LogError(ex, "Startup system update check failed");
+                startupSystemCheck.TrySetResult((true, false));
+            }
 
+            await ContinueStartupAsync(startupSystemCheck);
+        }
+
+        /// <summary>
+        /// Everything after the first await runs while the application is already live.
+        /// </summary>
+        private async Task ContinueStartupAsync(TaskCompletionSource<(bool UpdatesAvailable, bool FullInstallRequested)> startupSystemCheck)
+        {
             (bool dependencyOk, bool clockSystemCheckOk) startupCheck = await startupSystemCheck.Task;
             if (startupCheck.dependencyOk)
             {
@@ -220,9 +182,10 @@ namespace Solsarel.M50.Desktop
                                 await Dispatcher.UIThread.InvokeAsync(async () =>
                                 {
                                     var scheduleConfirmationDialogFactory =
-                                        _serviceProvider.GetRequiredService<IFactory<SystemUpdateScheduleConfirmationDialogVm>>();
+                                        _serviceProvider.GetRequiredService<IFactory<SystemUpdateDialogVm>>();
                                     var dialogService = _serviceProvider.GetRequiredService<IDialogService>();
-                                    var confirmationVm = scheduleConfirmationDialogFactory.Create(plan);
+                                    var confirmationVm = scheduleConfirmationDialogFactory.Create();
+                                    confirmationVm.Plan = plan;
                                     await dialogService.ShowDialogAsync(confirmationVm);
                                 });
                             }
@@ -345,9 +308,9 @@ namespace Solsarel.M50.Desktop
             }
             
             // Polls every 10 ms with no timeout or cancellation. The method returns only once the
-            // service reaches Cs9010ConnectionState.Dependencies, and the caller's update check
+            // service reaches Cs9010ConnectionState.Ready, and the caller's update check
             // waits until then.
-            while (cs9010Service.ConnectionState != Cs9010ConnectionState.Dependencies)
+            while (cs9010Service.ConnectionState != Cs9010ConnectionState.Ready)
             {
                 await Task.Delay(10);
             }

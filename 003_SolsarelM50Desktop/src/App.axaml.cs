@@ -156,9 +156,6 @@ namespace Solsarel.M50.Desktop
 		   ConfigureDbProvider(_serviceProvider);
 		   singleWindowApplicationMainWindowVm = CreateNavigationAndVms(_serviceProvider);
 		   
-		   // Both run unawaited on the thread pool, so startup does not wait for them.
-		   Task.Run(InitializeMachineSimulator);
-		   Task.Run(ExecuteM50EndpointSmokeTest);
 			}
 			catch (Exception ex)
 			{

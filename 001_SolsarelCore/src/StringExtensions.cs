@@ -142,3 +142,23 @@ namespace Solsarel.Core
         }
     }
 }
+
+namespace Solsarel.Core.Extensions
+{
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// Upper-case twin of CompareLowerNoWhitespace: whitespace is ignored, and two null strings
+        /// count as unequal.
+        /// </summary>
+        public static bool CompareUpperNoWhitespace(this string str, string other)
+        {
+            if (str == null || other == null)
+            {
+                return false;
+            }
+
+            return str.RemoveWhiteSpace().ToUpperInvariant() == other.RemoveWhiteSpace().ToUpperInvariant();
+        }
+    }
+}

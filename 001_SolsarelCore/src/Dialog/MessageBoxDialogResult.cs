@@ -1,0 +1,7 @@
+namespace Solsarel.Core.Dialog;
+
+public enum MessageBoxDialogResult
+{
+    Cancel,
+    Okay
+}

@@ -1,0 +1,8 @@
+namespace Solsarel.Core.Files
+{
+	public enum FileDialogType
+	{
+		Open,
+		Save
+	}
+}

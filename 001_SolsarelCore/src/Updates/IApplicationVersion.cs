@@ -1,0 +1,6 @@
+namespace Solsarel.Core.Updates;
+
+public interface IApplicationVersion
+{
+    string ApplicationVersion { get; }
+}

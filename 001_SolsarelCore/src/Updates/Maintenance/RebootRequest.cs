@@ -1,0 +1,7 @@
+namespace Solsarel.Core.Updates.Maintenance;
+
+public enum RebootRequest
+{
+    None,
+    Reboot
+}

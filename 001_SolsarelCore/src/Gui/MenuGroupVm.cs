@@ -52,7 +52,7 @@ namespace Solsarel.Core.Gui {
 				MenuGroup.GroupEntries.Connect()
 					.ObserveOn(SchedulerProvider.Dispatcher)
 					.Transform(item => factory_.Create(new MenuVmFactoryArgs(SchedulerProvider, Translator, item, parent_, presentationContext_)), false)
-					.Bind(out menuItemsRo_, bufferSize: 25)
+					.Bind(out menuItemsRo_, resetThreshold: 25)
 					.DisposeMany()
 					.Subscribe(changes => {
 						this.RaisePropertyChanged(nameof(MenuItems));

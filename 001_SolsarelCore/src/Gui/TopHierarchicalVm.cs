@@ -44,7 +44,7 @@ namespace Solsarel.Core.Gui {
 			// scheduler.
 			wrappedList_.Connect()
 				.ObserveOn(SchedulerProvider.Dispatcher)
-				.Bind(out wrappedListRo_, bufferSize: 25)
+				.Bind(out wrappedListRo_, resetThreshold: 25)
 				.Subscribe();
 			// Renames of the wrapped node are re-raised as this object's HierarchicalName change.
 			// Neither subscription is kept for disposal, so both live as long as their sources.

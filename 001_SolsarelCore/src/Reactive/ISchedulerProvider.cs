@@ -3,10 +3,13 @@ using System.Reactive.Concurrency;
 namespace Solsarel.Core.Reactive
 {
     /// <summary>
-    /// The scheduler that runs work on the UI thread, for observables that update view models.
+    /// Schedulers for observables that update view models: Dispatcher runs work on the UI thread,
+    /// Immediate runs it at once on the calling thread.
     /// </summary>
     public interface ISchedulerProvider
     {
         IScheduler Dispatcher { get; }
+
+        IScheduler Immediate { get; }
     }
 }

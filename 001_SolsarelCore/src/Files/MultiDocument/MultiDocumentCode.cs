@@ -1,0 +1,9 @@
+namespace Solsarel.Core.Files.MultiDocument
+{
+    public enum MultiDocumentCode
+    {
+        Ok,
+        Error,
+        ErrorAlreadyOpen
+    }
+}

@@ -1,5 +1,6 @@
 using System.Reflection;
 using LinqToDB;
+using Solsarel.Core.DependencyInjection;
 using Solsarel.Data.Migration;
 
 namespace Solsarel.Data;

@@ -1,4 +1,6 @@
 using FluentMigrator.Runner.Initialization;
+using Solsarel.Core.Configuration;
+using Solsarel.Core.Serialize;
 
 namespace Solsarel.Data.Configuration;
 
@@ -6,11 +8,14 @@ namespace Solsarel.Data.Configuration;
 /// Database settings section: the connection string (stored tokenized, detokenized at start-up),
 /// the provider type and an optional collation.
 /// </summary>
-public class DbConfig : IConnectionStringAccessor
+[JsonBaseType(typeof(IApplicationConfig), nameof(DbConfig))]
+public class DbConfig : IApplicationConfig, IConnectionStringAccessor
 {
     public string ConnectionString { get; set; } = string.Empty;
 
     public DataProviderType DataProviderType { get; set; }
 
     public string? Collation { get; set; }
+
+    public int GetOrder() => 200;
 }

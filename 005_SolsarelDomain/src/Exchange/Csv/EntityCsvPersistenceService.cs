@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Solsarel.Core.Files;
 using Solsarel.Data;
 using Solsarel.Domain.Common;
-using Solsarel.Domain.Common.Items;
 using Solsarel.Domain.Bender;
 using Solsarel.Domain.Exchange.Implementations;
 

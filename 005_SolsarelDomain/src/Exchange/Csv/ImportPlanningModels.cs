@@ -1,6 +1,3 @@
-using Solsarel.Domain.Dies;
-using Solsarel.Domain.Materials;
-using Solsarel.Domain.Profiles;
 
 namespace Solsarel.Domain.Exchange.Csv;
 

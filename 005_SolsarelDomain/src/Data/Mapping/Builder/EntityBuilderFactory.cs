@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Solsarel.Core;
 using Solsarel.Core.DependencyInjection;
 
 namespace Solsarel.Data.Mapping.Builder;
@@ -11,6 +12,9 @@ public class EntityBuilderFactory(IServiceProvider serviceProvider) : IEntityBui
 {
     public IEntityBuilder? GetEntityBuilder(Type entityType)
     {
+        if (!entityType.IsSubclassOf(typeof(Entity)) || entityType.ContainsGenericParameters)
+            return null;
+
         return serviceProvider.GetService(typeof(EntityBuilder<>).MakeGenericType(entityType)) as IEntityBuilder;
     }
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Solsarel.Core;
+using Solsarel.Core.Extensions;
 using Solsarel.Domain.Bender;
 using Solsarel.Domain.Common;
 using Solsarel.Domain.Exchange.Tolerance;
@@ -163,6 +165,49 @@ namespace Solsarel.M50.Desktop.Bender
             await _dieSetRepository.DeleteAsync(dieSets);
         }
 
+        public async Task<IList<FavoriteEntity<DieSet>>> SearchDieSetsAsync(
+            string? partNumber = null,
+            string? profile = null,
+            double? clr = null,
+            double? angle = null,
+            bool favoritesOnly = false)
+        {
+            var query = _dieSetRepository.Table;
+            // Substring match on part number; an empty string matches every row.
+            var partNumberFilter = partNumber ?? string.Empty;
+            query = query.Where(x => x.PartNumber.Contains(partNumberFilter));
+
+            if (profile != null)
+            {
+                // Profile is compared exactly here, with no trimming or case folding, unlike the
+                // natural-key lookup.
+                query = query.Where(x => x.EncodedProfile == profile);
+            }
+
+            var dieSetList = await query.ToListAsync().ConfigureAwait(false);
+
+            if (clr != null)
+            {
+                // Tolerance is relative: 5 % of the requested value, e.g. clr 100 accepts 95 to 105. A
+                // requested value of 0 gives a tolerance of 0, so only an exact 0 matches.
+                dieSetList = dieSetList.Where(dieSet => dieSet.CenterlineRadius.FuzzyEquals(clr.Value, clr.Value * 0.05)).ToList();
+            }
+            if (angle != null)
+            {
+                dieSetList = dieSetList.Where(dieSet => dieSet.Angle.FuzzyEquals(angle.Value, angle.Value * 0.05)).ToList();
+            }
+
+            // Favourites are matched to die sets by Guid.
+            var favoriteGuids = (await _favoriteService.GetFavoritesQuery().Select(x => x.EntityGuid).ToListAsync()).ToHashSet();
+
+            var dieSetFavoriteList = dieSetList.Select(dieSet => new FavoriteEntity<DieSet> { Entity = dieSet, IsFavorite = favoriteGuids.Contains(dieSet.Guid) }).ToList();
+            if (favoritesOnly)
+            {
+                dieSetFavoriteList = dieSetFavoriteList.Where(d => d.IsFavorite).ToList();
+            }
+            return dieSetFavoriteList;
+        }
+
         public async Task<IList<DieSet>> GetAllDieSetsAsync(bool isFavorite = false)
         {
             IQueryable<DieSet> query = _dieSetRepository.Table;
@@ -321,7 +366,7 @@ namespace Solsarel.M50.Desktop.Bender
             DieSetMaterialProfileParameters dieSetMaterialProfileParameters)
         {
             return await _springBackEntryRepository.Table.Where(x =>
-                x.Id == dieSetMaterialProfileParameters.Id ||
+                x.DieSetMaterialProfileParametersId == dieSetMaterialProfileParameters.Id ||
                 x.DieSetMaterialProfileParametersGuid == dieSetMaterialProfileParameters.Guid).ToListAsync();
         }
     }

@@ -177,18 +177,18 @@ namespace Solsarel.M50.Desktop.Tech
         }
 
         /// <summary>
-        /// A null category means the root "Material" category, matched by exact, case-sensitive
+        /// A null category means the root "Profile" category, matched by exact, case-sensitive
         /// path; if none exists an exception is thrown before anything is written.
         /// </summary>
         public async Task SetMaterialProfileCategoryAsync(MaterialProfileEntity m, Category? category)
         {
             if (category == null)
             {
-                var matRootCategory = await _categoryService.GetCategoryAndChildrenAsync("Material");
-                category = matRootCategory.FirstOrDefault(x => string.Equals(x.Path, "Material", StringComparison.Ordinal));
+                var matRootCategory = await _categoryService.GetCategoryAndChildrenAsync("Profile");
+                category = matRootCategory.FirstOrDefault(x => string.Equals(x.Path, "Profile", StringComparison.Ordinal));
                 if (category == null)
                 {
-                    throw new Exception("Material root category not found!");
+                    throw new Exception("Profile root category not found!");
                 }
             }
 

@@ -22,6 +22,17 @@ public abstract class Entity
 /// </summary>
 public class FavoriteEntity<T> where T : Entity
 {
+    public FavoriteEntity()
+    {
+    }
+
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public FavoriteEntity(T entity, bool isFavorite)
+    {
+        Entity = entity;
+        IsFavorite = isFavorite;
+    }
+
     public required T Entity { get; set; }
 
     public bool IsFavorite { get; set; }

@@ -198,7 +198,7 @@ public partial class App : Application
         dbConfig ??= new DbConfig();
         
         dbConfig.Collation = null;
-        dbConfig.DataProviderType = DataProviderType.SQLite;
+        dbConfig.DataProviderType = DataProviderType.SqLite;
 
         var dbPath = pathProvider.GetTokenizedPath(pathProvider.GetPathForFile("db").Path);
         dbConfig.ConnectionString = $"Data Source={dbPath};";

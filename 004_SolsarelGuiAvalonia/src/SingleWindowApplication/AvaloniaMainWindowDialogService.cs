@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using Solsarel.Core;
 using Solsarel.Core.Dialog;
 
@@ -39,5 +40,14 @@ public class AvaloniaMainWindowDialogService : IDialogService
         await ShowDialogAsync(msgBoxVm);
         // Result is read only after the awaited dialog finishes.
         return msgBoxVm.Result;
+    }
+
+    /// <summary>
+    /// A message with only the okay button. It may be called from any thread; the dialog is shown
+    /// on the UI thread.
+    /// </summary>
+    public Task ShowErrorDialogAsync(string title, string message)
+    {
+        return Dispatcher.UIThread.InvokeAsync(() => ShowMessage(title, message));
     }
 }

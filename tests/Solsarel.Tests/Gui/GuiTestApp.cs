@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Themes.Simple;
 using Solsarel.Core.Dialog;
 using Solsarel.Gui.Avalonia.Controls;
-using Solsarel.Gui.Avalonia.Files;
 using Solsarel.Gui.Avalonia.Views;
 using Solsarel.Gui.Avalonia.Views.Converters;
 
@@ -38,7 +37,6 @@ public class GuiTestApp : Application
 
         var viewLocator = new ViewLocator();
         viewLocator.RegisterViewFactory(typeof(MessageBoxDialogVm), () => new MessageBoxDialogView());
-        viewLocator.RegisterViewFactory(typeof(FileDialogVm), () => new FileDialogView());
         viewLocator.RegisterViewFactory(typeof(TitledTextBoxEntryVm), () => new TitledTextBoxEntryView());
         DataTemplates.Add(viewLocator);
     }

@@ -1,5 +1,6 @@
+extern alias MaterialIcons;
 using Avalonia.Media;
-using Material.Icons;
+using MaterialIcons::Material.Icons;
 using Solsarel.Gui.Avalonia;
 
 namespace Solsarel.M50.Desktop;

@@ -1,6 +1,5 @@
 // Parked until Solsarel.Core.Files.FileBrowserNode exists (the file dialog files of 004 are parked
 // for it too): unpark them and drop this #if.
-#if FILE_BROWSER_NODE
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -58,4 +57,3 @@ public class FileDialogTests
         }
     }
 }
-#endif

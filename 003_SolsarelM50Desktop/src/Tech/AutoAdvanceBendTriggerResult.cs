@@ -1,0 +1,8 @@
+namespace Solsarel.M50.Desktop.Tech;
+
+public enum AutoAdvanceBendTriggerResult
+{
+    None,
+    Armed,
+    AdvanceRequested
+}

@@ -9,10 +9,10 @@ internal readonly record struct Cs9010FirmwareState(
     uint FirmwareVersion,
     StatusWordBits StatusWord)
 {
-    public bool IsBankTwo => StatusWord.HasFlag(StatusWordBits.FirmwareBankTwo);
+    public bool IsBankTwo => StatusWord.HasFlag(StatusWordBits.ApplicationActiveFlashBank);
 
     public bool HasValidApplicationCrc =>
-        StatusWord.HasFlag(StatusWordBits.ApplicationCrcValid);
+        StatusWord.HasFlag(StatusWordBits.ApplicationCrcOkay);
 }
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Numerics;
 using System.Threading.Tasks;
 using Solsarel.Core;
 using Solsarel.Core.Files;
-using Solsarel.M50.Desktop.Configuration;
 using Solsarel.M50.Desktop.Tech;
 
 namespace Solsarel.M50.Desktop.OpenGl;

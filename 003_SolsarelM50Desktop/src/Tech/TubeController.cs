@@ -319,10 +319,10 @@ public partial class TubeController : ObservableObject
     private async Task PublishAsync(Tube tube, TubeBend? bend)
     {
         TubeControllerState state;
-        await _stateLock.WaitAsync().ConfigureAwait(false);
+        await _stateLock.WaitAsync();
         try
         {
-            state = await BuildStateAsync(tube, bend).ConfigureAwait(false);
+            state = await BuildStateAsync(tube, bend);
             ActiveState = state;
         }
         finally

@@ -58,7 +58,7 @@ public sealed class PartFixture : IDisposable
         Bends = bendAngles.Select((angle, i) => new TubeBend { BendNumber = i + 1, BendAngleDegrees = angle, Length = 100 * (i + 1) }).ToList()
     };
 
-    static T EmptyLibrary<T>() where T : class => DispatchProxy.Create<T, EmptyLibraryProxy>();
+    public static T EmptyLibrary<T>() where T : class => DispatchProxy.Create<T, EmptyLibraryProxy>();
 
     public class EmptyLibraryProxy : DispatchProxy
     {

@@ -1,0 +1,29 @@
+using Avalonia.Headless.XUnit;
+using Solsarel.Core.Files;
+using Solsarel.M50.Desktop.Geometry;
+using Solsarel.M50.Desktop.OpenGl;
+using Solsarel.M50.Desktop.Tech;
+
+namespace Solsarel.Tests.Part;
+
+public class PartViewerTests
+{
+    [AvaloniaFact]
+    public async Task Viewer_control_points_follow_the_part_loaded_in_the_controller()
+    {
+        using var part = await PartFixture.StartAsync();
+        var viewer = new PartGlVm(PartFixture.EmptyLibrary<IFileSystemPathProvider>(), part.TubeController);
+        await viewer.OnActivatedAsync();
+        var tube = PartFixture.NewTube("Arch", 90);
+        tube.ControlPoints.Add(new TubeControlPoint { Index = 0, GeometryType = ControlGeometryType.Start, Position = new Vector3d(0, 0, 0) });
+        tube.ControlPoints.Add(new TubeControlPoint { Index = 1, GeometryType = ControlGeometryType.End, Position = new Vector3d(100, 0, 0) });
+
+        await part.TubeController.SetTube(tube);
+
+        Assert.Same(tube.ControlPoints, viewer.ControlPoints);
+
+        await viewer.OnDeactivatedAsync();
+        await part.TubeController.SetTube(PartFixture.NewTube("Other"));
+        Assert.Same(tube.ControlPoints, viewer.ControlPoints);
+    }
+}

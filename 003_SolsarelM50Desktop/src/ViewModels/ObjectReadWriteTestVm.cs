@@ -37,12 +37,12 @@ public partial class ObjectReadWriteTestVm : ViewModelBase
         
         // rc is shown raw so a failing access keeps its device code next to the generic message;
         // only zero counts as success.
-        ObjectEditResponse = result.rc;
+        ObjectEditResponse = result.response;
         // The value is written back even when rc is nonzero, so a failed read still overwrites
         // what the user typed.
         ObjectValue = (int)result.value;
 
-        if (result.rc == 0)
+        if (result.response == 0)
         {
             ObjectValueMessage = SUCCESS;
         }

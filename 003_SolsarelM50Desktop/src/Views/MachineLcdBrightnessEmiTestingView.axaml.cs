@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Solsarel.Gui.Avalonia.Extensions;
 using Solsarel.Gui.Avalonia.Views;
 using Solsarel.M50.Desktop.ViewModels;
 

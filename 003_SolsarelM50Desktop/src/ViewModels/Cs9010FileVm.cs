@@ -32,7 +32,10 @@ public partial class Cs9010FileVm : ViewModelBase
         // Progress<int> raises its callback on the context captured when it is created, so
         // Progress is updated from the UI thread while the transfer runs.
         var progress = new Progress<int>(x => Progress = x);
-        var result = await _m50Service.UploadFileAsync(LocalFilepath, RemoteFilename, progress);
+        // Uploads are served only under exclusive access; the token is given back afterwards.
+        var token = _m50Service.BeginExclusiveAccess();
+        var result = await _m50Service.UploadFileAsync(LocalFilepath, RemoteFilename, progress, token);
+        token?.Release();
         // The status text comes from the second item of the service result, whether the upload
         // succeeded or not.
         Message = result.Item2;
@@ -44,7 +47,11 @@ public partial class Cs9010FileVm : ViewModelBase
         Message = "Reading file...";
         var progress = new Progress<int>(x => Progress = x);
         // The flag passed is false only when the remote name is exactly "trace_log".
-        var readFileResult = await _m50Service.DownloadFileAsync(RemoteFilename, RemoteFilename != "trace_log", progress);
+        // Reading in the boot state also needs exclusive access.
+        var useBootState = RemoteFilename != "trace_log";
+        var token = useBootState ? _m50Service.BeginExclusiveAccess() : null;
+        var readFileResult = await _m50Service.DownloadFileAsync(RemoteFilename, useBootState, progress, token);
+        token?.Release();
 
         // The local file is written only when data came back; otherwise it is left untouched.
         if (readFileResult.Item3 != null)

@@ -7,7 +7,7 @@ using Solsarel.Core.Configuration;
 using Solsarel.Industrial.Bus.Drivers;
 using Solsarel.M50.Desktop.Bender;
 using Solsarel.M50.Desktop.Configuration;
-using Solsarel.M50.Desktop.ViewModels.DieSets;
+using Solsarel.M50.Desktop.Tech;
 using System.Threading.Tasks;
 
 namespace Solsarel.M50.Desktop.ViewModels;
@@ -78,7 +78,7 @@ public partial class TubeBendSelectVm(
         {
             // Samples are dropped rather than queued while inactive, while any bend selection is
             // running, or while disconnected.
-            if (!_isActive || _bendSelectionInProgress || _cs9010Service.ConnectionState != Cs9010ConnectionState.Connected)
+            if (!_isActive || _bendSelectionInProgress || _cs9010Service.ConnectionState != Cs9010ConnectionState.Ready)
             {
                 return;
             }
@@ -118,7 +118,7 @@ public partial class TubeBendSelectVm(
 
     private void Cs9010ServiceOnConnectionStateChanged(object? sender, Cs9010ConnectionState e)
     {
-        if (e != Cs9010ConnectionState.Connected)
+        if (e != Cs9010ConnectionState.Ready)
         {
             // The reset is posted to the UI thread, where the sample handler also runs, so the
             // trigger is only touched from that thread.

@@ -12,7 +12,6 @@ using Microsoft.Extensions.Logging;
 using Solsarel.Core;
 using Solsarel.Core.Dialog;
 using Solsarel.Core.Files;
-using Solsarel.Gui.Avalonia.Files;
 using Solsarel.Industrial.Bus.Serial;
 
 namespace Solsarel.M50.Desktop.ViewModels;
@@ -33,7 +32,6 @@ public partial class PacketDiagnosticsVm : ViewModelBase
     private readonly IDialogService _dialogService;
     private readonly IFileService _fileService;
     private readonly IFileSystemPathProvider _pathProvider;
-    private readonly IFactory<FileDialogVm> _fileDialogVmFactory;
     private readonly ILogger<PacketDiagnosticsVm> _logger;
     private readonly ObservableCollection<PacketTransactionViewModel> _transactions = new();
     private bool _paused;
@@ -43,14 +41,12 @@ public partial class PacketDiagnosticsVm : ViewModelBase
         IDialogService dialogService,
         IFileService fileService,
         IFileSystemPathProvider pathProvider,
-        IFactory<FileDialogVm> fileDialogVmFactory,
         ILogger<PacketDiagnosticsVm> logger)
     {
         _captureService = captureService;
         _dialogService = dialogService;
         _fileService = fileService;
         _pathProvider = pathProvider;
-        _fileDialogVmFactory = fileDialogVmFactory;
         _logger = logger;
 
         Source = new FlatTreeDataGridSource<PacketTransactionViewModel>(_transactions)
@@ -184,27 +180,17 @@ public partial class PacketDiagnosticsVm : ViewModelBase
     }
 
     /// <summary>
-    /// Writes the details of the listed transactions to a text file chosen in the file dialog.
+    /// Writes the details of the listed transactions to a time-stamped text file in the programs
+    /// directory.
     /// </summary>
     [RelayCommand]
     private async Task Export()
     {
         try
         {
-            var fileDialog = _fileDialogVmFactory.Create();
-            fileDialog.ExtensionFilters = new[] { ".txt" };
-            fileDialog.LocalProgramsRootDirectoryPath = _pathProvider.GetDeTokenizedPath(
-                _pathProvider.GetDirectory("programs").Path);
-            fileDialog.NameVm.Value = $"packet_log_{DateTime.Now:yyyyMMdd_HHmmss}";
-
-            await _dialogService.ShowDialogAsync(fileDialog);
-
-            if (fileDialog.Result == MessageBoxDialogResult.Cancel || string.IsNullOrWhiteSpace(fileDialog.SelectedPath))
-                return;
-
-            var exportFilePath = fileDialog.SelectedPath;
-            if (!exportFilePath.EndsWith(".txt"))
-                exportFilePath += ".txt";
+            var exportFilePath = System.IO.Path.Combine(
+                _pathProvider.GetDeTokenizedPath(_pathProvider.GetDirectory("programs").Path),
+                $"packet_log_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
 
             var text = new StringBuilder();
             foreach (var transaction in _transactions)

@@ -21,7 +21,7 @@ namespace Solsarel.M50.Desktop.Configuration;
 /// limited to plus or minus MaxEncoderOffsetCounts, saved to local settings first and then written
 /// to the controller or held as pending until the connection is ready.
 /// </summary>
-public class SpindleEncoderSettingsVm : SettingsBaseVm
+public partial class SpindleEncoderSettingsVm : SettingsBaseVm
 {
     /// <summary>
     /// The calibration window in counts: a typed offset must lie within plus or minus this value,

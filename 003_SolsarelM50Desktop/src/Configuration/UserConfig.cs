@@ -1,5 +1,4 @@
 using Solsarel.Core.Configuration;
-using Solsarel.Core.Measure;
 using Solsarel.Core.Serialize;
 
 namespace Solsarel.M50.Desktop.Configuration;
@@ -27,8 +26,9 @@ public class UserConfig : IApplicationConfig
     public string CylinderSizeMap { get; set; } = string.Empty;
     /// <summary>
     /// Stored as the enum member name text, with Last as the default.
+    /// (MenuGroupNode.NavigationTarget is not in the repository; its "Last" member name is written out.)
     /// </summary>
-    public string SelectedNavigationTarget { get; set; } = nameof(MenuGroupNode.NavigationTarget.Last);
+    public string SelectedNavigationTarget { get; set; } = "Last";
     public string LastNavigatedTargetUrl { get; set; } = string.Empty;
     public int LcdBrightnessPercentage { get; set; } = 80;
 }

@@ -105,7 +105,7 @@ public class PumpSettingsVm : SettingsBaseVm
         {
             // A failed save is only logged. The in-memory value and the controller write still go
             // ahead.
-            _applicationSettings!.SaveSettings();
+            _applicationSettings!.SaveSettingsAsync().GetAwaiter().GetResult();
         }
         catch (Exception e)
         {
@@ -168,7 +168,7 @@ public class PumpSettingsVm : SettingsBaseVm
 
         // Normalizes the entry, for example "90" is shown as "90.000".
         MotorIdleOffDelayVm.Value = GetSecondStringFromMs(settings.MotorIdleOffDelay);
-        QueueOrApplyDeviceWrite(Cs9010ObjectIndex.MotorIdleOffTime, valid.DelayMs,
+        QueueOrApplyDeviceWrite(Cs9010ObjectIndex.MotorIdleOffDelay, valid.DelayMs,
             $"Motor Idle Off Delay = {GetSecondStringFromMs(settings.MotorIdleOffDelay)} s");
     }
 
@@ -316,7 +316,7 @@ public class PumpSettingsVm : SettingsBaseVm
     {
         // Flushes only on reconnect while the page is active. Otherwise the queue waits for the
         // next activation.
-        if (state != Cs9010ConnectionState.Connected || !IsActive)
+        if (state != Cs9010ConnectionState.Ready || !IsActive)
         {
             return;
         }
@@ -330,7 +330,7 @@ public class PumpSettingsVm : SettingsBaseVm
         // or the controller is offline, the value is queued.
         _ = Task.Run(async () =>
         {
-            if (M50Service.ConnectionState == Cs9010ConnectionState.Connected)
+            if (M50Service.ConnectionState == Cs9010ConnectionState.Ready)
             {
                 var result = await AssignObjectValueMs(index, value);
                 if (result >= 0)
@@ -361,7 +361,7 @@ public class PumpSettingsVm : SettingsBaseVm
             return;
         }
 
-        if (M50Service.ConnectionState != Cs9010ConnectionState.Connected)
+        if (M50Service.ConnectionState != Cs9010ConnectionState.Ready)
         {
             return;
         }

@@ -79,7 +79,7 @@ public partial class SerialConfigVm : ViewModelBase
         _applicationSettings?.Update(newComConfig);
 
         // A failed save is only logged; the in-memory update has already been applied.
-        try { _applicationSettings?.SaveSettings(); }
+        try { _applicationSettings?.SaveSettingsAsync().GetAwaiter().GetResult(); }
         catch (Exception e) { _logger?.LogError(e, "Failed to save serial configuration settings"); }
     }
     

@@ -175,7 +175,7 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
 
     private void M50ServiceOnConnectionStateChanged(object? sender, Cs9010ConnectionState state)
     {
-        if (state != Cs9010ConnectionState.Connected)
+        if (state != Cs9010ConnectionState.Ready)
             return;
         if (!IsActive)
             return;
@@ -195,7 +195,8 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
         {
             await SyncDeviceWithSettingsAsync();
             // CalibratePot is written before auto polling starts. The value 1023 is sent as given.
-            await AssignObjectValue(Cs9010ObjectIndex.CalibratePot, 1023u);
+            // The 002 object dictionary has no CalibratePot object, so this write is left out:
+            // await AssignObjectValue(Cs9010ObjectIndex.CalibratePot, 1023u);
             M50Service.StartAutoPoll();
         }
         finally
@@ -209,10 +210,10 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
         var settings = _applicationSettings.Get<SpindleEncoderSettings>();
         if (settings is null)
             return;
-        var readResult = await ReadObjectValue(Cs9010ObjectIndex.ZeroPos);
+        var readResult = await ReadObjectValue(Cs9010ObjectIndex.EncoderCalibrationOffset);
         // A negative result means the read failed. In that case the device is left alone, and no
         // pending offset is queued.
-        if (readResult.result < 0)
+        if (readResult.status < 0)
             return;
         var deviceCalibrationCounts = (int)readResult.value;
         if (deviceCalibrationCounts == settings.EncoderCalibrationOffsetCounts)
@@ -301,7 +302,7 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
 
     private async Task QueueOrApplyCalibrationOffsetAsync(int calibrationCounts)
     {
-        var result = await AssignObjectValueEncoderCounts(Cs9010ObjectIndex.ZeroPos, calibrationCounts);
+        var result = await AssignObjectValueEncoderCounts(Cs9010ObjectIndex.EncoderCalibrationOffset, calibrationCounts);
         // On success any older pending offset is dropped, because the controller now holds this
         // newer value.
         if (result >= 0)
@@ -323,7 +324,7 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
     {
         if (!IsActive)
             return;
-        if (M50Service.ConnectionState != Cs9010ConnectionState.Connected)
+        if (M50Service.ConnectionState != Cs9010ConnectionState.Ready)
             return;
         if (Interlocked.Exchange(ref _pendingCalibrationFlushInProgress, 1) == 1)
             return;
@@ -339,7 +340,7 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
                 if (pendingCounts is null)
                     break;
 
-                var result = await AssignObjectValueEncoderCounts(Cs9010ObjectIndex.ZeroPos, pendingCounts.Value);
+                var result = await AssignObjectValueEncoderCounts(Cs9010ObjectIndex.EncoderCalibrationOffset, pendingCounts.Value);
                 if (result < 0)
                     break;
                 lock (_pendingCalibrationLock)

@@ -105,7 +105,7 @@ public partial class AboutVm : ViewModelBase
         });
 
         // Controller details can only be read once connected, so reconnecting refreshes them.
-        if (state == Cs9010ConnectionState.Connected)
+        if (state == Cs9010ConnectionState.Ready)
             RequestPlcDetailsRefresh();
     }
 
@@ -168,7 +168,7 @@ public partial class AboutVm : ViewModelBase
         if (!this.IsActive)
             return;
 
-        if (_cs9010Service.ConnectionState != Cs9010ConnectionState.Connected)
+        if (_cs9010Service.ConnectionState != Cs9010ConnectionState.Ready)
             return;
 
         // A zero timeout makes this a non-blocking try: if a refresh is already running, this
@@ -190,17 +190,17 @@ public partial class AboutVm : ViewModelBase
             if ((await _cs9010Service.TryReadObjectAsync(Cs9010ObjectIndex.FirmwareVersion)).Item1 >= 0)
                 firmwareVersion = _cs9010Service.ObjectDictionary.GetFirmwareVersionString();
 
-            if ((await _cs9010Service.TryReadObjectAsync(Cs9010ObjectIndex.BootCounter)).Item1 >= 0)
+            if ((await _cs9010Service.TryReadObjectAsync(Cs9010ObjectIndex.BootCount)).Item1 >= 0)
                 bootCount = _cs9010Service.ObjectDictionary.BootCounter.ToString();
 
             if ((await _cs9010Service.TryReadObjectAsync(Cs9010ObjectIndex.StatusWord)).Item1 >= 0)
             {
                 var statusWord = (StatusWordBits)_cs9010Service.ObjectDictionary.StatusWord;
                 // Only the ActiveBank flag is inspected: set means bank 2, clear means bank 1.
-                activeBank = statusWord.HasFlag(StatusWordBits.ActiveBank) ? "Bank 2" : "Bank 1";
+                activeBank = statusWord.HasFlag(StatusWordBits.ApplicationActiveFlashBank) ? "Bank 2" : "Bank 1";
             }
 
-            var (runTimeResult, runTimeSeconds) = await _cs9010Service.TryReadObjectAsync(Cs9010ObjectIndex.RunTime);
+            var (runTimeResult, runTimeSeconds) = await _cs9010Service.TryReadObjectAsync(Cs9010ObjectIndex.RunTimeSeconds);
             if (runTimeResult >= 0)
             {
                 // Run time arrives in seconds and is shown as hours with one decimal, e.g. 45000 s
@@ -209,7 +209,7 @@ public partial class AboutVm : ViewModelBase
                 runHours = $"{Math.Round(totalHours, 1):F1}";
             }
 
-            var (motorRunTimeResult, motorRunTimeSeconds) = await _cs9010Service.TryReadObjectAsync(Cs9010ObjectIndex.MotorRunTime);
+            var (motorRunTimeResult, motorRunTimeSeconds) = await _cs9010Service.TryReadObjectAsync(Cs9010ObjectIndex.MotorRunTimeSeconds);
             if (motorRunTimeResult >= 0)
             {
                 var totalHours = TimeSpan.FromSeconds(motorRunTimeSeconds).TotalHours;
@@ -282,28 +282,22 @@ public partial class AboutVm : ViewModelBase
     private async Task CheckForUpdates()
     {
         // A null result means no update is available.
-        if (await _updateManager.CheckForUpdateAsync() is not { } updateDescription)
+        if (await _updateManager.CheckForUpdates() is not { } updateDescription)
         {
             await _dialogService.ShowMessage("No Updates", "No updates are currently available.", "Okay", "Cancel", false);
             return;
         }
 
-        // Only an update made solely of application components goes through the package installer;
-        // anything touching other components goes through the firmware path.
-        if (updateDescription.Components.All(p => p.Component == UpdateComponent.Application))
-        {
-            if (await _dialogService.ShowMessage("Application Update Available", "An application update is available. Would you like to install it now?", "Yes", "No", true) == MessageBoxDialogResult.Cancel)
-                return;
-            
-            await UpdateApplication();
-        }
-        else
-        {
-            if (await _dialogService.ShowMessage("System Update Available", "A system update is available. Would you like to install it now?", "Yes", "No", true) == MessageBoxDialogResult.Cancel)
-                return;
-            
-            await UpdateFirmware();
-        }
+        // The update server's description (001 UpdateDescription) names one application package and
+        // has no component list, so the application branch is the only one; system updates are planned
+        // apart (IUpdateManager.PlanSystemUpdateAsync). The found update goes to the update dialog, as
+        // App's start-up check does.
+        if (await _dialogService.ShowMessage("Application Update Available", "An application update is available. Would you like to install it now?", "Yes", "No", true) == MessageBoxDialogResult.Cancel)
+            return;
+
+        var applicationUpdateDialog = _applicationUpdateDialogVmFactory.Create();
+        applicationUpdateDialog.UpdateDescription = updateDescription;
+        await _dialogService.ShowDialogAsync(applicationUpdateDialog);
     }
 
     /// <summary>

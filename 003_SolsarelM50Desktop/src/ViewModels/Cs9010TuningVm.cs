@@ -281,12 +281,12 @@ public partial class Cs9010TuningVm : ViewModelBase
             // Ring-buffer wrap mode is checked before trace recording, so it decides the label
             // when both bits are set. Arming stays disabled while either bit is set, which keeps a
             // trace in progress from being armed again.
-            if (e.StatusWord.HasFlag(StatusWordBits.RingBufferWrapMode))
+            if (e.StatusWord.HasFlag(StatusWordBits.LogArmed))
             {
                 ArmLogButtonText = "Armed";
                 ArmLogEnabled = false;
             }
-            else if (e.StatusWord.HasFlag(StatusWordBits.TraceRecordingMode))
+            else if (e.StatusWord.HasFlag(StatusWordBits.Logging))
             {
                 ArmLogButtonText = "Logging";
                 ArmLogEnabled = false;
@@ -297,7 +297,7 @@ public partial class Cs9010TuningVm : ViewModelBase
                 ArmLogButtonText = "Arm Trace";
             }
 
-            PumpButtonText = e.Outputs.HasFlag(OutputWordBits.Mode_MotorOn) ? PumpOffText : PumpOnText;
+            PumpButtonText = e.Outputs.HasFlag(OutputWordBits.MotorOutput) ? PumpOffText : PumpOnText;
         });
     }
 
@@ -306,7 +306,7 @@ public partial class Cs9010TuningVm : ViewModelBase
         // This only reacts to a healthy connection while the screen is active. A reconnect then
         // re-enables the device, refreshes the max duty value and restarts polling without the
         // operator leaving the screen.
-        if (state != Cs9010ConnectionState.HealthyConnection || !IsActive)
+        if (state != Cs9010ConnectionState.Ready || !IsActive)
         {
             return;
         }
@@ -336,7 +336,7 @@ public partial class Cs9010TuningVm : ViewModelBase
         try
         {
             await _m50Service.TryWriteEnable(true);
-            var (result, maxDutyCycle) = await _m50Service.TryReadObjectAsync(Cs9010ObjectIndex.PWM_MAX_DUTY_CYCLE);
+            var (result, maxDutyCycle) = await _m50Service.TryReadObjectAsync(Cs9010ObjectIndex.PwmMaxDutyCount);
             // Here success means exactly zero, while ReadObjectValue only treats negative results
             // as failures. On failure the max duty field keeps its last value, and no message is
             // shown.
@@ -374,7 +374,7 @@ public partial class Cs9010TuningVm : ViewModelBase
 
         // Each object is read on its own. A failed read leaves that field unchanged, and the error
         // Message shows only the last failure, so later successes do not clear it.
-        var (kpResult, kp) = await ReadObjectValue(Cs9010ObjectIndex.KP);
+        var (kpResult, kp) = await ReadObjectValue(Cs9010ObjectIndex.Kp);
         if (kpResult >= 0)
         {
             // The raw value is cast to int so that gains stored as signed values display with
@@ -382,37 +382,37 @@ public partial class Cs9010TuningVm : ViewModelBase
             KpVm.Value = ((int)kp).ToString();
         }
 
-        var (kiResult, ki) = await ReadObjectValue(Cs9010ObjectIndex.KI);
+        var (kiResult, ki) = await ReadObjectValue(Cs9010ObjectIndex.Ki);
         if (kiResult >= 0)
         {
             KiVm.Value = ((int)ki).ToString();
         }
 
-        var (kdResult, kd) = await ReadObjectValue(Cs9010ObjectIndex.KD);
+        var (kdResult, kd) = await ReadObjectValue(Cs9010ObjectIndex.Kd);
         if (kdResult >= 0)
         {
             KdVm.Value = ((int)kd).ToString();
         }
 
-        var (integralLimitResult, integralLimit) = await ReadObjectValue(Cs9010ObjectIndex.INTEGRAL_LIMIT);
+        var (integralLimitResult, integralLimit) = await ReadObjectValue(Cs9010ObjectIndex.SpindleErrorIntegralLimit);
         if (integralLimitResult >= 0)
         {
             IntegralLimitVm.Value = ((int)integralLimit).ToString();
         }
 
-        var (maxDutyCycleResult, maxDutyCycle) = await ReadObjectValue(Cs9010ObjectIndex.PWM_MAX_DUTY_CYCLE);
+        var (maxDutyCycleResult, maxDutyCycle) = await ReadObjectValue(Cs9010ObjectIndex.PwmMaxDutyCount);
         if (maxDutyCycleResult >= 0)
         {
             PwmMaxDutyVm.Value = maxDutyCycle.ToString();
         }
 
-        var (minDutyCycleResult, minDutyCycle) = await ReadObjectValue(Cs9010ObjectIndex.PWM_MIN_DUTY_CYCLE);
+        var (minDutyCycleResult, minDutyCycle) = await ReadObjectValue(Cs9010ObjectIndex.PwmMinDutyCount);
         if (minDutyCycleResult >= 0)
         {
             PwmMinDutyVm.Value = minDutyCycle.ToString();
         }
 
-        var (targetToleranceResult, targetTolerance) = await ReadObjectValue(Cs9010ObjectIndex.TARGET_TOLERANCE);
+        var (targetToleranceResult, targetTolerance) = await ReadObjectValue(Cs9010ObjectIndex.TargetTolerance);
         if (targetToleranceResult >= 0)
         {
             // Tolerance and band come back in encoder counts and are shown as formatted degrees,
@@ -420,13 +420,13 @@ public partial class Cs9010TuningVm : ViewModelBase
             TargetToleranceDegreesVm.Value = _stringFormatter.FormatAngle(((int)targetTolerance).ConvertEncoderToDegrees());
         }
 
-        var (pwmRangeResult, pwmRange) = await ReadObjectValue(Cs9010ObjectIndex.PWM_CONTROL_BAND);
+        var (pwmRangeResult, pwmRange) = await ReadObjectValue(Cs9010ObjectIndex.PwmControlBand);
         if (pwmRangeResult >= 0)
         {
             PwmBandDegreesVm.Value = _stringFormatter.FormatAngle(((int)pwmRange).ConvertEncoderToDegrees());
         }
 
-        var (valveTimeConstantResult, valveTimeConstant) = await ReadObjectValue(Cs9010ObjectIndex.ACTUATOR_VALVE_TIME_CONST);
+        var (valveTimeConstantResult, valveTimeConstant) = await ReadObjectValue(Cs9010ObjectIndex.ValveTimeConstantMs);
         if (valveTimeConstantResult >= 0)
         {
             ValveTimeConstantMsVm.Value = valveTimeConstant.ToString();
@@ -545,15 +545,15 @@ public partial class Cs9010TuningVm : ViewModelBase
         // leaves the later objects holding their old device values. Target comes first and is not
         // saved in the gain map. Only negative results set Message, so a positive result stops the
         // sequence with no error shown.
-        if (await AssignObjectValue(Cs9010ObjectIndex.TARGET, (uint)targetDegrees.ConvertDegreesToEncoder()) != 0) return;
-        if (await AssignObjectValue(Cs9010ObjectIndex.KP, (uint)kp) != 0) return;
-        if (await AssignObjectValue(Cs9010ObjectIndex.KI, (uint)ki) != 0) return;
-        if (await AssignObjectValue(Cs9010ObjectIndex.KD, (uint)kd) != 0) return;
-        if (await AssignObjectValue(Cs9010ObjectIndex.INTEGRAL_LIMIT, (uint)integralLimit) != 0) return;
-        if (await AssignObjectValue(Cs9010ObjectIndex.PWM_MIN_DUTY_CYCLE, (uint)pwmMinDuty) != 0) return;
-        if (await AssignObjectValue(Cs9010ObjectIndex.PWM_CONTROL_BAND, (uint)SelectedGainMap.PwmControlBand) != 0) return;
-        if (await AssignObjectValue(Cs9010ObjectIndex.TARGET_TOLERANCE, (uint)SelectedGainMap.TargetTolerance) != 0) return;
-        await AssignObjectValue(Cs9010ObjectIndex.ACTUATOR_VALVE_TIME_CONST, SelectedGainMap.ValveConstantMs);
+        if (await AssignObjectValue(Cs9010ObjectIndex.ProgramTarget, (uint)targetDegrees.ConvertDegreesToEncoder()) != 0) return;
+        if (await AssignObjectValue(Cs9010ObjectIndex.Kp, (uint)kp) != 0) return;
+        if (await AssignObjectValue(Cs9010ObjectIndex.Ki, (uint)ki) != 0) return;
+        if (await AssignObjectValue(Cs9010ObjectIndex.Kd, (uint)kd) != 0) return;
+        if (await AssignObjectValue(Cs9010ObjectIndex.SpindleErrorIntegralLimit, (uint)integralLimit) != 0) return;
+        if (await AssignObjectValue(Cs9010ObjectIndex.PwmMinDutyCount, (uint)pwmMinDuty) != 0) return;
+        if (await AssignObjectValue(Cs9010ObjectIndex.PwmControlBand, (uint)SelectedGainMap.PwmControlBand) != 0) return;
+        if (await AssignObjectValue(Cs9010ObjectIndex.TargetTolerance, (uint)SelectedGainMap.TargetTolerance) != 0) return;
+        await AssignObjectValue(Cs9010ObjectIndex.ValveTimeConstantMs, SelectedGainMap.ValveConstantMs);
     }
 
     private void UpdateGainVmsFromMap(SingleAxisCylinderGainMap gainMap)

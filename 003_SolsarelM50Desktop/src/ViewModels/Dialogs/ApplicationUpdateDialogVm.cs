@@ -246,7 +246,7 @@ public partial class ApplicationUpdateDialogVm : DialogViewModelBase
                 "Cancel");
             // Only an Abort result stops the update. Any other result goes on to install without a
             // backup.
-            if (continueUpdate == MessageBoxDialogResult.Abort)
+            if (continueUpdate == MessageBoxDialogResult.Cancel)
             {
                 StatusMessage = "Update Cancelled";
                 StatusDetail = "The update was cancelled because the pre-update backup failed.";

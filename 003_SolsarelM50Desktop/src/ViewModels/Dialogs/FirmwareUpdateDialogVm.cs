@@ -152,6 +152,9 @@ namespace Solsarel.M50.Desktop.ViewModels.Dialogs
                 StatusDetail = status;
             });
 
+            // The packets of the update are captured so that a failed update's log can be exported.
+            if (_captureService != null)
+                _captureService.CaptureEnabled = true;
             var result = await _updateManager.UpdateFirmwareAsync(FirmwareFilePath, progress, statusProgress);
 
             IsUpdateInProgress = false;

@@ -24,7 +24,7 @@ namespace Solsarel.M50.Desktop.Tech
         /// <summary>
         /// Unlike the other searches, name is required and favoritesOnly has no default.
         /// </summary>
-        Task<IList<FavoriteEntity<Material>>> SearchMaterialsAsync(string name, bool favoritesOnly);
+        Task<IList<FavoriteEntity<Material>>> SearchMaterialsAsync(string name, bool favoritesOnly = false);
         /// <summary>
         /// Assigns the material to the given category.
         /// </summary>

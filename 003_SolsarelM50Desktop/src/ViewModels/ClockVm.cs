@@ -6,6 +6,7 @@ using Solsarel.Core.Dialog;
 using Solsarel.Gui.Avalonia;
 using Solsarel.Gui.Avalonia.Controls;
 using System.Globalization;
+using VirtualKeyboard = Solsarel.Gui.Avalonia.VirtualKeyboard;
 using Solsarel.M50.Desktop.Configuration;
 
 namespace Solsarel.M50.Desktop.ViewModels;
@@ -96,7 +97,7 @@ public partial class ClockVm : ViewModelBase
             await _dialogs.ShowMessage(
                 title: "Error",
                 message: $"{MonthVm.Value}/{DayVm.Value}/{YearVm.Value} {HourVm.Value}:{MinuteVm.Value} is not a date and time",
-                okName: "Okay");
+                okayText: "Okay");
             return;
         }
 
@@ -107,7 +108,7 @@ public partial class ClockVm : ViewModelBase
             await _dialogs.ShowMessage(
                 title: "Clock not set",
                 message: error,
-                okName: "Okay");
+                okayText: "Okay");
             return;
         }
 
@@ -116,7 +117,7 @@ public partial class ClockVm : ViewModelBase
         await _dialogs.ShowMessage(
             title: "Clock set",
             message: time.Value.ToString("dddd, MMMM d, yyyy  h:mm tt", CultureInfo.CurrentCulture),
-            okName: "Okay");
+            okayText: "Okay");
     }
 
     private DateTime? Time()

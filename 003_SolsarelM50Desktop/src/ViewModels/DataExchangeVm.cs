@@ -218,7 +218,7 @@ public partial class DataExchangeVm(
         }
         // A missing plan is treated the same as a status other than Ready; the fallback text is
         // used when no gate message is given.
-        if (planResult.Status != ImportPlanStatus.Ready || planResult.Plan is null)
+        if (planResult.Status != ImportPlanStatus.Success || planResult.Plan is null)
         {
             await _dialogService.ShowMessage(title,
                 planResult.GateFailureMessage ?? "The import file could not be parsed.", "Okay", "Cancel");
@@ -238,7 +238,7 @@ public partial class DataExchangeVm(
         reviewVm.SetPlan(plan);
         await _dialogService.ShowDialogAsync(reviewVm);
         // Here anything but Ok aborts, not just Cancel, unlike the file dialog checks above.
-        if (reviewVm.Result != MessageBoxDialogResult.Ok)
+        if (reviewVm.Result != MessageBoxDialogResult.Okay)
         {
             return;
         }
@@ -248,7 +248,7 @@ public partial class DataExchangeVm(
         // approves exactly what runs.
         confirmVm.SetPlan(plan);
         await _dialogService.ShowDialogAsync(confirmVm);
-        if (confirmVm.Result != MessageBoxDialogResult.Ok)
+        if (confirmVm.Result != MessageBoxDialogResult.Okay)
         {
             return;
         }

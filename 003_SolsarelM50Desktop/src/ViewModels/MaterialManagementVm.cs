@@ -261,7 +261,7 @@ public partial class MaterialManagementVm : ViewModelBase
         var dialogResult =
             await _dialogService.ShowMessage("Are you sure you want to delete this material?",
                 SelectedMaterial.Material.Name,
-                showCancelButton: true);
+                cancelVisible: true);
         if (dialogResult == MessageBoxDialogResult.Cancel)
             return;
 

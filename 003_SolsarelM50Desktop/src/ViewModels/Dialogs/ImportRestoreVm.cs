@@ -91,9 +91,9 @@ public partial class ImportRestoreVm : DialogViewModelBase
         var confirm = await _dialogService.ShowMessage(
             title: "Restore Backup?",
             message: $"This will overwrite current data with the backup from {selected.CreatedDisplay} ({selected.KindLabel}).\r\n\r\nThe application must restart to complete the restore. Proceed?",
-            positiveButtonText: "Okay",
-            negativeButtonText: "Cancel",
-            sendAlert: true);
+            okayText: "Okay",
+            cancelText: "Cancel",
+            cancelVisible: true);
         // Only an explicit Cancel stops here. Every other result goes on to the restore.
         if (confirm == MessageBoxDialogResult.Cancel)
             return;
@@ -106,9 +106,9 @@ public partial class ImportRestoreVm : DialogViewModelBase
             await _dialogService.ShowMessage(
                 title: "Restore Failed",
                 message: "No active data provider is configured.",
-                positiveButtonText: "Okay",
-                negativeButtonText: "Cancel",
-                sendAlert: false);
+                okayText: "Okay",
+                cancelText: "Cancel",
+                cancelVisible: false);
             return;
         }
 
@@ -127,9 +127,9 @@ public partial class ImportRestoreVm : DialogViewModelBase
             await _dialogService.ShowMessage(
                 title: "Restore Failed",
                 message: _fileService.Problem(ex),
-                positiveButtonText: "Okay",
-                negativeButtonText: "Cancel",
-                sendAlert: false);
+                okayText: "Okay",
+                cancelText: "Cancel",
+                cancelVisible: false);
             // On any failure the dialog stays open and no restart happens.
             return;
         }
@@ -137,9 +137,9 @@ public partial class ImportRestoreVm : DialogViewModelBase
         await _dialogService.ShowMessage(
             title: "Backup Staged",
             message: "The backup has been staged. The application will now restart to complete the restore.",
-            positiveButtonText: "Okay",
-            negativeButtonText: "Cancel",
-            sendAlert: false);
+            okayText: "Okay",
+            cancelText: "Cancel",
+            cancelVisible: false);
 
         // This is reached only after staging succeeded. The dialog closes before the restart,
         // which finishes the restore.

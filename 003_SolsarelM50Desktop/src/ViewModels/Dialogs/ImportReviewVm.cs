@@ -98,7 +98,7 @@ public partial class ImportReviewVm : DialogViewModelBase
                 case ImportRowKind.Create:  Creates.Add(vm);  break;
                 case ImportRowKind.Update:  Updates.Add(vm);  break;
                 case ImportRowKind.Delete:  Deletes.Add(vm);  break;
-                case ImportRowKind.Skipped: Warnings.Add(vm); break;
+                case ImportRowKind.SkippedWarning: Warnings.Add(vm); break;
             }
         }
 
@@ -192,7 +192,7 @@ public class ImportRowDecisionVm
     public bool IsCreate => Row.RowKind == ImportRowKind.Create;
     public bool IsUpdate => Row.RowKind == ImportRowKind.Update;
     public bool IsDelete => Row.RowKind == ImportRowKind.Delete;
-    public bool IsSkipped => Row.RowKind == ImportRowKind.Skipped;
+    public bool IsSkipped => Row.RowKind == ImportRowKind.SkippedWarning;
 
     public ImportRowDecisionVm(ImportRowDecision row)
     {
@@ -204,7 +204,7 @@ public class ImportRowDecisionVm
             ImportRowKind.Create  => "NEW",
             ImportRowKind.Update  => "UPDATE",
             ImportRowKind.Delete  => "DELETE",
-            ImportRowKind.Skipped => "SKIPPED",
+            ImportRowKind.SkippedWarning => "SKIPPED",
             _                     => "?",
         };
     }

@@ -137,14 +137,14 @@ public partial class StockMaterialEditDialogVm : DialogViewModelBase
     [RelayCommand]
     private void OkaySelected()
     {
-        Result = MessageBoxDialogResult.OkayYes;
+        Result = MessageBoxDialogResult.Okay;
         CloseDialog();
     }
 
     [RelayCommand]
     private void CancelSelected()
     {
-        Result = MessageBoxDialogResult.NoCancel;
+        Result = MessageBoxDialogResult.Cancel;
         CloseDialog();
     }
 

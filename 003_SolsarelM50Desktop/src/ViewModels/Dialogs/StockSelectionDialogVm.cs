@@ -79,9 +79,9 @@ namespace Solsarel.M50.Desktop.ViewModels.Dialogs
         /// Refreshes the summaries on every activation, so values assigned to Material or
         /// MaterialProfile before showing the dialog appear.
         /// </summary>
-        public override async Task OnActivated()
+        public override async Task OnActivatedAsync()
         {
-            await base.OnActivated();
+            await base.OnActivatedAsync();
            
             UpdateAllVms();
         }
@@ -126,7 +126,7 @@ namespace Solsarel.M50.Desktop.ViewModels.Dialogs
         [RelayCommand]
         private void OkaySelected()
         {
-            Result = MessageBoxDialogResult.Ok;
+            Result = MessageBoxDialogResult.Okay;
             CloseDialog();
         }
 

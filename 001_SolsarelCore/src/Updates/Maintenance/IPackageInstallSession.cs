@@ -15,5 +15,10 @@ public interface IPackageInstallSession : IAsyncDisposable
     bool RebootAfterRepair { get; }
     bool TrybootStaged { get; }
 
+    /// <summary>
+    /// Runs one command in the worker. Refused once the session is finished.
+    /// </summary>
+    Task<PrivilegedCommandResult> RunAsync(IReadOnlyList<string> argv);
+
     Task CompleteAsync();
 }

@@ -30,7 +30,7 @@ public static class MaintenanceDebResolver
 
     private static readonly IComparer<string> VersionOrder = Comparer<string>.Create(Compare);
 
-    private static int Compare(string a, string b)
+    internal static int Compare(string a, string b)
     {
         var left = Regex.Split(a, @"(\d+)");
         var right = Regex.Split(b, @"(\d+)");

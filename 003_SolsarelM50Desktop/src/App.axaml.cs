@@ -16,6 +16,7 @@ using Solsarel.Core.Files;
 using Solsarel.Core.Navigation;
 using Solsarel.Core.Updates;
 using Solsarel.Gui.Avalonia.SingleWindowApplication;
+using Solsarel.Gui.Avalonia.Views;
 using Solsarel.Industrial.Bus.Drivers;
 using Solsarel.Industrial.Bus.Serial;
 using Solsarel.M50.Desktop.Backups;

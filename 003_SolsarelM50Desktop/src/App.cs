@@ -371,7 +371,7 @@ public partial class App : Application
 
       // Define the workspace sub-navigation
       NavigationService workspaceNavigationService = new NavigationService();
-      workspaceNavigationService.RegisterNavigationTarget(new NavigationTarget("manual-mode", "Single", "Bend", singleBendVm, canGoBack: true));
+      workspaceNavigationService.RegisterNavigationTarget(new NavigationTarget("manual-mode", "Single", "Bend", singleBendVm, canUserClose: true));
       workspaceNavigationService.RegisterNavigationTarget(new NavigationTarget("motor-toggle", "Pump", "Pump", serviceProvider.GetRequiredService<MotorToggleVm>()));
 
       Workspace workspace = new Workspace(workspaceNavigationService, "Single Bend", "Bend", "single");

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Solsarel.Core;
 using Solsarel.Core.Collections;
-using Solsarel.Core.Converter;
 using Solsarel.Core.Dialog;
 using Solsarel.Core.Parsing;
 using Solsarel.Domain.Bender;
@@ -20,7 +19,6 @@ using Solsarel.M50.Desktop.ViewModels.Bender;
 using Solsarel.M50.Desktop.ViewModels.Dialogs;
 using Microsoft.Extensions.Logging;
 using Solsarel.Domain.Common;
-using Solsarel.Gui.Avalonia.Threading;
 
 namespace Solsarel.M50.Desktop.Tech;
 

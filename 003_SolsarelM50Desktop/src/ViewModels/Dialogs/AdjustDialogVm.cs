@@ -15,7 +15,7 @@ using Solsarel.Domain.Common;
 using Solsarel.Gui.Avalonia.Controls;
 using Solsarel.Gui.Avalonia.VirtualKeyboard;
 using Solsarel.M50.Desktop.Bender;
-using Solsarel.M50.Desktop.Models;
+using Avalonia.Controls.Selection;
 using Microsoft.Extensions.Logging;
 using Array = System.Array;
 

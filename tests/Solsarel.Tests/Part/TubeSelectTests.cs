@@ -1,0 +1,33 @@
+using Avalonia.Headless.XUnit;
+using Solsarel.Gui.Avalonia.Files;
+using Solsarel.Gui.Avalonia.SingleWindowApplication;
+using Solsarel.M50.Desktop.Tech;
+
+namespace Solsarel.Tests.Part;
+
+public class TubeSelectTests
+{
+    [AvaloniaFact]
+    public async Task Part_created_in_Browse_is_saved_with_its_changes_and_loads_back_from_its_file()
+    {
+        using var part = await PartFixture.StartAsync();
+        var programs = Directory.CreateDirectory(Path.Combine(part.Directory, "programs")).FullName;
+        var browse = new TubeSelectVm(part.TubeController, part.FileService, part.TubeFiles, new PartDialogs("Bracket"),
+            new Factory<SingleVirtualKeyboardEntryDialogVm>(() => new()),
+            new Factory<DirectoryDialogVm>(() => new(part.FileService))) { LocalProgramsRootDirectoryPath = programs };
+        await browse.OnActivatedAsync();
+
+        await browse.NewFileCommand.ExecuteAsync(null);
+        var created = part.TubeController.ActiveState.Tube!;
+        Assert.Equal("Bracket", created.Name);
+        part.TubeController.AddNewBendToActiveTube(new TubeBend { BendNumber = 1, BendAngleDegrees = 45 });
+
+        browse.FileFilter.FilesGridSource.RowSelection!.Select(0);
+        await browse.LoadFileCommand.ExecuteAsync(null);
+
+        var loaded = part.TubeController.ActiveState.Tube!;
+        Assert.NotSame(created, loaded);
+        Assert.Equal(Path.Combine(programs, "Bracket.jd2bnd"), loaded.FileInfo!.FullName);
+        Assert.Equal([45.0], loaded.Bends.Select(b => b.BendAngleDegrees));
+    }
+}

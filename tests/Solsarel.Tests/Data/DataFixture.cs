@@ -48,7 +48,7 @@ public sealed class DataFixture : IDisposable
                 .AddSingleton<IConventionSet, DbConventionSet>()
                 .ConfigureRunner(rb => rb.WithVersionTable(new MigrationVersionInfo())
                                          .AddSQLite()
-                                         .ScanIn(typeof(SchemaMigration).Assembly).For.Migrations());
+                                         .ScanIn(typeof(SchemaMigration).Assembly, typeof(Solsarel.M50.Desktop.Installation.SchemaMigration).Assembly).For.Migrations());
         services.AddSingleton<IEntityBuilderFactory>(x => new EntityBuilderFactory(x));
         EntityBuilderFactory.ConfigureEntityBuilderServices(typeFinder, services);
         Services = services.BuildServiceProvider();

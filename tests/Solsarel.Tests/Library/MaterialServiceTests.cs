@@ -1,0 +1,28 @@
+using Solsarel.Domain.Common;
+using Solsarel.M50.Desktop.Tech;
+using Solsarel.Tests.Data;
+
+namespace Solsarel.Tests.Library;
+
+public class MaterialServiceTests
+{
+    [Fact]
+    public async Task Material_put_in_a_category_and_marked_favourite()
+    {
+        using var db = new DataFixture();
+        db.Repository<Category>().Insert(CategoryData.DefaultMaterialCategories.Select(c => c.GetDeepCopy()));
+        var categories = new CategoryService(db.Repository<Category>());
+        var service = new MaterialService(db.Repository<Material>(), db.Repository<MaterialCategory>(), categories,
+            new FavoriteService(db.Repository<Favorite>()));
+        var category = (await categories.GetCategoryByPathAsync("Material/Steel"))!;
+        var material = new Material { Name = "6061-T6", Notes = "" };
+
+        await service.InsertMaterialAsync(material);
+        await service.SetMaterialCategoryAsync(material, category);
+        await service.SetMaterialIsFavorite(material, true);
+
+        Assert.Equal(category.Guid, (await service.GetMaterialCategoryAsync(material))?.Guid);
+        Assert.True(await service.GetMaterialIsFavorite(material));
+        Assert.Equal(material.Guid, Assert.Single(await service.SearchMaterialsAsync("6061", favoritesOnly: true)).Entity.Guid);
+    }
+}

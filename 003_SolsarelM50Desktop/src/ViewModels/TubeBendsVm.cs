@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Solsarel.Core;
 using Solsarel.Core.Dialog;
 using Solsarel.M50.Desktop.ViewModels.Dialogs;
-using Solsarel.M50.Desktop.ViewModels.DieSets;
+using Solsarel.M50.Desktop.Tech;
 
 namespace Solsarel.M50.Desktop.ViewModels;
 

@@ -3,7 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Solsarel.Gui.Avalonia.Views;
-using Solsarel.M50.Desktop.Tech;
+using Solsarel.M50.Desktop.ViewModels;
 
 namespace Solsarel.M50.Desktop.Views;
 

@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using Solsarel.Gui.Avalonia.Files;
 using Solsarel.Gui.Avalonia.SingleWindowApplication;
 using Solsarel.M50.Desktop.Tech;
+using Solsarel.Tests.Library;
 
 namespace Solsarel.Tests.Part;
 

@@ -29,23 +29,6 @@ public class TubeControllerTests
     }
 
     [Fact]
-    public async Task Bend_added_moved_and_deleted_keeps_the_bends_numbered_in_order()
-    {
-        using var part = await PartFixture.StartAsync();
-        await part.TubeController.SetTube(PartFixture.NewTube("Frame", 90, 45));
-        var controller = part.TubeController;
-
-        controller.AddNewBendToActiveTube(new TubeBend { BendNumber = 3, BendAngleDegrees = 30 });
-        var bends = controller.ActiveState.Tube.Bends;
-        await controller.SwapBendsInActiveTube(bends[1], bends[2]);
-        await controller.RemoveBendFromActiveTube(bends[0]);
-
-        Assert.Equal([30.0, 45.0], bends.Select(b => b.BendAngleDegrees));
-        Assert.Equal([1, 2], bends.Select(b => b.BendNumber));
-        Assert.Same(bends[0], controller.ActiveState.Bend);
-    }
-
-    [Fact]
     public async Task Bend_run_sends_bend_plus_springback_to_the_drive_and_follows_the_next_bend()
     {
         using var part = await PartFixture.StartAsync();

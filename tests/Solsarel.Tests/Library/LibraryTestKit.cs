@@ -20,7 +20,9 @@ internal sealed class OperatorDialogService : IDialogService
     {
         await viewModel.OnActivatedAsync();
         await Fill(viewModel);
-        var okay = viewModel.GetType().GetProperty("OkaySelectedCommand")!.GetValue(viewModel) as System.Windows.Input.ICommand;
+        // The import review and confirm dialogs name their okay "Apply".
+        var okay = (viewModel.GetType().GetProperty("OkaySelectedCommand") ?? viewModel.GetType().GetProperty("ApplySelectedCommand"))!
+            .GetValue(viewModel) as System.Windows.Input.ICommand;
         okay!.Execute(null);
         await viewModel.OnDeactivatedAsync();
     }

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.Logging.Abstractions;
 using Solsarel.Core.Files;
 using Solsarel.Domain.Bender;
@@ -26,7 +27,7 @@ public class DataExchangeTests
         public IList<FileSystemPathProviderDirectoryItem> GetAllDirectories() => throw new NotSupportedException();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task Die_sets_exported_then_an_edited_file_imported_through_review_and_confirm()
     {
         using var db = new DataFixture();

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Solsarel.Core.Parsing;
 using Solsarel.Domain.Bender;
 using Solsarel.Domain.Common;
@@ -11,7 +12,7 @@ namespace Solsarel.Tests.Library;
 
 public class DieSetManagementTests
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task Die_set_created_edited_and_found_by_the_filter()
     {
         using var db = new DataFixture();

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Solsarel.Core.Parsing;
 using Solsarel.Domain.Bender;
 using Solsarel.Domain.Common;
@@ -11,7 +12,7 @@ namespace Solsarel.Tests.Library;
 
 public class SpringBackEditTests
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task Springback_entry_added_and_edited_on_the_keypad_is_saved_for_the_stock_parameters()
     {
         using var db = new DataFixture();

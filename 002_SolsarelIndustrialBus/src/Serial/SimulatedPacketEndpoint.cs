@@ -434,9 +434,9 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
 
     /// <summary>
     /// Application CRC OK (bit 29) always; active flash bank (bit 27) after an odd number of
-    /// completed image writes.
+    /// completed image writes; motor is on (bit 1) while the control word (0x64) holds its motor-on bit (bit 0).
     /// </summary>
-    private uint GetStatusWord() => _activeFlashBank ? 0x28000000u : 0x20000000u;
+    private uint GetStatusWord() => (_activeFlashBank ? 0x28000000u : 0x20000000u) | ((GetObject(0x64) & 0x1u) != 0 ? 0x2u : 0u);
 
     private uint GetObject(byte index)
     {

@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Solsarel.Core.Configuration;
 using Solsarel.Core.Parsing;
 using Solsarel.Domain.Bender;
@@ -16,7 +17,7 @@ namespace Solsarel.Tests.Part;
 
 public class AdjustDialogTests
 {
-    [Fact]
+    [AvaloniaFact]
     public async Task Springback_adjusted_from_the_measured_angle_in_the_Adjust_dialog_reaches_the_bend()
     {
         using var part = await PartFixture.StartAsync();

@@ -9,14 +9,15 @@ public class MotorToggleTests
     public async Task Pump_tab_switches_the_pump_on_then_off_through_the_control_word()
     {
         using var part = await PartFixture.StartAsync();
-        part.Drive.StopAutoPoll();
         var toggle = new MotorToggleVm(part.Drive);
 
         await toggle.OnActivatedAsync();
         Assert.Equal(0x1, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & 0x3);
 
-        // The drive now reports the pump running.
-        part.Drive.ProcessData.StatusWord |= StatusWordBits.MotorIsOn;
+        // The drive reports the pump running in its status word (read as the poll does), and the
+        // next tap switches it off.
+        Assert.Equal(0, await part.Drive.TryReadProcessDataAsync(1000));
+        Assert.True(part.Drive.ProcessData.MotorOn);
         await toggle.OnActivatedAsync();
         Assert.Equal(0x2, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & 0x3);
     }

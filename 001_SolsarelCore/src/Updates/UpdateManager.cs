@@ -134,8 +134,8 @@ public class UpdateManager : IUpdateManager
         }
 
         // IsUpdateNeeded answers no while the drive is not Ready, so the firmware step is planned
-        // only once the controller is connected.
-        var firmwareUpdateNeeded = RequiredFirmwareVersion != null && RequiredFirmwareFilePath != null
+        // only once the controller is connected. Without the firmware file there is nothing to install.
+        var firmwareUpdateNeeded = RequiredFirmwareVersion != null && File.Exists(RequiredFirmwareFilePath)
                                    && _firmwareUpdateService.IsUpdateNeeded(RequiredFirmwareVersion);
         _logger.LogInformation("System update plan: tasks [{Tasks}], firmware {Firmware}",
             string.Join(", ", tasks.Select(t => t.Name)), firmwareUpdateNeeded);

@@ -16,7 +16,7 @@ namespace Solsarel.Tests.Part;
 
 public class AdjustDialogTests
 {
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task Springback_adjusted_from_the_measured_angle_in_the_Adjust_dialog_reaches_the_bend()
     {
         using var part = await PartFixture.StartAsync();

@@ -6,20 +6,10 @@ using Solsarel.M50.Desktop.ViewModels.Bender;
 
 namespace Solsarel.M50.Desktop.Views;
 
-public class DieSetManagementView : UserControl, IViewFor<DieSetManagementVm>
+public partial class DieSetManagementView : UserControl, IViewFor<DieSetManagementVm>
 {
     public DieSetManagementView()
     {
         InitializeComponent();
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.5.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }

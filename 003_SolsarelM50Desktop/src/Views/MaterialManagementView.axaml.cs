@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Solsarel.Gui.Avalonia.Converters;
+using Solsarel.Gui.Avalonia.Views.Converters;
 using Solsarel.Gui.Avalonia.Views;
 using Solsarel.M50.Desktop.ViewModels;
 

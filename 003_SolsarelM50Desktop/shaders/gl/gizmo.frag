@@ -1,0 +1,13 @@
+#version 330 core
+
+in vec3 vColor;
+
+uniform bool uUseUniformColor;
+uniform vec3 uColor;
+
+out vec4 fragColor;
+
+void main()
+{
+    fragColor = vec4(uUseUniformColor ? uColor : vColor, 1.0);
+}

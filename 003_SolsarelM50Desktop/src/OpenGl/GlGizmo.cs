@@ -129,9 +129,9 @@ public class GlGizmo : IDisposable
     _topCapIndexOffsetBytes = (nuint)((_sideIndexCount + _capIndexCount) * sizeof(uint));
 
     // Compute per-vertex rotation for each axis so lighting and colors are correct
-    var rotX = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2f);  // rotation for X axis
+    var rotX = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, -MathF.PI / 2f);  // rotation for X axis
     var rotY = Quaternion.Identity;                                           // keep Y
-    var rotZ = Quaternion.CreateFromAxisAngle(Vector3.UnitX, -MathF.PI / 2f); // rotation for Z axis
+    var rotZ = Quaternion.CreateFromAxisAngle(Vector3.UnitX, MathF.PI / 2f); // rotation for Z axis
 
     // Normals are rotated with the same quaternion as positions. This is valid only because the
     // transform is a pure rotation; adding a scale would need the inverse-transpose.
@@ -423,9 +423,9 @@ public class GlGizmo : IDisposable
       // Rotation matrix whose columns are the camera's right, up and forward in world space.
       // Column-major style matrix: [ right.x up.x forward.x 0; right.y ... ; right.z ... ]
       var cameraRotation = new Matrix4x4(
-        rightWorld.X, upWorld.X, forwardWorld.X, 0f,
-        rightWorld.Y, upWorld.Y, forwardWorld.Y, 0f,
-        rightWorld.Z, upWorld.Z, forwardWorld.Z, 0f,
+        rightWorld.X, rightWorld.Y, rightWorld.Z, 0f,
+        upWorld.X, upWorld.Y, upWorld.Z, 0f,
+        forwardWorld.X, forwardWorld.Y, forwardWorld.Z, 0f,
         0f, 0f, 0f, 1f
       );
 

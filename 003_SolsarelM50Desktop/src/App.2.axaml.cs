@@ -335,10 +335,10 @@ public partial class App : Application
         
         services.AddSingleton<IRecentFileManager>(sp =>
         {
-            return new AppSettingsRecentFileManager(
+            return new Infrastructure.AppSettingsRecentFileManager(
                 sp.GetRequiredService<ApplicationSettings>(),
                 sp.GetRequiredService<IFileSystemPathProvider>(),
-                sp.GetRequiredService<ILogger<AppSettingsRecentFileManager>>());
+                sp.GetRequiredService<ILogger<Infrastructure.AppSettingsRecentFileManager>>());
         });
         
         // Shared HttpClient for update checks, firmware updates and other

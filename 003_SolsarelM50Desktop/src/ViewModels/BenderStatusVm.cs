@@ -41,11 +41,14 @@ public partial class BenderStatusVm : ViewModelBase
     {
         base.BindView();
         _cs9010Service.ProcessDataReceived += Cs9010ServiceOnProcessDataReceived;
+        // The live angle and pump state come from the drive's process data, which only flows while polled.
+        _cs9010Service.StartAutoPoll();
     }
 
     public override void UnbindView()
     {
         _cs9010Service.ProcessDataReceived -= Cs9010ServiceOnProcessDataReceived;
+        _cs9010Service.StopAutoPoll();
         base.UnbindView();
     }
 

@@ -3,38 +3,12 @@ namespace Solsarel.Gui.Avalonia.VirtualKeyboard;
 /// <summary>
 /// The on-screen keyboard for any entry, password entries included: the entry can be shown or hidden.
 /// </summary>
-public partial class VirtualKeyboard : global::Avalonia.Controls.UserControl
+public partial class VirtualKeyboard : OnScreenKeyboardControl
 {
-    private VirtualKeyboardVm? _vm;
-
     public VirtualKeyboard()
     {
         InitializeComponent();
     }
 
-    /// <summary>
-    /// Starts an entry on this keyboard with text; onClosed gets the close type and the typed text
-    /// once the entry is accepted (and passes validate) or cancelled.
-    /// </summary>
-    public void ShowKeyboard(string? text, Action<VirtualKeyboardCloseType, string> onClosed,
-        Func<string, ValidationResult>? validate)
-    {
-        (DataContext as VirtualKeyboardVm)?.Show(text, onClosed, validate);
-    }
-
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        if (_vm is not null)
-            _vm.SelectAllRequested -= SelectAllRequested;
-        _vm = DataContext as VirtualKeyboardVm;
-        if (_vm is not null)
-            _vm.SelectAllRequested += SelectAllRequested;
-    }
-
-    private void SelectAllRequested(object? sender, EventArgs e)
-    {
-        KeyboardTextBox.Focus();
-        KeyboardTextBox.SelectAll();
-    }
+    protected override global::Avalonia.Controls.TextBox EntryTextBox => KeyboardTextBox;
 }

@@ -165,6 +165,8 @@ public partial class App : Application
 
       // DiFactory provides generic creation of types from the main DI container
       services.AddSingleton(typeof(IFactory<>), typeof(DiFactory<>));
+      // The scan above skips open generics; each selection dialog is closed over its item type here.
+      services.AddTransient(typeof(SelectionDialogVm<,>));
 
       // The locator is created before the container is built so view factories can be added to the
       // same instance that is registered as a singleton.
@@ -197,6 +199,7 @@ public partial class App : Application
       }
 
       // Single selection dialog view is a generic view and will handle all panel view model types
+      services.AddTransient<SelectionDialogView>();
       viewLocator.RegisterViewFactory(typeof(SelectionDialogVm<DieSetEntityNode, DieSetSelectionFilterVm>),  () => _serviceProvider.GetService(typeof(SelectionDialogView)) as Control);
       viewLocator.RegisterViewFactory(typeof(SelectionDialogVm<MaterialNode, MaterialSelectionFilterVm>),    () => _serviceProvider.GetService(typeof(SelectionDialogView)) as Control);
       viewLocator.RegisterViewFactory(typeof(SelectionDialogVm<MaterialProfileEntityNode, MaterialProfileSelectionFilterVm>), () => _serviceProvider.GetService(typeof(SelectionDialogView)) as Control);

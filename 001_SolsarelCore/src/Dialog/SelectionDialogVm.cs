@@ -16,6 +16,30 @@ public abstract partial class SelectionDialogVm : DialogViewModelBase
 
     public abstract ViewModelBase SelectionVm { get; }
 
+    public override void BindView()
+    {
+        base.BindView();
+        SelectionVm.BindView();
+    }
+
+    public override void UnbindView()
+    {
+        SelectionVm.UnbindView();
+        base.UnbindView();
+    }
+
+    public override async Task OnActivatedAsync()
+    {
+        await base.OnActivatedAsync();
+        await SelectionVm.OnActivatedAsync();
+    }
+
+    public override async Task OnDeactivatedAsync()
+    {
+        await SelectionVm.OnDeactivatedAsync();
+        await base.OnDeactivatedAsync();
+    }
+
     /// <summary>
     /// Takes the selection view model's current selection as the result.
     /// </summary>

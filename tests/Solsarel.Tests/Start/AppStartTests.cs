@@ -5,13 +5,19 @@ using Avalonia.Data.Core.Plugins;
 using Avalonia.Headless.XUnit;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Avalonia.Controls;
 using Solsarel.Core.Configuration;
+using Solsarel.Core.Dialog;
+using Solsarel.Domain.Common;
+using Solsarel.Gui.Avalonia.Views;
 using Solsarel.Core.Navigation;
 using Solsarel.Gui.Avalonia.SingleWindowApplication;
 using Solsarel.Industrial.Bus.Drivers;
 using Solsarel.M50.Desktop;
 using Solsarel.M50.Desktop.Configuration;
+using Solsarel.M50.Desktop.Tech;
 using Solsarel.M50.Desktop.ViewModels;
+using Solsarel.M50.Desktop.Views.Dialogs;
 
 namespace Solsarel.Tests.Start;
 
@@ -155,6 +161,42 @@ public class AppStartTests
         finally
         {
             await ExitAsync(second);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Material_chosen_in_the_selection_dialog_goes_to_the_part()
+    {
+        FreshDataFolder();
+        var started = Start();
+        try
+        {
+            var services = started.Services;
+            var shell = (SingleWindowApplicationMainWindowVm)((AvaloniaSingleWindowDesktopMainWindowVm)started.Lifetime.MainWindow!.DataContext!).SingleWindowApplicationMainWindowVm;
+            await WaitUntil(() => shell.ActiveContentVm is MainGridVm, "the start is done");
+            var materials = services.GetRequiredService<IMaterialService>();
+            var material = new Material { Name = "6061-T6", Notes = "" };
+            await materials.InsertMaterialAsync(material);
+            await materials.SetMaterialCategoryAsync(material, (await services.GetRequiredService<ICategoryService>().GetCategoryByPathAsync("Material/Aluminum"))!);
+
+            // Single Bend's Material field, with the dialog shown in the main window.
+            await services.GetRequiredService<IUrlNavigationService>().NavigateToUrl("single");
+            var singleBend = (SingleBendVm)services.GetRequiredService<WorkspaceService>().Workspaces.First(w => w.Id == "single")
+                .NavigationService!.ActiveTarget.ViewModel!;
+            var choosing = singleBend.SelectMaterialCommand.ExecuteAsync(null);
+            var dialog = Assert.IsType<SelectionDialogVm<MaterialNode, MaterialSelectionFilterVm>>(shell.ActiveDialogVm);
+            Assert.IsType<SelectionDialogView>(services.GetRequiredService<ViewLocator>().Build(dialog));
+            var list = dialog.TypedSelectionVm.MaterialGridSource;
+            await WaitUntil(() => list.Items.Any(), "the dialog lists the material");
+            list.RowSelection!.SelectedIndex = new IndexPath(0);
+            dialog.OkaySelectedCommand.Execute(null);
+            await choosing;
+
+            Assert.Equal(material.Guid, services.GetRequiredService<TubeController>().ActiveState.Material?.Guid);
+        }
+        finally
+        {
+            await ExitAsync(started);
         }
     }
 }

@@ -459,10 +459,11 @@ public partial class MaterialProfileSelectionFilterVm :
         var materialProfileNode = CreateMaterialProfileNode(materialProfile, category, isFavorite);
 
         // The node is appended at the end, so the list is no longer sorted by description until
-        // the next refresh.
+        // the next refresh; the refresh may have listed it already.
         using (_filterLock.EnterScope())
         {
-            MaterialProfiles.Add(materialProfileNode);
+            if (FindMaterialProfileNode(MaterialProfiles, materialProfile) is null)
+                MaterialProfiles.Add(materialProfileNode);
         }
 
         SetSelectedNode(materialProfile);

@@ -271,8 +271,10 @@ public partial class MaterialSelectionFilterVm : ViewModelBase, ISelectionViewMo
         var materialNode = CreateMaterialNode(material, SelectedCategoryNode, isFavorite);
         using (_filterLock.EnterScope())
         {
-            // Appended at the end, outside the name order the filter produces.
-            Materials.Add(materialNode);
+            // Appended at the end, outside the name order the filter produces, unless the refilter
+            // that SelectCategory started has listed it already.
+            if (FindMaterialNode(Materials, material) is null)
+                Materials.Add(materialNode);
         }
         SetSelectedNode(material);
     }

@@ -1,5 +1,8 @@
+using Avalonia.Headless.XUnit;
 using Solsarel.Domain.Common;
 using Solsarel.M50.Desktop.Tech;
+using Solsarel.M50.Desktop.ViewModels;
+using Solsarel.M50.Desktop.ViewModels.Dialogs;
 using Solsarel.Tests.Data;
 
 namespace Solsarel.Tests.Library;
@@ -24,5 +27,29 @@ public class MaterialServiceTests
         Assert.Equal(category.Guid, (await service.GetMaterialCategoryAsync(material))?.Guid);
         Assert.True(await service.GetMaterialIsFavorite(material));
         Assert.Equal(material.Guid, Assert.Single(await service.SearchMaterialsAsync("6061", favoritesOnly: true)).Entity.Guid);
+    }
+
+    [AvaloniaFact]
+    public async Task Material_added_through_the_filter_is_listed_once()
+    {
+        using var db = new DataFixture();
+        db.Repository<Category>().Insert(CategoryData.DefaultMaterialCategories.Select(c => c.GetDeepCopy()));
+        var categories = new CategoryService(db.Repository<Category>());
+        var service = new MaterialService(db.Repository<Material>(), db.Repository<MaterialCategory>(), categories,
+            new FavoriteService(db.Repository<Favorite>()));
+        var filter = new MaterialSelectionFilterVm(service, new Factory<CategorySelectionVm>(() => new CategorySelectionVm(
+            categories, new OperatorDialogService(), new Factory<CategoryEditDialogVm>(() => throw new NotSupportedException()))));
+        filter.BindView();
+        await filter.OnActivatedAsync();
+        var category = (await categories.GetCategoryByPathAsync("Material/Steel"))!;
+        var material = new Material { Name = "6061-T6", Notes = "" };
+        await service.InsertMaterialAsync(material);
+        await service.SetMaterialCategoryAsync(material, category);
+
+        // As MaterialManagementVm does after saving a new material: its category's refilter runs beside the add.
+        filter.AddAndSelectMaterial(material, category, isFavorite: false);
+        await (filter.CategoryChangedCommand.ExecutionTask ?? Task.CompletedTask);
+
+        Assert.Equal(material.Guid, Assert.Single(filter.MaterialGridSource.Items).Material.Guid);
     }
 }

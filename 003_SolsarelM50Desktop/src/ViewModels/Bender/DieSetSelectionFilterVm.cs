@@ -173,12 +173,12 @@ public partial class DieSetSelectionFilterVm : ViewModelBase, ISelectionViewMode
     {
         using (_filterLock.EnterScope())
         {
-            var node = DieSets.FirstOrDefault(x => x.DieSet.Guid == dieSet.Guid);
-            if (node == null)
+            var index = DieSets.FindIndex(x => x.DieSet.Guid == dieSet.Guid);
+            if (index < 0)
                 return;
 
-            node.DieSet = dieSet;
-            node.Favorite = isFavorite;
+            // A new node, so the grid rebuilds the row: its text columns do not follow the node's changes.
+            DieSets[index] = new DieSetEntityNode { DieSet = dieSet, Favorite = isFavorite };
         }
 
         SetSelectedNode(dieSet);

@@ -16,6 +16,7 @@ public partial class VirtualKeyboardVm : ViewModelBase
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsNumeric))]
+    [NotifyPropertyChangedFor(nameof(IsCalculator))]
     private VirtualKeyboardType _virtualKeyboardType = VirtualKeyboardType.Standard;
 
     [ObservableProperty] private bool _isPassword;
@@ -51,6 +52,12 @@ public partial class VirtualKeyboardVm : ViewModelBase
     /// The number pad serves the numeric kinds; every other kind gets the letter keyboard.
     /// </summary>
     public bool IsNumeric => VirtualKeyboardType is VirtualKeyboardType.NumericOnly or VirtualKeyboardType.SmallCalculator;
+
+    /// <summary>
+    /// The small calculator's number pad also has the keys the calculator parser reads: operators,
+    /// brackets and the space of a mixed fraction.
+    /// </summary>
+    public bool IsCalculator => VirtualKeyboardType == VirtualKeyboardType.SmallCalculator;
 
     /// <summary>
     /// The character the entry box masks with; '\0' shows the text.

@@ -82,6 +82,9 @@ public class PartGlView : OpenGlControlBase
 		// The gizmo must be initialized before it receives the font atlas, since both use the same
 		// shader directory.
 		_gizmo.SetFontAtlas(_fontAtlas, shaderDir);
+		_gizmo.ShowFontAtlasDebug = false;
+
+		InitializeSphere(shaderDir);
 	}
 
 	/// <summary>
@@ -191,6 +194,7 @@ public class PartGlView : OpenGlControlBase
 		Gl.Clear(ClearBufferMask.ColorBufferBit | ClearBufferMask.DepthBufferBit);
 		
 		_gizmo?.Render(_camera);
+		RenderControlPointSpheres(Matrix4x4.Identity);
 		
 		// Ask the UI thread to request the next frame
 		Dispatcher.UIThread.Post(RequestNextFrameRendering, DispatcherPriority.Background);
@@ -239,8 +243,8 @@ public class PartGlView : OpenGlControlBase
 			var tubeWorld = translation * world;
 			_sphereTechnique.SetWorld(tubeWorld);
 
-			// Compute MVP on CPU and pass to shader
-			var mvp = proj * view * tubeWorld;
+			// Compute MVP on CPU and pass to shader (row vectors: world, then view, then projection)
+			var mvp = tubeWorld * view * proj;
 			_sphereTechnique.SetMvp(mvp);
 
 			Gl.DrawElements(PrimitiveType.Triangles, _sphereIndexCount, DrawElementsType.UnsignedInt, null);

@@ -16,8 +16,8 @@ namespace Solsarel.M50.Desktop.ViewModels;
 public partial class PartVisualizerVm : ViewModelBase
 {
     /// <summary>
-    /// Holds the 3D part view model passed in at construction; this view model only forwards
-    /// activation to its base.
+    /// Holds the 3D part view model passed in at construction; this view model forwards its
+    /// activation and deactivation to it.
     /// </summary>
     public PartGlVm PartGlVm { get; init; }
 
@@ -32,10 +32,12 @@ public partial class PartVisualizerVm : ViewModelBase
     public override async Task OnActivatedAsync()
     {
         await base.OnActivatedAsync();
+        await PartGlVm.OnActivatedAsync();
     }
 
     public override async Task OnDeactivatedAsync()
     {
+        await PartGlVm.OnDeactivatedAsync();
         await base.OnDeactivatedAsync();
     }
     #region Event Handlers

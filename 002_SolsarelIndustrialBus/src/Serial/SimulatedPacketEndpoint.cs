@@ -9,6 +9,9 @@ namespace Solsarel.Industrial.Bus.Serial;
 /// <summary>
 /// Simulated packet endpoint for testing bus components without real hardware.
 /// Emulates full communication lifecycle including response, timeout, and failure scenarios.
+/// Stands in for the CS9010 drive only as far as the program needs: objects written read back, the
+/// pump follows the motor on/off bits, the spindle steps to the program target while enabled with
+/// the pump on (no hydraulics), and an armed trace is recorded and read back as the file trace_log.
 /// </summary>
 public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
 {
@@ -17,6 +20,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
     private const byte ProcessDataCommand = 0x20;
     private const byte ImageOpenCommand = 0xA1;
     private const byte ImageWriteCommand = 0xA2;
+    private const byte FileReadCommand = 0xA3;
     private const byte ImageCloseCommand = 0xA4;
     private const byte ImageReadCommand = 0xA5;
     private const byte NodeResetCommand = 0xEE;
@@ -34,11 +38,35 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
     /// </summary>
     private static readonly byte[] ProcessDataObjects = [0x20, 0x2A, 0x3C, 0x46, 0x47, 0x49, 0x51, 0x50, 0x23, 0x1F];
 
+    /// <summary>
+    /// Objects of one trace_log record, in the order Cs9010TraceLogEntry reads them: tolerance, gains,
+    /// PWM band, the four delays, program target, encoder offsets, spindle position and its previous
+    /// value, modulo max and min, PWM max, min and duty, spindle error terms, control dt, valve time,
+    /// inputs, outputs, current, voltage, temperature, power status, control word, status word (as
+    /// process data reports it), boot count, firmware version (both as stored, so 0 unless written).
+    /// </summary>
+    private static readonly byte[] TraceLogObjects = [0x01, 0x02, 0x03, 0x04, 0x05, 0x0A, 0x0B, 0x0C, 0x0D, 0x14, 0x1E, 0x1F,
+        0x20, 0x2F, 0x21, 0x22, 0x28, 0x29, 0x2A, 0x2B, 0x2C, 0x2D, 0x2E, 0x30, 0x31, 0x3C, 0x46, 0x47, 0x48, 0x49, 0x50, 0x51,
+        0x64, 0x65, 0xFE, 0xFF];
+
+    /// <summary>Spindle counts (4096 a turn) moved toward the program target each process-data exchange.</summary>
+    private const int SpindleStepCounts = 8;
+
     private readonly System.Random _random = new();
     private readonly IPacketSerializer<ChecksumPacket> _serializer;
     private readonly List<byte> _firmwareFileBytes = new();
     private bool _firmwareWriteInProgress;
     private bool _activeFlashBank;
+
+    /// <summary>Set by the control word's one-shot motor-on bit (bit 0), cleared by its motor-off bit (bit 1).</summary>
+    private bool _motorOn;
+
+    // The trace: armed by the control word's arm bit (bit 31), logging from the first exchange
+    // that moves the spindle until the one after it stops, one record an exchange, read back as trace_log.
+    private bool _logArmed;
+    private bool _logging;
+    private readonly List<byte> _traceLog = new();
+    private int _traceReadOffset;
 
     /// <summary>
     /// Values written with object writes, returned by later reads and in process data. Unwritten
@@ -283,6 +311,18 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             var value = BinaryPrimitives.ReadUInt32LittleEndian(request.PacketData.AsSpan(3, 4));
             lock (_objects) _objects[objIdx] = value;
 
+            // Motor on and off are one-shot bits: the pump stays as the last of them left it. The
+            // arm bit arms the trace unless one is being logged.
+            if (objIdx == 0x64)
+            {
+                lock (_objects)
+                {
+                    if ((value & 0x1u) != 0) _motorOn = true;
+                    if ((value & 0x2u) != 0) _motorOn = false;
+                    if ((value & 0x80000000u) != 0 && !_logging) _logArmed = true;
+                }
+            }
+
             responseData = new byte[13];
             responseData[0] = packetId;
             responseData[1] = command;
@@ -303,6 +343,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             responseData[2] = 0; // error code = 0 (success in real device)
             responseData[3] = 0; // reserved
             _firmwareFileBytes.Clear(); // Start a fresh accumulation for this upload session
+            _traceReadOffset = 0; // File reads start at the beginning of the trace
         }
         else if (command == ImageWriteCommand)
         {
@@ -359,6 +400,23 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 _firmwareWriteInProgress = false;
             }
         }
+        else if (command == FileReadCommand)
+        {
+            // id, command, count read as the status, count again, then up to the requested number
+            // of trace bytes from where the last read stopped. A count of 0 ends the download.
+            var maxCount = request.PacketData.Length > 3 ? BinaryPrimitives.ReadUInt16LittleEndian(request.PacketData.AsSpan(2, 2)) : 0;
+            lock (_objects)
+            {
+                var count = Math.Min(maxCount, _traceLog.Count - _traceReadOffset);
+                responseData = new byte[6 + count + 4];
+                responseData[0] = packetId;
+                responseData[1] = command;
+                BinaryPrimitives.WriteUInt16LittleEndian(responseData.AsSpan(2, 2), (ushort)count);
+                BinaryPrimitives.WriteUInt16LittleEndian(responseData.AsSpan(4, 2), (ushort)count);
+                _traceLog.CopyTo(_traceReadOffset, responseData, 6, count);
+                _traceReadOffset += count;
+            }
+        }
         else if (command == ImageReadCommand)
         {
             responseData = new byte[13]; // header(4) + result(1) + crc32(4) + checksum placeholder
@@ -386,6 +444,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
         {
             // id, command, error code 0, reserved, status word, mask, then one 4-byte value for
             // each set mask bit in ProcessDataObjects order, then the placeholder.
+            StepSpindle();
             var mask = GetObject(ProcessDataMaskIndex);
             var reply = new List<byte> { packetId, command, 0, 0 };
             reply.AddRange(BitConverter.GetBytes(GetStatusWord()));
@@ -434,9 +493,46 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
 
     /// <summary>
     /// Application CRC OK (bit 29) always; active flash bank (bit 27) after an odd number of
-    /// completed image writes; motor is on (bit 1) while the control word (0x64) holds its motor-on bit (bit 0).
+    /// completed image writes; motor is on (bit 1) from a motor-on bit until a motor-off bit; move
+    /// done (bit 0) while enabled (control word bit 7) at the program target; log armed (bit 31),
+    /// then logging (bit 30).
     /// </summary>
-    private uint GetStatusWord() => (_activeFlashBank ? 0x28000000u : 0x20000000u) | ((GetObject(0x64) & 0x1u) != 0 ? 0x2u : 0u);
+    private uint GetStatusWord() => (_activeFlashBank ? 0x28000000u : 0x20000000u) | (_motorOn ? 0x2u : 0u)
+        | ((GetObject(0x64) & 0x80u) != 0 && GetObject(0x20) == GetObject(0x14) ? 0x1u : 0u)
+        | (_logArmed ? 0x80000000u : 0u) | (_logging ? 0x40000000u : 0u);
+
+    /// <summary>
+    /// One process-data exchange of the spindle: while enabled with the motor on it moves up to
+    /// SpindleStepCounts toward the program target (0x14), and the spindle error (0x2B) is the
+    /// distance left. An armed trace starts logging when the spindle moves; while logging, each
+    /// exchange appends one record, and the first exchange with no move ends the log.
+    /// </summary>
+    private void StepSpindle()
+    {
+        lock (_objects)
+        {
+            var position = (int)GetObject(0x20);
+            var target = (int)GetObject(0x14);
+            var moving = (GetObject(0x64) & 0x80u) != 0 && _motorOn && position != target;
+            if (moving)
+                position += Math.Clamp(target - position, -SpindleStepCounts, SpindleStepCounts);
+            _objects[0x20] = (uint)position;
+            _objects[0x2B] = (uint)(target - position);
+
+            if (_logArmed && moving)
+            {
+                _logArmed = false;
+                _logging = true;
+                _traceLog.Clear();
+            }
+            if (_logging)
+            {
+                foreach (var index in TraceLogObjects)
+                    _traceLog.AddRange(BitConverter.GetBytes(index == 0x65 ? GetStatusWord() : GetObject(index)));
+                _logging = moving;
+            }
+        }
+    }
 
     private uint GetObject(byte index)
     {

@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using Solsarel.Industrial.Bus.Drivers;
 using Solsarel.Industrial.Bus.Serial;
+using Solsarel.M50.Desktop.Bender;
+using Solsarel.M50.Desktop.Drivers;
 
 namespace Solsarel.Tests.Bus;
 
@@ -61,5 +63,39 @@ public class Cs9010ServiceSimulatorTests
 
         Assert.True(heard);
         Assert.True(match);
+    }
+
+    [Fact]
+    public async Task PumpStaysOnWhenTheBendIsSentAgain()
+    {
+        var service = await ConnectToSimulatorAsync();
+        var bends = new BendProgramController(service);
+
+        Assert.Equal(0, await service.TrySetMotorState(true));
+        Assert.Equal(0, await bends.RunAsync(new BendProgram(1, 45, 2.5, 0)));
+        Assert.Equal(0, await bends.RunAsync(new BendProgram(1, 30, 2.5, 0)));
+
+        Assert.Equal(0, await service.TryReadProcessDataAsync(200));
+        Assert.True(service.ProcessData.MotorOn);
+    }
+
+    [Fact]
+    public async Task DownloadedTraceHoldsTheSamplesRecordedWhileTheSpindleMoved()
+    {
+        var service = await ConnectToSimulatorAsync();
+        await service.TrySetMotorState(true);
+        Assert.Equal(0, await service.TryArmLog());
+        await service.TryWriteObjectAsync(Cs9010ObjectIndex.ProgramTarget, 20);
+        await service.TryWriteEnable(true);
+
+        // Eight counts an exchange: 8, 16, 20, then the exchange that finds it stopped ends the log.
+        for (var i = 0; i < 5; i++)
+            Assert.Equal(0, await service.TryReadProcessDataAsync(200));
+        var (code, _, data) = await service.DownloadFileAsync("trace_log");
+
+        Assert.Equal(0, code);
+        var entries = Cs9010TraceLogEntry.ParseEntriesFromFile(data);
+        Assert.Equal([8, 16, 20, 20], entries.Select(e => e.SpindlePosition));
+        Assert.Equal([12, 4, 0, 0], entries.Select(e => e.SpindleError));
     }
 }

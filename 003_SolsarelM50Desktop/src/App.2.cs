@@ -420,7 +420,7 @@ public partial class App : Application
             userControlId: serviceProvider.GetRequiredService<FccComplianceLabelVm>(),
             canUserClose: true));
 
-        Workspace result = new Workspace(nav, "E-Labels", "LabelMultiple", "settings");
+        Workspace result = new Workspace(nav, "E-Labels", "LabelMultiple", "elabels");
 
         RegisterWorkspaceNavigationVm(result, new NavigationVm(nav));
 

@@ -114,8 +114,8 @@ public partial class App : Application
       // Navigation
       services.AddSingleton<WorkspaceService>();
       // This registration returns the same WorkspaceService singleton. The ignore list is only set
-      // when IUrlNavigationService is first resolved, so resolving WorkspaceService directly, as
-      // CreateNavigationAndVms does, does not set it.
+      // when IUrlNavigationService is first resolved, so CreateNavigationAndVms resolves the
+      // WorkspaceService through it and the list is set from the start.
       services.AddSingleton<IUrlNavigationService>(sp =>
       {
          WorkspaceService workspaceService = sp.GetRequiredService<WorkspaceService>();
@@ -312,7 +312,7 @@ public partial class App : Application
 
    private SingleWindowApplicationMainWindowVm CreateNavigationAndVms(IServiceProvider serviceProvider)
    {
-      WorkspaceService workspaceService = serviceProvider.GetRequiredService<WorkspaceService>();
+      WorkspaceService workspaceService = (WorkspaceService)serviceProvider.GetRequiredService<IUrlNavigationService>();
 
       ILogger<SingleWindowApplicationMainWindowVm> vmLogger = serviceProvider.GetRequiredService<ILogger<SingleWindowApplicationMainWindowVm>>();
       SingleWindowApplicationMainWindowVm mainWindowVm = new SingleWindowApplicationMainWindowVm(new MainGridVm(new WorkspaceNavigationVm(workspaceService, GetWorkspaceNavigationVm)), vmLogger);

@@ -23,6 +23,7 @@ public partial class TubeSelectVm : ViewModelBase
     private readonly IDialogService _dialogService;
     private readonly IFactory<SingleVirtualKeyboardEntryDialogVm> _entryDialogFactory;
     private readonly IFactory<DirectoryDialogVm> _directoryDialogFactory;
+    private readonly IRecentFileManager _recentFileManager;
     private readonly FileOperations _fileOperations;
     private static readonly string Extension = ApplicationConstants.TubeFileExtensions[0];
 
@@ -33,7 +34,7 @@ public partial class TubeSelectVm : ViewModelBase
     public TubeSelectVm(TubeController tubeController, IFileService fileService,
         IFileSerializationHandler<Tube> tubeFiles, IDialogService dialogService,
         IFactory<SingleVirtualKeyboardEntryDialogVm> entryDialogFactory,
-        IFactory<DirectoryDialogVm> directoryDialogFactory)
+        IFactory<DirectoryDialogVm> directoryDialogFactory, IRecentFileManager recentFileManager)
     {
         _tubeController = tubeController;
         _fileService = fileService;
@@ -41,6 +42,7 @@ public partial class TubeSelectVm : ViewModelBase
         _dialogService = dialogService;
         _entryDialogFactory = entryDialogFactory;
         _directoryDialogFactory = directoryDialogFactory;
+        _recentFileManager = recentFileManager;
         _fileOperations = new FileOperations(fileService);
         FileFilter = new FileFilterVm(fileService) { ExtensionFilters = ApplicationConstants.TubeFileExtensions };
         FileFilter.PropertyChanged += FileFilterOnPropertyChanged;
@@ -147,8 +149,12 @@ public partial class TubeSelectVm : ViewModelBase
             FileInfo = new FileInfo(path)
         };
         await _tubeController.CheckAndSaveTubeAsync();
-        if (await RunFileActionAsync(() => _tubeFiles.SaveAsync(tube, path)))
-            await _tubeController.SetTube(tube);
+        if (!await RunFileActionAsync(() => _tubeFiles.SaveAsync(tube, path)))
+            return;
+
+        await _tubeController.SetTube(tube);
+        // The start loads the most recent part again.
+        await _recentFileManager.PushRecentFile(path);
     }
 
     [RelayCommand]
@@ -174,6 +180,7 @@ public partial class TubeSelectVm : ViewModelBase
 
         tube.FileInfo = new FileInfo(path);
         await _tubeController.SetTube(tube);
+        await _recentFileManager.PushRecentFile(path);
     }
 
     /// <param name="copy">True copies the selected part, false moves it.</param>

@@ -117,7 +117,7 @@ public class AppStartTests
 
             // The 16 main-grid slots in App.cs's order: work, manage, seven dormant, system.
             Assert.Equal(
-                ["single", "part", "library", "calculator", "clock", "", "", "", "", "", "", "", "settings", "diagnostics", "settings", "shutdown"],
+                ["single", "part", "library", "calculator", "clock", "", "", "", "", "", "", "", "settings", "diagnostics", "elabels", "shutdown"],
                 started.Services.GetRequiredService<WorkspaceService>().Workspaces.Select(w => w.Id));
 
             var drive = started.Services.GetRequiredService<Cs9010Service>();
@@ -132,9 +132,10 @@ public class AppStartTests
     }
 
     [AvaloniaFact]
-    public async Task Second_start_reads_back_the_settings_and_goes_to_the_url_the_first_ones_shutdown_saved()
+    public async Task Second_start_reads_back_the_settings_and_goes_to_the_url_and_part_the_first_ones_shutdown_saved()
     {
         FreshDataFolder();
+        string? partPath;
         var first = Start();
         try
         {
@@ -142,7 +143,19 @@ public class AppStartTests
             await WaitUntil(() => drive.ConnectionState == Cs9010ConnectionState.Ready, "the first start is done");
             // A setting changed in memory only: the shutdown's save is what writes it.
             first.Services.GetRequiredService<ApplicationSettings>().Get<UserConfig>().LengthDecimalPlaces = 1;
-            await first.Services.GetRequiredService<IUrlNavigationService>().NavigateToUrl("calculator");
+            // A part made in Part > Browse (its name typed in the entry dialog), then its Bends page.
+            var navigation = first.Services.GetRequiredService<IUrlNavigationService>();
+            await navigation.NavigateToUrl("part/tube-select");
+            var browse = (TubeSelectVm)first.Services.GetRequiredService<WorkspaceService>().Workspaces.First(w => w.Id == "part")
+                .NavigationService!.ActiveTarget.ViewModel!;
+            var making = browse.NewFileCommand.ExecuteAsync(null);
+            var shell = (SingleWindowApplicationMainWindowVm)((AvaloniaSingleWindowDesktopMainWindowVm)first.Lifetime.MainWindow!.DataContext!).SingleWindowApplicationMainWindowVm;
+            await WaitUntil(() => shell.ActiveDialogVm is SingleVirtualKeyboardEntryDialogVm, "the part's name is asked");
+            ((SingleVirtualKeyboardEntryDialogVm)shell.ActiveDialogVm!).EntryText = "Bracket";
+            ((SingleVirtualKeyboardEntryDialogVm)shell.ActiveDialogVm!).OkaySelectedCommand.Execute(null);
+            await making;
+            partPath = first.Services.GetRequiredService<TubeController>().ActiveState.Tube!.FileInfo!.FullName;
+            await navigation.NavigateToUrl("part/tube-bends");
         }
         finally
         {
@@ -154,9 +167,10 @@ public class AppStartTests
         {
             var user = second.Services.GetRequiredService<ApplicationSettings>().Get<UserConfig>();
             Assert.Equal(1, user.LengthDecimalPlaces);
-            Assert.Equal("calculator/calculator", user.LastNavigatedTargetUrl);
+            Assert.Equal("part/tube-bends", user.LastNavigatedTargetUrl);
             var navigation = second.Services.GetRequiredService<IUrlNavigationService>();
-            await WaitUntil(() => navigation.GetCurrentUrl() == "calculator/calculator", "the second start is on the saved url");
+            await WaitUntil(() => navigation.GetCurrentUrl() == "part/tube-bends", "the second start is on the saved url");
+            Assert.Equal(partPath, second.Services.GetRequiredService<TubeController>().ActiveState.Tube?.FileInfo?.FullName);
         }
         finally
         {

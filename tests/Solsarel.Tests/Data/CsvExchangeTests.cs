@@ -9,6 +9,8 @@ using Solsarel.Domain.Exchange.Tolerance;
 
 namespace Solsarel.Tests.Data;
 
+// An import holds the SQLite provider's one write lock for the process, so imports do not run side by side.
+[Collection("Imports")]
 public class CsvExchangeTests
 {
     private static EntityCsvPersistenceService CreateService(DataFixture db) => new(

@@ -13,6 +13,8 @@ using Solsarel.Tests.Data;
 
 namespace Solsarel.Tests.Library;
 
+// An import holds the SQLite provider's one write lock for the process, so imports do not run side by side.
+[Collection("Imports")]
 public class DataExchangeTests
 {
     sealed class ProgramsPathProvider(string directory) : IFileSystemPathProvider

@@ -21,6 +21,7 @@ using Solsarel.Gui.Avalonia.Views;
 using Solsarel.Gui.Avalonia.Views.Converters;
 using Solsarel.M50.Desktop;
 using Solsarel.M50.Desktop.Bender;
+using Solsarel.M50.Desktop.Configuration;
 using Solsarel.M50.Desktop.Tech;
 using Solsarel.M50.Desktop.ViewModels;
 using Solsarel.M50.Desktop.ViewModels.Bender;
@@ -52,6 +53,10 @@ public class LibraryViewsTests
     [InlineData(typeof(DataExchangeVm))]
     // A dialog whose view has no compiled bindings, so only this run checks its names.
     [InlineData(typeof(DieSetEditDialogVm))]
+    // Views brought in from the parked list, which nothing opens; StockSelectionDialogView's bindings are not compiled.
+    [InlineData(typeof(DataBackupVm))]
+    [InlineData(typeof(SerialConfigVm))]
+    [InlineData(typeof(StockSelectionDialogVm))]
     public async Task Library_tab_shows_its_view_without_binding_errors(Type vmType)
     {
         using var db = new DataFixture();

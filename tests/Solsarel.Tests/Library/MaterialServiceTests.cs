@@ -9,14 +9,20 @@ namespace Solsarel.Tests.Library;
 
 public class MaterialServiceTests
 {
+    /// <summary>The default material categories and the services over them, as App wires them.</summary>
+    private static (CategoryService, MaterialService) Services(DataFixture db)
+    {
+        db.Repository<Category>().Insert(CategoryData.DefaultMaterialCategories.Select(c => c.GetDeepCopy()));
+        var categories = new CategoryService(db.Repository<Category>());
+        return (categories, new MaterialService(db.Repository<Material>(), db.Repository<MaterialCategory>(), categories,
+            new FavoriteService(db.Repository<Favorite>())));
+    }
+
     [Fact]
     public async Task Material_put_in_a_category_and_marked_favourite()
     {
         using var db = new DataFixture();
-        db.Repository<Category>().Insert(CategoryData.DefaultMaterialCategories.Select(c => c.GetDeepCopy()));
-        var categories = new CategoryService(db.Repository<Category>());
-        var service = new MaterialService(db.Repository<Material>(), db.Repository<MaterialCategory>(), categories,
-            new FavoriteService(db.Repository<Favorite>()));
+        var (categories, service) = Services(db);
         var category = (await categories.GetCategoryByPathAsync("Material/Steel"))!;
         var material = new Material { Name = "6061-T6", Notes = "" };
 
@@ -33,10 +39,7 @@ public class MaterialServiceTests
     public async Task Material_added_through_the_filter_is_listed_once()
     {
         using var db = new DataFixture();
-        db.Repository<Category>().Insert(CategoryData.DefaultMaterialCategories.Select(c => c.GetDeepCopy()));
-        var categories = new CategoryService(db.Repository<Category>());
-        var service = new MaterialService(db.Repository<Material>(), db.Repository<MaterialCategory>(), categories,
-            new FavoriteService(db.Repository<Favorite>()));
+        var (categories, service) = Services(db);
         var filter = new MaterialSelectionFilterVm(service, new Factory<CategorySelectionVm>(() => new CategorySelectionVm(
             categories, new OperatorDialogService(), new Factory<CategoryEditDialogVm>(() => throw new NotSupportedException()))));
         filter.BindView();

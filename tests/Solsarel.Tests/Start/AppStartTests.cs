@@ -37,6 +37,9 @@ public class AppStartTests
         public Task Exited { get; } = exited;
 
         // App keeps its container to itself; the test reads it to reach the services the start set up.
+        public SingleWindowApplicationMainWindowVm Shell =>
+            (SingleWindowApplicationMainWindowVm)((AvaloniaSingleWindowDesktopMainWindowVm)Lifetime.MainWindow!.DataContext!).SingleWindowApplicationMainWindowVm;
+
         public IServiceProvider Services { get; } = (IServiceProvider)typeof(App)
             .GetField("_serviceProvider", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app)!;
     }
@@ -149,7 +152,7 @@ public class AppStartTests
             var browse = (TubeSelectVm)first.Services.GetRequiredService<WorkspaceService>().Workspaces.First(w => w.Id == "part")
                 .NavigationService!.ActiveTarget.ViewModel!;
             var making = browse.NewFileCommand.ExecuteAsync(null);
-            var shell = (SingleWindowApplicationMainWindowVm)((AvaloniaSingleWindowDesktopMainWindowVm)first.Lifetime.MainWindow!.DataContext!).SingleWindowApplicationMainWindowVm;
+            var shell = first.Shell;
             await WaitUntil(() => shell.ActiveDialogVm is SingleVirtualKeyboardEntryDialogVm, "the part's name is asked");
             ((SingleVirtualKeyboardEntryDialogVm)shell.ActiveDialogVm!).EntryText = "Bracket";
             ((SingleVirtualKeyboardEntryDialogVm)shell.ActiveDialogVm!).OkaySelectedCommand.Execute(null);
@@ -186,7 +189,7 @@ public class AppStartTests
         try
         {
             var services = started.Services;
-            var shell = (SingleWindowApplicationMainWindowVm)((AvaloniaSingleWindowDesktopMainWindowVm)started.Lifetime.MainWindow!.DataContext!).SingleWindowApplicationMainWindowVm;
+            var shell = started.Shell;
             await WaitUntil(() => shell.ActiveContentVm is MainGridVm, "the start is done");
             var materials = services.GetRequiredService<IMaterialService>();
             var material = new Material { Name = "6061-T6", Notes = "" };

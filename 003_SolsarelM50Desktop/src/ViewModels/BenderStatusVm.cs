@@ -41,6 +41,7 @@ public partial class BenderStatusVm : ViewModelBase
     {
         base.BindView();
         _cs9010Service.ProcessDataReceived += Cs9010ServiceOnProcessDataReceived;
+        _cs9010Service.ConnectionStateChanged += Cs9010ServiceOnConnectionStateChanged;
         // The live angle and pump state come from the drive's process data, which only flows while polled.
         _cs9010Service.StartAutoPoll();
     }
@@ -48,6 +49,7 @@ public partial class BenderStatusVm : ViewModelBase
     public override void UnbindView()
     {
         _cs9010Service.ProcessDataReceived -= Cs9010ServiceOnProcessDataReceived;
+        _cs9010Service.ConnectionStateChanged -= Cs9010ServiceOnConnectionStateChanged;
         _cs9010Service.StopAutoPoll();
         base.UnbindView();
     }
@@ -56,6 +58,14 @@ public partial class BenderStatusVm : ViewModelBase
     {
         await base.OnActivatedAsync();
         Update(_cs9010Service.ProcessData);
+    }
+
+    // StartAutoPoll does nothing before the drive is Ready, so a view bound earlier (a start on a
+    // bend page) or through a lost connection starts its polling here.
+    private void Cs9010ServiceOnConnectionStateChanged(object? sender, Cs9010ConnectionState state)
+    {
+        if (state == Cs9010ConnectionState.Ready)
+            _cs9010Service.StartAutoPoll();
     }
 
     private void Cs9010ServiceOnProcessDataReceived(object? sender, Cs9010ProcessData e) =>

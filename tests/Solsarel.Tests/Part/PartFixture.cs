@@ -29,20 +29,29 @@ public sealed class PartFixture : IDisposable
         TubeFiles = new JsonSerializationFileHandler<Tube>(new JsonSerializerOptions { WriteIndented = true }, FileService);
     }
 
-    public static async Task<PartFixture> StartAsync()
+    /// <param name="connect">False leaves the drive unconnected until <see cref="ConnectAsync"/>.</param>
+    public static async Task<PartFixture> StartAsync(bool connect = true)
     {
         var fixture = new PartFixture();
         var simulator = new SimulatedPacketEndpoint(new FramedPacketSerializer(0xFE, 0xFD, 0xAA, [], 2048));
-        var transactions = new PacketTransactionEndpoint<ChecksumPacket>(simulator, p => p.PacketData[0]);
-        fixture.Drive = new Cs9010Service(transactions, NullLogger<Cs9010Service>.Instance);
-        await transactions.ConnectAsync(1000);
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (fixture.Drive.ConnectionState != Cs9010ConnectionState.Ready && DateTime.UtcNow < deadline)
-            await Task.Delay(10);
+        fixture._transactions = new PacketTransactionEndpoint<ChecksumPacket>(simulator, p => p.PacketData[0]);
+        fixture.Drive = new Cs9010Service(fixture._transactions, NullLogger<Cs9010Service>.Instance);
         fixture.BendProgramController = new BendProgramController(fixture.Drive);
         fixture.TubeController = new TubeController(fixture.TubeFiles, EmptyLibrary<IMaterialService>(),
             EmptyLibrary<IMaterialProfileService>(), EmptyLibrary<IDieSetService>(), fixture.BendProgramController);
+        if (connect)
+            await fixture.ConnectAsync();
         return fixture;
+    }
+
+    PacketTransactionEndpoint<ChecksumPacket> _transactions = null!;
+
+    public async Task ConnectAsync()
+    {
+        await _transactions.ConnectAsync(1000);
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (Drive.ConnectionState != Cs9010ConnectionState.Ready && DateTime.UtcNow < deadline)
+            await Task.Delay(10);
     }
 
     public async Task<int> ReadDriveAsync(Cs9010ObjectIndex index)
@@ -50,6 +59,18 @@ public sealed class PartFixture : IDisposable
         var (response, value) = await Drive.TryReadObjectAsync(index);
         Assert.Equal(0, response);
         return (int)value;
+    }
+
+    /// <summary>The drive's program target once it is the expected one, or after two seconds.</summary>
+    public async Task<int> WaitForTargetAsync(int expected)
+    {
+        var target = 0;
+        for (var i = 0; i < 100 && target != expected; i++)
+        {
+            await Task.Delay(20);
+            target = await ReadDriveAsync(Cs9010ObjectIndex.ProgramTarget);
+        }
+        return target;
     }
 
     public static Tube NewTube(string name, params double[] bendAngles) => new()

@@ -31,21 +31,10 @@ public class SingleBendTests
         single.IsSpringbackCustom = true;
         single.SpringbackEntry.Value = "2.5";
 
-        Assert.Equal(M50Helpers.ConvertDegreesToEncoder(47.5), await WaitForTargetAsync(part, M50Helpers.ConvertDegreesToEncoder(47.5)));
+        Assert.Equal(M50Helpers.ConvertDegreesToEncoder(47.5), await part.WaitForTargetAsync(M50Helpers.ConvertDegreesToEncoder(47.5)));
         await single.OnDeactivatedAsync();
         var saved = await part.TubeFiles.LoadAsync(manualPath);
         Assert.Equal(45, saved!.Bends[0].BendAngleDegrees);
         Assert.Equal(2.5, saved.Bends[0].OverrideSpringBackAngleDegrees);
-    }
-
-    private static async Task<int> WaitForTargetAsync(PartFixture part, int expected)
-    {
-        var target = 0;
-        for (var i = 0; i < 100 && target != expected; i++)
-        {
-            await Task.Delay(20);
-            target = await part.ReadDriveAsync(Cs9010ObjectIndex.ProgramTarget);
-        }
-        return target;
     }
 }

@@ -48,6 +48,19 @@ public class TubeControllerTests
     }
 
     [Fact]
+    public async Task Bend_handed_over_before_the_drive_is_ready_is_sent_once_it_is()
+    {
+        using var part = await PartFixture.StartAsync(connect: false);
+        await part.TubeController.SetTube(PartFixture.NewTube("Rail", 45));
+        await part.TubeController.EnableControl(true);
+
+        await part.ConnectAsync();
+
+        Assert.Equal(M50Helpers.ConvertDegreesToEncoder(45), await part.WaitForTargetAsync(M50Helpers.ConvertDegreesToEncoder(45)));
+        Assert.NotEqual(0, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & 0x80);
+    }
+
+    [Fact]
     public async Task Springback_set_for_a_bend_angle_reaches_every_bend_of_that_angle_only()
     {
         using var part = await PartFixture.StartAsync();

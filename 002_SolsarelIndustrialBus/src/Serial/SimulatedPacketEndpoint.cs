@@ -11,7 +11,8 @@ namespace Solsarel.Industrial.Bus.Serial;
 /// Emulates full communication lifecycle including response, timeout, and failure scenarios.
 /// Stands in for the CS9010 drive only as far as the program needs: objects written read back, the
 /// pump follows the motor on/off bits, the spindle steps to the program target while enabled with
-/// the pump on (no hydraulics), and an armed trace is recorded and read back as the file trace_log.
+/// the pump on (no hydraulics), the output word reports the motor, extend and retract outputs that
+/// this makes, and an armed trace is recorded and read back as the file trace_log.
 /// </summary>
 public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
 {
@@ -514,6 +515,9 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             var position = (int)GetObject(0x20);
             var target = (int)GetObject(0x14);
             var moving = (GetObject(0x64) & 0x80u) != 0 && _motorOn && position != target;
+            // The output word reports the drive's own outputs: motor (bit 2) while the pump is on,
+            // extend (bit 0) or retract (bit 1) while this exchange moves the spindle up or down.
+            _objects[0x46] = (_motorOn ? 0x4u : 0u) | (!moving ? 0u : target > position ? 0x1u : 0x2u);
             if (moving)
                 position += Math.Clamp(target - position, -SpindleStepCounts, SpindleStepCounts);
             _objects[0x20] = (uint)position;

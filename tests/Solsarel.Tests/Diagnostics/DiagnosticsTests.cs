@@ -9,13 +9,13 @@ namespace Solsarel.Tests.Diagnostics;
 public class DiagnosticsTests
 {
     [AvaloniaFact]
-    public async Task IoDiagnosticsShowsOutputWrittenToTheDrive()
+    public async Task IoDiagnosticsShowsTheMotorOutputWhileThePumpIsOn()
     {
         var drive = await SimulatedDrive.StartAsync();
         var vm = new MachineIoDiagnosticsVm(drive.Service);
         await vm.OnActivatedAsync();
 
-        Assert.Equal(0, await drive.Service.TryWriteObjectAsync(Cs9010ObjectIndex.Outputs, (uint)OutputWordBits.MotorOutput));
+        Assert.Equal(0, await drive.Service.TrySetMotorState(true));
 
         var motor = vm.Outputs.Single(o => o.Description == nameof(OutputWordBits.MotorOutput));
         Assert.True(await SimulatedDrive.Until(() => motor.IsActive));

@@ -8,7 +8,6 @@ using Solsarel.Gui.Avalonia.VirtualKeyboard;
 using Solsarel.M50.Desktop.Bender;
 using Solsarel.M50.Desktop.Tech;
 using Solsarel.M50.Desktop.ViewModels;
-using Solsarel.M50.Desktop.ViewModels.Bender;
 using Solsarel.M50.Desktop.ViewModels.Dialogs;
 using Solsarel.Tests.Data;
 using Solsarel.Tests.Library;
@@ -52,9 +51,7 @@ public class AdjustDialogTests
 
         var formatter = new PlainFormatter();
         var dialogs = new PartDialogs();
-        var bends = new TubeBendsVm(controller, dialogs,
-            new TubeBendVm(controller, dialogs, null!, new CalculatorParser(), formatter, null!, new Factory<DieSetSelectionSummaryVm>(() => new())),
-            new BenderStatusVm(part.Drive, part.BendProgramController, controller, formatter),
+        var bends = part.NewBendsVm(controller, dialogs,
             new TubeBendSelectVm(new ApplicationSettings(), part.BendProgramController, controller, part.Drive),
             new Factory<AdjustDialogVm>(() => new AdjustDialogVm(dieSets, new CalculatorParser(), formatter, new VirtualKeyboardVm())));
         dialogs.OnDialog = dialog =>

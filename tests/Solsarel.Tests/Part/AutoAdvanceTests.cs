@@ -1,14 +1,10 @@
 using Avalonia.Headless.XUnit;
 using Solsarel.Core.Configuration;
-using Solsarel.Core.Parsing;
 using Solsarel.Industrial.Bus.Drivers;
 using Solsarel.M50.Desktop.Configuration;
 using Solsarel.M50.Desktop.Drivers;
-using Solsarel.M50.Desktop.Tech;
 using Solsarel.M50.Desktop.ViewModels;
-using Solsarel.M50.Desktop.ViewModels.Bender;
 using Solsarel.Tests.Diagnostics;
-using Solsarel.Tests.Library;
 
 namespace Solsarel.Tests.Part;
 
@@ -24,13 +20,9 @@ public class AutoAdvanceTests
     {
         using var part = await PartFixture.StartAsync();
         await part.TubeController.SetTube(PartFixture.NewTube("Rail", 10, 20));
-        var formatter = new PlainFormatter();
-        var dialogs = new PartDialogs();
         var select = new TubeBendSelectVm(new ApplicationSettings([new UserConfig { AutomaticallyAdvanceBend = true }]),
             part.BendProgramController, part.TubeController, part.Drive);
-        var bends = new TubeBendsVm(part.TubeController, dialogs,
-            new TubeBendVm(part.TubeController, dialogs, null!, new CalculatorParser(), formatter, null!, new Factory<DieSetSelectionSummaryVm>(() => new())),
-            new BenderStatusVm(part.Drive, part.BendProgramController, part.TubeController, formatter), select, null!);
+        var bends = part.NewBendsVm(part.TubeController, new PartDialogs(), select, null!);
         bends.BindView();
         await bends.OnActivatedAsync();
 

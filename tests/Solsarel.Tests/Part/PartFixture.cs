@@ -5,7 +5,13 @@ using Solsarel.Core.Files;
 using Solsarel.Industrial.Bus.Drivers;
 using Solsarel.Industrial.Bus.Serial;
 using Solsarel.M50.Desktop.Bender;
+using Solsarel.Core;
+using Solsarel.Core.Parsing;
 using Solsarel.M50.Desktop.Tech;
+using Solsarel.M50.Desktop.ViewModels;
+using Solsarel.M50.Desktop.ViewModels.Bender;
+using Solsarel.M50.Desktop.ViewModels.Dialogs;
+using Solsarel.Tests.Library;
 
 namespace Solsarel.Tests.Part;
 
@@ -71,6 +77,15 @@ public sealed class PartFixture : IDisposable
             target = await ReadDriveAsync(Cs9010ObjectIndex.ProgramTarget);
         }
         return target;
+    }
+
+    /// <summary>The Part > Bends tab with its children, wired as App builds it, on this drive.</summary>
+    public TubeBendsVm NewBendsVm(TubeController controller, PartDialogs dialogs, TubeBendSelectVm select, IFactory<AdjustDialogVm> adjust)
+    {
+        var formatter = new PlainFormatter();
+        return new TubeBendsVm(controller, dialogs,
+            new TubeBendVm(controller, dialogs, null!, new CalculatorParser(), formatter, null!, new Factory<DieSetSelectionSummaryVm>(() => new())),
+            new BenderStatusVm(Drive, BendProgramController, controller, formatter), select, adjust);
     }
 
     public static Tube NewTube(string name, params double[] bendAngles) => new()

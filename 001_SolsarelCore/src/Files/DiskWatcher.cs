@@ -14,6 +14,7 @@ public sealed class DiskWatcher : IDisposable
     private readonly List<FileSystemWatcher> _watchers = [];
     private readonly Timer _quiet;
     private readonly Lock _lock = new();       // guards _watchers and start/stop
+    private bool _disposed;                    // guarded by _lock
     public event EventHandler? Changed;
 
     public DiskWatcher(string programs, IEnumerable<string> mounts, ILogger<DiskWatcher> logger)
@@ -32,6 +33,7 @@ public sealed class DiskWatcher : IDisposable
         {
             // Starting again replaces every watcher, so repeated calls never leave duplicates
             // behind.
+            if (_disposed) return;
             Stop();
             if (Directory.Exists(_programs))
                 Watch(_programs, true,
@@ -100,7 +102,7 @@ public sealed class DiskWatcher : IDisposable
 
     public void Dispose()
     {
-        lock (_lock) Stop();
+        lock (_lock) { _disposed = true; Stop(); }
         _quiet.Dispose();
     }
 }

@@ -51,9 +51,11 @@ namespace Solsarel.Core.Files.MultiDocument
                         {
                             dir = System.IO.Path.GetDirectoryName(command.FileObject.Path);
                         }
-                        // If the save dialog is cancelled inside this call, the document is still
-                        // removed below.
+                        // If the save dialog is cancelled inside this call, the changes remain
+                        // unsaved and the close is aborted.
                         saveHandler_.Execute(new SaveFileCommand<T>(command.FileObject, false, dir));
+                        if (command.FileObject.UnsavedChanges)
+                            return;
                     }
                 }
             }

@@ -52,10 +52,13 @@ namespace Solsarel.Core.Files.MultiDocument
                     if (File.Exists(fi.FullName))
                     {
                         var moveDest = $"{command.CopyToDirectory}/{fi.Name}".NormalizeFileSlashes();
-                        // The file already sits in the target folder, so it is skipped. It is then
-                        // not added to newPaths and is not opened either.
+                        // The file already sits in the target folder, so it is not copied. It is
+                        // added to newPaths as it is and opened in place.
                         if (fi.FullName.NormalizeFileSlashes() == moveDest)
+                        {
+                            newPaths.Add(moveDest);
                             continue;
+                        }
 
                         if (File.Exists(moveDest))
                         {

@@ -46,7 +46,8 @@ namespace Solsarel.Core.Files.MultiDocument
             set
             {
                 // The previous active document is remembered so that Remove can fall back to it.
-                lastActiveDocument_ = activeDocument_;
+                if (!object.Equals(activeDocument_, value))
+                    lastActiveDocument_ = activeDocument_;
                 this.RaiseAndSetIfChanged(ref activeDocument_, value);
             }
         }
@@ -121,7 +122,9 @@ namespace Solsarel.Core.Files.MultiDocument
 
             // The active document switches to the previous one even when doc is not the active one
             // or not in the list.
-            ActiveDocument = lastActiveDocument_;
+            ActiveDocument = object.Equals(lastActiveDocument_, doc) ? default(T) : lastActiveDocument_;
+            if (object.Equals(lastActiveDocument_, doc))
+                lastActiveDocument_ = default(T);
 
             if (documentsList_.Items.Contains(doc))
             {

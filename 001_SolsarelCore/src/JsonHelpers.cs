@@ -21,7 +21,7 @@ namespace Solsarel.Core
 			JToken jtoken;
 			if (jo.TryGetValue(propname, out jtoken))
             {
-                if (jtoken.HasValues)
+                if (jtoken is JContainer)
                 {
                     return jtoken.ToObject<T>();
                 }

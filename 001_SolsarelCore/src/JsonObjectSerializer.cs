@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 namespace Solsarel.Core
 {
     /// <summary>
-    /// Serializes with the given settings, but deserializing uses Newtonsoft's default settings.
+    /// Serializes and deserializes with the given settings.
     /// </summary>
     public class JsonObjectSerializer : IObjectSerializer
     {
@@ -17,12 +17,12 @@ namespace Solsarel.Core
 
         public T Deserialize<T>(string serialized)
         {
-            return JsonConvert.DeserializeObject<T>(serialized);
+            return JsonConvert.DeserializeObject<T>(serialized, settings_);
         }
 
         public object Deserialize(string serialized, Type t)
         {
-            return JsonConvert.DeserializeObject(serialized, t);
+            return JsonConvert.DeserializeObject(serialized, t, settings_);
         }
 
         public string SerializeObject(object obj)

@@ -89,7 +89,7 @@ namespace Solsarel.Core.Parsing
                 }
 
                 // if not, need to evaluate what we have instead, moving backwards
-                // while the previous operator binds at least as tightly
+                // while the previous operator binds at least as tightly or is a fraction
                 while (true)
                 {
                     // Do the operation (it's always binary to this stage)
@@ -107,7 +107,8 @@ namespace Solsarel.Core.Parsing
 
                     // If bigger than previous operator can move backwards another step, otherwise we are done
                     // If i=1 we are already at start, so skip this check
-                    if (i > 1 && OperatorPrecedence(operators[i - 1]) <= OperatorPrecedence(operators[i - 2]))
+                    if (i > 1 && (OperatorPrecedence(operators[i - 1]) <= OperatorPrecedence(operators[i - 2])
+                                  || operators[i - 2] == CalculatorOperator.Fraction))
                         i--;
                     else
                         break;
@@ -134,6 +135,8 @@ namespace Solsarel.Core.Parsing
                 return isSuccess;
 
             // must be an integer result
+            if (doubleValue < int.MinValue || doubleValue > int.MaxValue)
+                return false;
             value = (int)Math.Floor(doubleValue);
             
             // restore fractional portion (ie remainder above the whole number)
@@ -726,9 +729,16 @@ namespace Solsarel.Core.Parsing
                 out value);
         }
 
+        private static string ReplaceMultiplySign(string input)
+        {
+            return input.Replace("x", "*", StringComparison.InvariantCultureIgnoreCase)
+                .Replace("E*P(", "EXP(", StringComparison.Ordinal)
+                .Replace("FI*(", "FIX(", StringComparison.Ordinal);
+        }
+
         /// <summary>
         /// The input is wrapped in brackets so that the whole string is parsed as one group ending
-        /// at ')'. Any letter x (either case) is treated as a multiply sign, for example "2x3"
+        /// at ')'. Any letter x (either case) outside the names EXP and FIX is treated as a multiply sign, for example "2x3"
         /// gives 6. Null or whitespace-only input returns false.
         /// </summary>
         public bool TryParseDouble(string input, out double result)
@@ -742,7 +752,7 @@ namespace Solsarel.Core.Parsing
             var index = 0;
 
             // Need a starting bracket
-            input = $"({input.Replace("x", "*", StringComparison.InvariantCultureIgnoreCase).Trim()})";
+            input = $"({ReplaceMultiplySign(input).Trim()})";
 
             // Parse any valid expression, single value counts
             return ParseRealValue(input, ref index, out result);
@@ -759,7 +769,7 @@ namespace Solsarel.Core.Parsing
             var index = 0;
             
             // Need a starting bracket
-            input = $"({input.Replace("x", "*", StringComparison.InvariantCultureIgnoreCase).Trim()})";
+            input = $"({ReplaceMultiplySign(input).Trim()})";
 
             // Parse any valid expression, single value counts
             return ParseRealIntegerValue(input, ref index, out result);

@@ -346,7 +346,7 @@ namespace Solsarel.Cnc.Core.Settings
                 sb.Append("/");
             }
 
-            if (!string.IsNullOrEmpty(category))
+            if (!string.IsNullOrEmpty(category) && !scope.CompareLowerNoWhitespace(GLOBAL_SCOPE_NAME))
             {
                 sb.Append(category);
                 sb.Append("/");

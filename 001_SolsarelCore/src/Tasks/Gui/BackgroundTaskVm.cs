@@ -41,6 +41,7 @@ namespace Solsarel.Core.Tasks.Gui
             {
                 // The command is created on activation, so it is null before the view activates.
                 CancelTaskCommand = ReactiveCommand.Create(() => task_.CancelTask());
+                this.RaisePropertyChanged(nameof(CancelTaskCommand));
 
                 // Progress is read through the task, so the change is forwarded on the dispatcher
                 // to refresh the bound property.

@@ -50,6 +50,7 @@ namespace Solsarel.Core.Tasks.Gui
                     .Bind(out backgroundTasksRo_)
                     .Subscribe()
                     .DisposeWith(disposables);
+                this.RaisePropertyChanged(nameof(BackgroundTasks));
             });   
         }
 

@@ -70,7 +70,7 @@ namespace Solsarel.Core.Tasks
                 // While a task is held, any other command is ignored; only a remove from the same
                 // owner and name clears it.
                 if (ActiveTask == null)
-                { ActiveTask = command; }
+                { if (!command.RemoveTask) { ActiveTask = command; } }
                 else if ((ActiveTask.TaskOwner == command.TaskOwner) && (ActiveTask.TaskName == command.TaskName) && command.RemoveTask)
                 { ActiveTask = null; }
             }

@@ -13,7 +13,9 @@ namespace Solsarel.Core.Unique
 
 		public event EventHandler EntitiesChanged;
 
-		public IObservableList<T> Entities => EntityList.AsObservableList();
+		private IObservableList<T> entities_;
+
+		public IObservableList<T> Entities => entities_ ?? (entities_ = EntityList.AsObservableList());
 
         private int idCounter_ = 1;
         public InMemoryUniqueEntityRepository()

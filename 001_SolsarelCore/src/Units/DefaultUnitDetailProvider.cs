@@ -47,7 +47,7 @@ namespace Solsarel.Core.Units
             new UnitDetailProxy(new UnitDetail(3, 0, UnitDetailType.Linear, "millimeter", "mm", 1.0), new ValueFormat(2, 3)),
             new UnitDetailProxy(new UnitDetail(4, 0, UnitDetailType.Angular, "degree", "deg", 1.0), new ValueFormat(2, 3)),
             new UnitDetailProxy(new UnitDetail(5, 0, UnitDetailType.Angular, "radian", "rad", 57.29577951308232), new ValueFormat(6, 6)),
-            new UnitDetailProxy(new UnitDetail(6, 0, UnitDetailType.Angular, "gradian", "grad", 400 / 360.0), new ValueFormat(6, 6)),
+            new UnitDetailProxy(new UnitDetail(6, 0, UnitDetailType.Angular, "gradian", "grad", 360 / 400.0), new ValueFormat(6, 6)),
             new UnitDetailProxy(new UnitDetail(7, 0, UnitDetailType.Voltage, "volts", "V", 1.0), new ValueFormat(0, 1)),
             new UnitDetailProxy(new UnitDetail(8, 0, UnitDetailType.Amperage, "amps", "A", 1.0), new ValueFormat(0, 0)),
             new UnitDetailProxy(new UnitDetail(9, 0, UnitDetailType.Time, "seconds", "s", 1.0), new ValueFormat(0,1)),

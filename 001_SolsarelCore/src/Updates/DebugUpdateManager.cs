@@ -345,6 +345,8 @@ public class DebugUpdateManager : IUpdateManager
             }
             ApplicationUpdateStateChanged?.Invoke(this, EventArgs.Empty);
 
+            try
+            {
             // Simulate download
             var download = await DownloadUpdate(description);
             
@@ -381,6 +383,15 @@ public class DebugUpdateManager : IUpdateManager
             }
 
             // Note: We don't actually restart in debug mode
+            }
+            finally
+            {
+                lock (_updateLock)
+                {
+                    _applicationUpdateInProgress = false;
+                }
+                ApplicationUpdateStateChanged?.Invoke(this, EventArgs.Empty);
+            }
         }
     }
 

@@ -522,7 +522,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         {
             get
             {
-                return StatusWord.HasFlag(StatusWordBits.TestRamEnabled);
+                return StatusWord.HasFlag(StatusWordBits.TestRamExtending);
 
             }
 
@@ -531,7 +531,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         {
             get
             {
-                return StatusWord.HasFlag(StatusWordBits.TestRamEnabled);
+                return StatusWord.HasFlag(StatusWordBits.TestRamRetracting);
 
             }
 

@@ -49,11 +49,11 @@ public class Cs9010ProcessData
     public bool MoveDone => StatusWord.HasFlag(StatusWordBits.MoveDone);
     public bool TestRamEnabled => StatusWord.HasFlag(StatusWordBits.TestRamEnabled);
     /// <summary>
-    /// Tests TestRamEnabled, as TestRamRetracting does too, so all three TestRam properties always
-    /// return the same value.
+    /// Tests the drive's own TestRamExtending or TestRamRetracting status bit, so the direction of
+    /// travel can be told apart.
     /// </summary>
-    public bool TestRamExtending => StatusWord.HasFlag(StatusWordBits.TestRamEnabled);
-    public bool TestRamRetracting => StatusWord.HasFlag(StatusWordBits.TestRamEnabled);
+    public bool TestRamExtending => StatusWord.HasFlag(StatusWordBits.TestRamExtending);
+    public bool TestRamRetracting => StatusWord.HasFlag(StatusWordBits.TestRamRetracting);
     public bool Logging => StatusWord.HasFlag(StatusWordBits.Logging);
     public bool Enabled => StatusWord.HasFlag(StatusWordBits.Enabled);
     public bool MotorOn => StatusWord.HasFlag(StatusWordBits.MotorIsOn);

@@ -885,10 +885,10 @@ namespace Solsarel.Industrial.Bus.Drivers
                 errorCode = GetIntErrorCodeFromUInt16(responsePacket.PacketData, 2);
             }
 
-            // The length is compared against the decoded error code, so a negative code lowers the
-            // bar and a positive one raises it. With code 0, at least 5 bytes are needed before
+            // The length is compared against the decoded error code. A negative code is rejected
+            // and a positive one raises the bar. With code 0, at least 5 bytes are needed before
             // the two header words at offsets 4 and 8 are read.
-            if (responsePacket.PacketData.Length > errorCode + 4)
+            if (errorCode >= 0 && responsePacket.PacketData.Length > errorCode + 4)
             {
                 int offset = 4;
 
@@ -1554,6 +1554,7 @@ namespace Solsarel.Industrial.Bus.Drivers
                     return (openResult, $"Unable to open file: {openResult}", null);
 
                 byte[] fileContents = new byte[0];
+                int readError = 0;
                 using (var memoryStream = new MemoryStream())
                 {
                     int readBytes = 0;
@@ -1564,8 +1565,13 @@ namespace Solsarel.Industrial.Bus.Drivers
 
                         var readResult = await this.TryReadFileAsync(256, callerTag);
                         // The read loop ends on a non-positive code or an empty or missing
-                        // payload. A failed read therefore looks the same as end of file, and
-                        // whatever was collected so far is still returned.
+                        // payload. A negative code is kept as a read error and reported after
+                        // the file is closed.
+                        if (readResult.Item1 < 0)
+                        {
+                            readError = readResult.Item1;
+                            break;
+                        }
                         if (readResult.Item1 <= 0 || readResult.Item2 == null || readResult.Item2.Length == 0)
                             break;
 
@@ -1592,6 +1598,9 @@ namespace Solsarel.Industrial.Bus.Drivers
                     if (runResult != 0)
                         return (runResult, $"Unable to change state to RUN", null);
                 }
+
+                if (readError < 0)
+                    return (readError, $"Unable to read file: {readError}", null);
 
                 return (0, $"File read successful", fileContents);
             }

@@ -27,6 +27,10 @@ namespace Solsarel.Industrial.Bus.Serial
         readonly object _statsLock = new();
         PacketStatistics _statistics = new();
         /// <summary>
+        /// Number of latency samples folded into AverageLatencyMs.
+        /// </summary>
+        int _latencySampleCount;
+        /// <summary>
         /// A lower value takes effect only at the next completion.
         /// </summary>
         int _maxBufferSize = 10000;
@@ -289,11 +293,12 @@ namespace Solsarel.Industrial.Bus.Serial
                             if (latencyMs > _statistics.MaxLatencyMs)
                                 _statistics.MaxLatencyMs = latencyMs;
                             // Incremental mean: the previous average is weighted by the earlier
-                            // count. For example, an average of 2 over 3 successes plus a new 6
+                            // count. For example, an average of 2 over 3 samples plus a new 6
                             // gives (2 * 3 + 6) / 4 = 3.
+                            _latencySampleCount++;
                             _statistics.AverageLatencyMs =
-                                (_statistics.AverageLatencyMs * (_statistics.SuccessfulTransactions - 1) + latencyMs)
-                                / _statistics.SuccessfulTransactions;
+                                (_statistics.AverageLatencyMs * (_latencySampleCount - 1) + latencyMs)
+                                / _latencySampleCount;
                         }
                         break;
                     case TransactionStatus.Timeout:
@@ -337,6 +342,7 @@ namespace Solsarel.Industrial.Bus.Serial
             {
                 // Replacing the object also returns the minimum to its "no sample yet" value of 0.
                 _statistics = new PacketStatistics();
+                _latencySampleCount = 0;
             }
         }
 

@@ -236,6 +236,12 @@ public class PacketTransactionEndpoint<T> : IPacketTransactionEndpoint<T>
                 }
 
                 // ── Wire phase ────────────────────────────────────────────────
+                // A transaction already faulted while queued (e.g. connection lost) is not sent.
+                if (pending.Tcs.Task.IsCompleted)
+                {
+                    return await pending.Tcs.Task;
+                }
+
                 // Flush any buffered wire data before send.
                 _endpoint.FlushWireBuffer();
 
@@ -382,7 +388,7 @@ public class PacketTransactionEndpoint<T> : IPacketTransactionEndpoint<T>
             foreach (var t in pending)
             {
                 // Queue-phase entries are faulted too, but a caller still waiting on the semaphore
-                // only notices once it reaches the Tcs wait.
+                // only notices once it acquires the bus, before sending.
                 t.Tcs.TrySetException(new InvalidOperationException("Connection lost during transaction"));
             }
         }

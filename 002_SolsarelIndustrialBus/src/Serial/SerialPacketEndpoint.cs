@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.IO.Ports;
 using System.Threading;
 using System.Threading.Tasks;
@@ -91,6 +92,25 @@ public class SerialPacketEndpoint<T> : IPacketEndpoint<T>
             }
             catch (TimeoutException)
             {
+            }
+            catch (IOException)
+            {
+                // IOException is raised when the device goes away. Reception ends, the port is
+                // closed so that a later connect opens it again, and the loss is reported.
+                receiving_ = false;
+                try
+                {
+                    port_.Close();
+                }
+                catch (IOException)
+                {
+                }
+                ConnectionStatusChanged?.Invoke(this, false);
+                break;
+            }
+            catch (Exception)
+            {
+                // An exception from a handler or the serializer drops that data and reception continues.
             }
         }
     }

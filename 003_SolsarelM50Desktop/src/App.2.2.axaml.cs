@@ -372,11 +372,12 @@ public partial class App : Application
         // packets the same way.
         IPacketSerializer<ChecksumPacket> framer = new FramedPacketSerializer((byte)0xFE, (byte)0xfd, (byte)0xAA, Array.Empty<byte>(), 2048);
 
-        // The link is simulated in either debug mode, or when the configured port path is not an
-        // existing file. Design mode is excluded from the file check so the designer does not
-        // switch to simulation.
+        // The link is simulated in either debug mode, or when the configured port is neither an
+        // existing file nor an available serial port name. Design mode is excluded from this check
+        // so the designer does not switch to simulation.
         if (_debugFirmwareMode || _debugAppUpdatesMode
-            || (!File.Exists(serialSettings.PortName) && !Avalonia.Controls.Design.IsDesignMode)) // Simulate if comport cannot be found and not in Design mode
+            || (!(File.Exists(serialSettings.PortName) || SerialPort.GetPortNames().Contains(serialSettings.PortName, StringComparer.OrdinalIgnoreCase))
+                && !Avalonia.Controls.Design.IsDesignMode)) // Simulate if comport cannot be found and not in Design mode
         {
             var simulatedEndpoint = new SimulatedPacketEndpoint(framer);
             if (_debugSimulateFirmwareFailure)

@@ -22,7 +22,7 @@ public partial class App : Application
             // The content takes the star row on top and the toggle the Auto row below, so the
             // header stays at the bottom and the content appears above it.
             var grid = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
-            return BuildExpanderTemplate(expander, scope, grid, Grid.RowProperty, 1, 0, "SimpleExpanderToggleButtonRightTheme");
+            return BuildExpanderTemplate(expander, scope, grid, Grid.RowProperty, 1, 0, "SimpleExpanderToggleButtonUpTheme");
         });
 
     private static FuncControlTemplate<Expander> CreateExpanderLeftTemplate() =>

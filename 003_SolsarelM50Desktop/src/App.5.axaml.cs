@@ -186,34 +186,34 @@ public partial class App : Application
                             new DynamicResourceExtension("ThemeForegroundLowColor"))
                     }
                 },
-                new Style(x => x.Nesting().Template().Class(":checked").OfType<Border>().Name("OuterBorder"))
+                new Style(x => x.Nesting().Class(":checked").Template().OfType<Border>().Name("OuterBorder"))
                     { Setters = { new Setter(Visual.OpacityProperty, 0d) } },
-                new Style(x => x.Nesting().Template().Class(":checked").OfType<Ellipse>().Name("SwitchKnobOff"))
+                new Style(x => x.Nesting().Class(":checked").Template().OfType<Ellipse>().Name("SwitchKnobOff"))
                     { Setters = { new Setter(Visual.OpacityProperty, 0d) } },
-                new Style(x => x.Nesting().Template().Class(":checked").OfType<Border>().Name("SwitchKnobBounds"))
+                new Style(x => x.Nesting().Class(":checked").Template().OfType<Border>().Name("SwitchKnobBounds"))
                     { Setters = { new Setter(Visual.OpacityProperty, 1d) } },
-                new Style(x => x.Nesting().Template().Class(":checked").OfType<Ellipse>().Name("SwitchKnobOn"))
+                new Style(x => x.Nesting().Class(":checked").Template().OfType<Ellipse>().Name("SwitchKnobOn"))
                     { Setters = { new Setter(Visual.OpacityProperty, 1d) } },
-                new Style(x => x.Nesting().Template().Class(":checked")
+                new Style(x => x.Nesting().Class(":checked").Template()
                     .OfType<ContentPresenter>()
                     .Name("PART_OffContentPresenter"))
                     { Setters = { new Setter(Visual.OpacityProperty, 0d) } },
-                new Style(x => x.Nesting().Template().Class(":checked").OfType<ContentPresenter>()
+                new Style(x => x.Nesting().Class(":checked").Template().OfType<ContentPresenter>()
                     .Name("PART_OnContentPresenter"))
                     { Setters = { new Setter(Visual.OpacityProperty, 1d) } },
-                new Style(x => x.Nesting().Template().Class(":unchecked").OfType<Border>().Name("OuterBorder"))
+                new Style(x => x.Nesting().Class(":unchecked").Template().OfType<Border>().Name("OuterBorder"))
                     { Setters = { new Setter(Visual.OpacityProperty, 1d) } },
-                new Style(x => x.Nesting().Template().Class(":unchecked").OfType<Ellipse>().Name("SwitchKnobOff"))
+                new Style(x => x.Nesting().Class(":unchecked").Template().OfType<Ellipse>().Name("SwitchKnobOff"))
                     { Setters = { new Setter(Visual.OpacityProperty, 1d) } },
-                new Style(x => x.Nesting().Template().Class(":unchecked").OfType<Ellipse>().Name("SwitchKnobOn"))
+                new Style(x => x.Nesting().Class(":unchecked").Template().OfType<Ellipse>().Name("SwitchKnobOn"))
                     { Setters = { new Setter(Visual.OpacityProperty, 0d) } },
-                new Style(x => x.Nesting().Template().Class(":unchecked").OfType<Border>().Name("SwitchKnobBounds"))
+                new Style(x => x.Nesting().Class(":unchecked").Template().OfType<Border>().Name("SwitchKnobBounds"))
                     { Setters = { new Setter(Visual.OpacityProperty, 0d) } },
-                new Style(x => x.Nesting().Template().Class(":unchecked").OfType<ContentPresenter>()
+                new Style(x => x.Nesting().Class(":unchecked").Template().OfType<ContentPresenter>()
                     .Name("PART_OffContentPresenter"))
                     { Setters = { new Setter(Visual.OpacityProperty, 1d) } },
                 new Style(x =>
-                        x.Nesting().Template().Class(":unchecked").OfType<ContentPresenter>()
+                        x.Nesting().Class(":unchecked").Template().OfType<ContentPresenter>()
                             .Name("PART_OnContentPresenter"))
                     { Setters = { new Setter(Visual.OpacityProperty, 0d) } }
             }

@@ -223,9 +223,13 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
 
-        // Only a single-view lifetime gets a main view here. Under any other lifetime this method
-        // sets no view.
-        if (ApplicationLifetime is ISingleViewApplicationLifetime singleViewPlatform)
+        // A single-view lifetime gets a main view and a classic desktop lifetime gets a window
+        // holding the same view here. Under any other lifetime this method sets no view.
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            desktop.MainWindow = new Window { Content = new MainWindow() };
+        }
+        else if (ApplicationLifetime is ISingleViewApplicationLifetime singleViewPlatform)
         {
             singleViewPlatform.MainView = new MainWindow();
         }

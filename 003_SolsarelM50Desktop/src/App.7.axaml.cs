@@ -383,9 +383,11 @@ public class App : Application
             )
             .CreateLogger();
 
-        // Only the console logger is passed to this factory, so the handler-resolver logger
-        // follows the console overrides.
-        var loggerFactory = LoggerFactory.Create(b => b.AddSerilog(console.ForContext<Microsoft.Extensions.Logging.ILogger>()));
+        // Both the console and file loggers are passed to this factory, so the handler-resolver
+        // logger writes to both with their overrides.
+        var loggerFactory = LoggerFactory.Create(b => b
+            .AddSerilog(console.ForContext<Microsoft.Extensions.Logging.ILogger>())
+            .AddSerilog(file.ForContext<Microsoft.Extensions.Logging.ILogger>()));
         // ServiceProviderHost keeps this logger in a static, under the category "HandlerResolver".
         ServiceProviderHost.Logger = loggerFactory.CreateLogger("HandlerResolver"); // <- logger for the handler resolver
     }

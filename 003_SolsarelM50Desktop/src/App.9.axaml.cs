@@ -51,6 +51,9 @@ public partial class App : Application
             Grid.SetColumn(track, 1);
             // Passes the Slider's IsDirectionReversed setting through to the track.
             track.Bind(Track.IsDirectionReversedProperty, new TemplateBinding(Slider.IsDirectionReversedProperty));
+            track.Bind(Track.MinimumProperty, new TemplateBinding(Slider.MinimumProperty));
+            track.Bind(Track.MaximumProperty, new TemplateBinding(Slider.MaximumProperty));
+            track.Bind(Track.ValueProperty, new TemplateBinding(Slider.ValueProperty) { Mode = BindingMode.TwoWay });
             scope.Register("PART_Track", track);
             grid.Children.Add(track);
 

@@ -245,9 +245,15 @@ namespace Solsarel.M50.Desktop
 		   if (fatalErrorException != null)
 			   Task.Run(async () =>
 			   {
-				   var svc = _serviceProvider.GetRequiredService<IDialogService>();
-				   await svc.ShowErrorDialogAsync("Application failed to start", fatalErrorException.ToString());
-				   _logger?.LogError(fatalErrorException, "A fatal app error occurred during startup.");
+				   if (_logger != null)
+					   _logger.LogError(fatalErrorException, "A fatal app error occurred during startup.");
+				   else
+					   Log.Error(fatalErrorException, "A fatal app error occurred during startup.");
+				   var svc = _serviceProvider?.GetService<IDialogService>();
+				   if (svc is AvaloniaMainWindowDialogService mainWindowDialogSvc)
+					   mainWindowDialogSvc.MainWindowVm = singleWindowApplicationMainWindowVm;
+				   if (svc != null)
+					   await svc.ShowErrorDialogAsync("Application failed to start", fatalErrorException.ToString());
 			   });
 		}
 
@@ -325,8 +331,15 @@ namespace Solsarel.M50.Desktop
 				else if (tubeController != null)
 				{
 					_logger?.LogInformation("Shutdown cleanup: checking and saving tube");
-					await tubeController.CheckAndSaveTubeAsync();
-					_logger?.LogInformation("Shutdown cleanup: tube check/save complete");
+					try
+					{
+						await tubeController.CheckAndSaveTubeAsync();
+						_logger?.LogInformation("Shutdown cleanup: tube check/save complete");
+					}
+					catch (Exception ex)
+					{
+						_logger?.LogError(ex, "Failed to save the open part during shutdown");
+					}
 				}
 				
 				var navSvc = _serviceProvider?.GetService<IUrlNavigationService>();

@@ -58,7 +58,7 @@ public partial class App : Application
       services.AddSingleton<IDbDataProviderManager>(_dbDataProviderManager);
       services.AddSingleton(_dbDataProviderManager);
       services.AddTransient(typeof(IRepository<>), typeof(EntityRepository<>));
-      services.AddTransient<Lazy<IVersionLoader>>(p => new Lazy<IVersionLoader>(p.GetRequiredService<IVersionLoader>()));
+      services.AddTransient<Lazy<IVersionLoader>>(p => new Lazy<IVersionLoader>(() => p.GetRequiredService<IVersionLoader>()));
 
       // Fluent migrator related services
       var migrationAsms = _scopedTypeFinder.Find<ForwardOnlyMigration>()

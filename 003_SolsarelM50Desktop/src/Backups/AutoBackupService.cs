@@ -386,6 +386,9 @@ public static class StagedRestore
 				var incoming = databasePath + ".restoring";
 				File.Copy(stagedDatabase, incoming, overwrite: true);
 				File.Move(incoming, databasePath, overwrite: true);
+				// The previous run's write-ahead log and shared memory belong to the replaced file.
+				File.Delete(databasePath + "-wal");
+				File.Delete(databasePath + "-shm");
 				File.Delete(stagedDatabase);
 			}
 		}

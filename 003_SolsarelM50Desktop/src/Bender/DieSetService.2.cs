@@ -186,15 +186,12 @@ public class DieSetService : IDieSetService
         var query = _dieSetRepository.Table;
         if (isFavorite)
         {
-            // This path joins favourites on Id rather than Guid, so it can differ from the
+            // This path matches die-set favourites on Id rather than Guid, so it can differ from the
             // Guid-based checks elsewhere.
+            var dieSetTypeName = typeof(DieSet).Name;
+            var favorites = _favoriteService.GetFavoritesQuery();
             query = query
-                .Join(
-                    _favoriteService.GetFavoritesQuery(),
-                    dieSet => dieSet.Id,
-                    favorite => favorite.EntityId,
-                    (dieSet, favorite) => dieSet
-                );
+                .Where(dieSet => favorites.Any(favorite => favorite.EntityType == dieSetTypeName && favorite.EntityId == dieSet.Id));
         }
         return await query.ToListAsync();
     }
@@ -315,10 +312,9 @@ public class DieSetService : IDieSetService
 
     public async Task<IList<SpringBackEntry>> GetSpringBackEntriesAsync(DieSetMaterialProfileParameters dieSetMaterialProfileParameters)
     {
-        // Matches either by Id or by parameters Guid; note the Id compared is the parameters row's
-        // own Id against the entry's Id.
+        // Matches either by parameters Id or by parameters Guid.
         return await _springBackEntryRepository.Table.Where(x =>
-            x.Id == dieSetMaterialProfileParameters.Id
+            x.DieSetMaterialProfileParametersId == dieSetMaterialProfileParameters.Id
             || x.DieSetMaterialProfileParametersGuid == dieSetMaterialProfileParameters.Guid).ToListAsync();
     }
 }

@@ -137,7 +137,7 @@ public class MachineClock
         var isSynced = await _synchronized();
 
         // A synchronized clock short-circuits the bound check entirely.
-        IsWrong = !isSynced && now < Earliest - Tolerance;
+        IsWrong = !isSynced && Earliest - DateTimeOffset.MinValue > Tolerance && now < Earliest - Tolerance;
 
         if (IsWrong)
         {

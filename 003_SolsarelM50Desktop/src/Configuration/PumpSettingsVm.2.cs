@@ -228,18 +228,18 @@ public class PumpSettingsVm : SettingsBaseVm
     /// </summary>
     private (bool, uint) ParseAndVerifyDelayMs(string title, string value, uint min, uint max, int parsedConversionToMs)
     {
-        string Format(uint ms)
+        string Format(double ms)
         {
             if(parsedConversionToMs == 1)
                 return ms.ToString();
-            return GetSecondStringFromMs(ms);
+            return (ms * 0.001).ToString("F3");
         }
         
         if (!_stringValueParser.TryParseDouble(value, out var parsed))
             return (false, 0);
         // The value is rounded to whole ms. For example, 2.0004 s × 1000 = 2000.4, which becomes
         // 2000 ms.
-        var toMs = (uint)Math.Round(parsedConversionToMs * parsed);
+        var toMs = Math.Round(parsedConversionToMs * parsed);
         var unit = parsedConversionToMs == 1 ? "ms" : "s";
         // The max check runs before the min check.
         if (toMs > max)
@@ -254,7 +254,7 @@ public class PumpSettingsVm : SettingsBaseVm
             return (false, 0);
         }
 
-        return (true, toMs);
+        return (true, (uint)toMs);
     }
 
     private async Task<int> AssignObjectValueMs(Cs9010ObjectIndex index, uint value)
@@ -282,18 +282,6 @@ public class PumpSettingsVm : SettingsBaseVm
         // Runs off the caller's thread so the UI handler never awaits the bus.
         _ = Task.Run(async () =>
         {
-            if (M50Service.ConnectionState == Cs9010ConnectionState.Connected)
-            {
-                var writeResult = await AssignObjectValueMs(index, value);
-                // If the write fails or the controller is disconnected, the value is queued
-                // instead of dropped.
-                if (writeResult >= 0)
-                {
-                    Message = $"Applied to controller: {displayValue}";
-                    return;
-                }
-            }
-
             await _pendingWritesLock.WaitAsync();
             try
             {
@@ -303,6 +291,29 @@ public class PumpSettingsVm : SettingsBaseVm
             finally
             {
                 _pendingWritesLock.Release();
+            }
+
+            // The value is always queued and sent through the flush, so writes stay in order.
+            // If the write fails or the controller is disconnected, the value stays queued.
+            if (M50Service.ConnectionState == Cs9010ConnectionState.Connected)
+            {
+                await FlushPendingWritesAsync();
+                bool stillPending;
+                await _pendingWritesLock.WaitAsync();
+                try
+                {
+                    stillPending = _pendingDeviceWrites.TryGetValue(index, out var queued) && queued == value;
+                }
+                finally
+                {
+                    _pendingWritesLock.Release();
+                }
+
+                if (!stillPending)
+                {
+                    Message = $"Applied to controller: {displayValue}";
+                    return;
+                }
             }
 
             Message = $"Saved locally. Pending controller update for {displayValue}.";

@@ -335,6 +335,16 @@ public class PumpSettingsVm : SettingsBaseVm
                 var result = await AssignObjectValueMs(index, value);
                 if (result >= 0)
                 {
+                    await _pendingWritesLock.WaitAsync();
+                    try
+                    {
+                        _pendingDeviceWrites.Remove(index);
+                    }
+                    finally
+                    {
+                        _pendingWritesLock.Release();
+                    }
+
                     Message = $"Applied to controller: {displayValue}";
                     return;
                 }

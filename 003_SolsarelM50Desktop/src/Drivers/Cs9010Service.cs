@@ -176,9 +176,9 @@ public class Cs9010Service
 
     public Task<int> TrySetMotorState(bool state)
     {
-        // Turning the motor on sets bit 0 and turning it off sets bit 1. Neither branch clears the
-        // other bit, so the result depends on what the stored control word already holds.
-        var newControlWord = state ? ObjectDictionary.ControlWord |1u<<0:  ObjectDictionary.ControlWord |1u<<1;
+        // Turning the motor on sets bit 0 and turning it off sets bit 1. Each branch clears the
+        // other bit, so only one of the two is ever sent.
+        var newControlWord = state ? (ObjectDictionary.ControlWord & ~(1u<<1)) |1u<<0:  (ObjectDictionary.ControlWord & ~(1u<<0)) |1u<<1;
         return TryWriteObjectAsync(Cs9010ObjectIndex.ControlWord, newControlWord);
     }
     public Task<int> TryWriteEnable(bool enable)
@@ -734,9 +734,11 @@ public class Cs9010Service
         }
 
         byte[] fileContents;
+        int readError;
         using (var memoryStream = new MemoryStream())
         {
             var readBytes = 0;
+            readError = 0;
             while (true)
             {
                 var sw = Stopwatch.StartNew();
@@ -745,8 +747,9 @@ public class Cs9010Service
                 var fileChunk = fileResult.Item2;
                 // Reading ends when the status is 0 or negative, so a positive status is the byte
                 // count of the chunk. An error while reading still falls through to close, and
-                // returns success with whatever data arrived.
-                if (resultCode <= 0) break;
+                // is then returned without the data.
+                if (resultCode < 0) { readError = resultCode; break; }
+                if (resultCode == 0) break;
                 if (fileChunk == null || fileChunk.Length == 0) break;
                 memoryStream.Write(fileChunk, 0, fileChunk.Length);
                 readBytes += fileChunk.Length;
@@ -766,6 +769,7 @@ public class Cs9010Service
             var result = await TryChangeStateAsync(CakeAppState.Run);
             if (result != 0) return (result, "Unable to change state to RUN", null);
         }
+        if (readError < 0) return (readError, $"Failed to read file {readError}", null);
         return (0, "File read successful", fileContents);
     }
 
@@ -792,11 +796,14 @@ public class Cs9010Service
     {
         lock(_queueLock)
         {
-            // While disconnected, queued messages are cleared without completing their
-            // TaskCompletionSource, so any caller awaiting them stays pending.
+            // While disconnected, queued messages are cleared and completed with null, which
+            // callers treat as an error.
             if(!_endpoint.Connected)
             {
+                var dropped = _messageQueue.ToArray();
                 _messageQueue.Clear();
+                foreach (var droppedMessage in dropped)
+                    droppedMessage.TaskCompletionSource.TrySetResult(null);
                 return;
             }
             if(_messageQueue.Count==0) return;

@@ -68,7 +68,7 @@ public class Cs9010TestRamCycleController
         _cs9010Service.StartAutoPoll();
 
         // Extend ram
-        await _cs9010Service.TryWriteRamTestExtendRetract(extend: false, retract: true);
+        await _cs9010Service.TryWriteRamTestExtendRetract(extend: true, retract: false);
         CycleState = Cs9010TestRamCycleState.Loading;
         CycleCount = 0;
 
@@ -147,7 +147,7 @@ public class Cs9010TestRamCycleController
                 _cycleStartTime = DateTime.Now;
 
                 // Extend ram
-                await _cs9010Service.TryWriteRamTestExtendRetract(extend: false, retract: true);
+                await _cs9010Service.TryWriteRamTestExtendRetract(extend: true, retract: false);
                 CycleState = Cs9010TestRamCycleState.Loading;
             }
             else

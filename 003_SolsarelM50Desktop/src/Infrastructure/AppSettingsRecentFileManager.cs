@@ -139,6 +139,27 @@ public class AppSettingsRecentFileManager : IRecentFileManager
         if (exits != null)
         {
             _recentFiles.Remove(exits);
+            _ = SaveRecentFilesAsync();
+        }
+    }
+
+    private async Task SaveRecentFilesAsync()
+    {
+        var config = GetUserConfig();
+        if (config == null)
+        {
+            return;
+        }
+
+        config.RecentParts = _recentFiles.ToArray();
+
+        try
+        {
+            await _applicationSettings.SaveSettingsAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to save application settings after removing a recent file");
         }
     }
 
@@ -218,6 +239,9 @@ public class AppSettingsRecentFileManager : IRecentFileManager
         _recentFiles = new List<string>(MaximumFiles);
 
         // The capacity is only a hint. The loaded entries are not trimmed to MaximumFiles.
-        _recentFiles.AddRange(config.RecentParts);
+        if (config?.RecentParts != null)
+        {
+            _recentFiles.AddRange(config.RecentParts);
+        }
     }
 }

@@ -50,7 +50,7 @@ public class M50StringFormatter(ApplicationSettings appSettings) : IStringFormat
                    .ToUsFractionalLength(GetLengthFormat(userConfig));
         }
         
-        return length.ToString(GetLengthFormat(userConfig!));
+        return length.ToString(userConfig is null ? "0.0" : GetLengthFormat(userConfig));
     }
 
     /// <inheritdoc />

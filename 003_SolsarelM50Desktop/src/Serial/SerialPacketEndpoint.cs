@@ -59,9 +59,28 @@ namespace Solsarel.M50.Desktop.Serial
             {
                 // Polls instead of blocking on Read so the loop sees receiving_ go false and the
                 // thread can exit for Join.
-                if (port_.BytesToRead > 0)
+                var count = 0;
+                try
                 {
-                    var count = port_.Read(buffer, 0, buffer.Length);
+                    if (port_.BytesToRead > 0)
+                    {
+                        count = port_.Read(buffer, 0, buffer.Length);
+                    }
+                }
+                catch (Exception ex) when (ex is IOException || ex is InvalidOperationException || ex is UnauthorizedAccessException)
+                {
+                    receiving_ = false;
+                    try
+                    {
+                        port_.Close();
+                    }
+                    catch (Exception closeEx) when (closeEx is IOException || closeEx is UnauthorizedAccessException)
+                    {
+                    }
+                    ConnectionStatusChanged?.Invoke(this, false);
+                    break;
+                }
+                {
                     if (count > 0)
                     {
                         var newData = new byte[count];

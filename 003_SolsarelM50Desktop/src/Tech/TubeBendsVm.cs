@@ -131,6 +131,8 @@ public partial class TubeBendsVm : ViewModelBase
         adjustDialog.StartingSpringAngle = _tubeController.ActiveState.SpringAngle;
         adjustDialog.AdjustedSpringAngle = _tubeController.ActiveState.SpringAngle;
 
+        var bendNumber = _tubeController.ActiveState.Bend.BendNumber;
+
         await _dialogService.ShowDialogAsync(adjustDialog);
 
         // AdjustBend overrides spring-back for the active bend only; AdjustPart passes the target
@@ -139,7 +141,7 @@ public partial class TubeBendsVm : ViewModelBase
         {
             var bendDefinition = new TubeControllerBendCommandArgs<double?>()
             {
-                BendNumber = _tubeController.ActiveState.Bend.BendNumber,
+                BendNumber = bendNumber,
                 Argument = adjustDialog.AdjustedSpringAngle,
             };
 

@@ -21,15 +21,17 @@ public class TubeControlPoint
 			GeometryType = GeometryType,
 			Position = Position,
 			ControlPointType = ControlPointType,
+			DimensionType = DimensionType,
 		};
 	}
 
 	public bool ValueEquals(TubeControlPoint other)
 	{
-		// Equality is decided by these four members alone.
+		// Equality is decided by these five members alone.
 		return Index == other.Index &&
 		       GeometryType == other.GeometryType &&
 		       ControlPointType == other.ControlPointType &&
+		       DimensionType == other.DimensionType &&
 		       Vector3d.Equals(Position, other.Position);
 	}
 }

@@ -74,8 +74,11 @@ public partial class CommunicationDiagnosticsVm : ViewModelBase
     {
         // The rate is the difference in replies since the last tick. For example, 1250 replies
         // earlier and 1480 now gives 230 per second.
-        RxPacketsPerSecond = RxPacketCount - _rxPacketCountStats;
-        _rxPacketCountStats = RxPacketCount;
+        Dispatcher.UIThread.Post(() =>
+        {
+            RxPacketsPerSecond = RxPacketCount - _rxPacketCountStats;
+            _rxPacketCountStats = RxPacketCount;
+        });
     }
 
 

@@ -227,7 +227,9 @@ public partial class Cs9010TuningVm : ViewModelBase
     {
         // Polling stops and the device is disabled before the maps are saved and the list is
         // cleared. The save has to run before the clear, because it only walks the maps still in
-        // AvailableGainMaps.
+        // AvailableGainMaps. IsActive is cleared first, so a setup still awaiting does not restart
+        // polling.
+        IsActive = false;
         _m50Service.StopAutoPoll();
         await _m50Service.TryWriteEnable(false);
         SaveGainMapsToRepository();
@@ -343,6 +345,11 @@ public partial class Cs9010TuningVm : ViewModelBase
             if (result == 0)
             {
                 PwmMaxDutyVm.Value = maxDutyCycle.ToString();
+            }
+
+            if (!IsActive)
+            {
+                return;
             }
 
             _m50Service.StartAutoPoll();

@@ -89,12 +89,15 @@ public partial class DataBackupVm(
             destinationFilePath += ".zip";
         }
 
+        string tempArchivePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         try
         {
             // Archives the data directory the dialog was rooted on, not the folder the user
-            // browsed to. CreateFromDirectory throws IOException when the destination file already
-            // exists, and the catch below reports it.
-            ZipFile.CreateFromDirectory(fileDialog.LocalProgramsRootDirectoryPath, destinationFilePath);
+            // browsed to. The archive is written outside that directory first, then moved into
+            // place; File.Move throws IOException when the destination file already exists,
+            // and the catch below reports it.
+            ZipFile.CreateFromDirectory(fileDialog.LocalProgramsRootDirectoryPath, tempArchivePath);
+            File.Move(tempArchivePath, destinationFilePath);
         }
         catch (Exception ex)
         {
@@ -102,6 +105,13 @@ public partial class DataBackupVm(
                 "Error Creating Backup",
                 ex.Message, "Okay", "Cancel");
             return;
+        }
+        finally
+        {
+            if (File.Exists(tempArchivePath))
+            {
+                File.Delete(tempArchivePath);
+            }
         }
         // Used only for the file name in the message, so the user sees the name without the full
         // path.

@@ -139,6 +139,8 @@ namespace Solsarel.M50.Desktop.ViewModels.Dialogs
             IsUpdateComplete = false;
             ShowPrimaryButton = false;
             ShowSecondaryButton = false;
+            ShowFailureButtons = false;
+            ShowExportButton = false;
             Progress = 0;
             StatusMessage = "Updating Firmware - Please wait while the firmware is being updated.";
             StatusDetail = "Do not power off the machine.";

@@ -138,6 +138,8 @@ public partial class MaterialEditDialogVm: DialogViewModelBase
         {
             ParentCategory = ParentCategorySelectionVm.SelectedCategoryNode?.Category;
         }
+
+        DeleteCategoryCommand.NotifyCanExecuteChanged();
     }
 
     [RelayCommand]

@@ -70,7 +70,7 @@ public partial class StockMaterialEditDialogVm : DialogViewModelBase
             return;
         }
 
-        NominalSizeVm.Value = StockMaterial.DimensionDescription;
+        NominalSizeVm.Value = StockMaterial.Description;
         // Not guarded by the flag: OnActiveProfileChanged still runs, fills in the units and
         // builds the matching parameters VM.
         ActiveProfile = GetProfileForCode(StockMaterial.EncodedProfile);

@@ -96,7 +96,15 @@ namespace Solsarel.M50.Desktop.ViewModels
                 return;
             }
 
-            _fileService.EjectRemovableDrive(removableDrivePath);
+            try
+            {
+                _fileService.EjectRemovableDrive(removableDrivePath);
+            }
+            catch (Exception ex)
+            {
+                await _dialogService.ShowMessage("Eject failed", ex.Message, false);
+                return;
+            }
             await _dialogService.ShowMessage("Device ejected", $"Removable drive ejected successfully.", false);
             // Re-evaluates CanEjectDrive so the button disables once the last drive is gone.
             EjectDriveCommand.NotifyCanExecuteChanged();

@@ -33,8 +33,8 @@ public class LinuxLcdBrightnessController
         }
 
         // Диапазон brightness=[10,950], по-этому приводим проценты к диапазону (1 к 10)
-        var brightness = brightnessPercentage * 10;
-        // The level is the percentage times ten, e.g. 55% writes 550.
+        var brightness = Math.Min(brightnessPercentage * 10, 950);
+        // The level is the percentage times ten, capped at 950, e.g. 55% writes 550.
         var brightnessFilePath = Path.Combine(LinuxBacklightBrightnessPath, "brightness");
         if (!_fileService.FileExists(brightnessFilePath))
         {

@@ -44,6 +44,8 @@ public partial class MaterialProfileSelectionFilterVm :
 
     private bool _blockCollectionUpdates;
 
+    private int _filterVersion;
+
     public CategorySelectionVm CategorySelectionVm { get; set; }
     private RangeObservableCollection<MaterialProfileEntityNode> MaterialProfiles { get; } = new();
 
@@ -311,9 +313,12 @@ public partial class MaterialProfileSelectionFilterVm :
         // Captured before the list is rebuilt, because clearing the collection can drop the grid
         // selection.
         var selectedMaterialProfileSaved = SelectedMaterialProfileNode?.MaterialProfile;
+        var version = Interlocked.Increment(ref _filterVersion);
         var materialName = !string.IsNullOrWhiteSpace(DescriptionVm.Value) ? DescriptionVm.Value : null;
         var filteredMaterialProfiles =
             await _materialProfileService.SearchMaterialProfilesAsync(materialName, null, FavoritesOnly);
+        if (version != Volatile.Read(ref _filterVersion))
+            return;
         
         filteredMaterialProfiles = ApplyProfileFilter(filteredMaterialProfiles);
 
@@ -334,6 +339,8 @@ public partial class MaterialProfileSelectionFilterVm :
         {
             var materialProfileCategoryMaps = await _materialProfileService.GetAllMaterialProfileCategoriesAsync();
             var subCategories = await CategorySelectionVm.GetSubCategoriesAsync(category);
+            if (version != Volatile.Read(ref _filterVersion))
+                return;
 
             // An inner join. A profile appears once per matching category mapping, so a profile
             // mapped to several sub-categories can appear more than once. Profiles with no mapping

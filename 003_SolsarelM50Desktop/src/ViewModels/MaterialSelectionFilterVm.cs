@@ -20,6 +20,7 @@ public partial class MaterialSelectionFilterVm : ViewModelBase, ISelectionViewMo
     private readonly IMaterialService _materialService;
     private readonly ILogger<MaterialSelectionFilterVm>? _logger;
     private readonly Lock _filterLock = new();
+    private int _filterVersion;
 
     public CategorySelectionVm CategorySelectionVm { get; set; }
     public CategoryNode? SelectedCategoryNode => CategorySelectionVm.SelectedCategoryNode;
@@ -158,7 +159,12 @@ public partial class MaterialSelectionFilterVm : ViewModelBase, ISelectionViewMo
             ? (string?)null
             : NameVm.Value;
 
+        var filterVersion = Interlocked.Increment(ref _filterVersion);
         var filteredMaterials = await _materialService.SearchMaterialsAsync(searchName, FavoritesOnly);
+        if (filterVersion != Volatile.Read(ref _filterVersion))
+        {
+            return;
+        }
 
         if (SelectedCategoryNode is null)
         {
@@ -175,9 +181,13 @@ public partial class MaterialSelectionFilterVm : ViewModelBase, ISelectionViewMo
         // Sub-categories of the selected node, used so materials filed under a child category
         // still match the parent.
         var selectedSubCategories = await CategorySelectionVm.GetSubCategoriesAsync(SelectedCategoryNode);
+        if (filterVersion != Volatile.Read(ref _filterVersion))
+        {
+            return;
+        }
 
-        // A material linked to several of the selected sub-categories matches once per link and so
-        // appears once per link in the grid.
+        // A material linked to several of the selected sub-categories matches once per link; repeats
+        // are dropped so it appears once in the grid.
         var results = filteredMaterials
             .Join(materialCategoryMaps,
                 m => m.Entity.Guid,
@@ -187,6 +197,7 @@ public partial class MaterialSelectionFilterVm : ViewModelBase, ISelectionViewMo
                 t => t.mc.CategoryGuid,
                 c => c.Guid,
                 (t, _) => CreateMaterialNode(t.m.Entity, SelectedCategoryNode, t.m.IsFavorite))
+            .DistinctBy(x => x.Material.Guid)
             .OrderBy(x => x.Material.Name);
 
         ClearAndAddMaterials(results);

@@ -68,15 +68,14 @@ namespace Solsarel.Domain.Bender
         public int Compare(SpringBackEntry? x, SpringBackEntry? y)
         {
 
+            if (ReferenceEquals(x, y))
+                return 0;
             if (x is null)
                 return -1;
             if (y is null)
                 return 1;
 
-            if (x.BendAngle < y.BendAngle)
-                return -1;
-
-            return 1;
+            return x.BendAngle.CompareTo(y.BendAngle);
         }
     } //class
 

@@ -20,7 +20,8 @@ public class EntityCsvContractService : IEntityCsvContractService
         HasHeaderRecord = true,
         MissingFieldFound = null,
         IgnoreBlankLines = true,
-        TrimOptions = TrimOptions.Trim
+        TrimOptions = TrimOptions.Trim,
+        PrepareHeaderForMatch = args => args.Header.ToLowerInvariant()
     };
 
     /// <summary>

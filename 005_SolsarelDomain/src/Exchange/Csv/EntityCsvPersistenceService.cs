@@ -375,8 +375,8 @@ public class EntityCsvPersistenceService : IEntityCsvPersistenceService
     }
 
     /// <summary>
-    /// Recomputed from the two snapshots rather than read from the plan. A case-insensitive
-    /// difference in the natural-key string keeps the local key columns during the update.
+    /// Read from the plan's field diffs. When no natural-key column is offered as a change, the
+    /// local key columns are kept during the update.
     /// </summary>
     private static bool PreserveNkFromDiffs(EntityKind kind, ImportRowDecision row)
     {
@@ -384,7 +384,8 @@ public class EntityCsvPersistenceService : IEntityCsvPersistenceService
         {
             return false;
         }
-        return !string.Equals(row.IncomingSnapshot.NaturalKey.Key, row.TargetSnapshot.NaturalKey.Key, StringComparison.OrdinalIgnoreCase);
+        var nkComponents = row.IncomingSnapshot.NaturalKey.Components;
+        return !row.FieldDiffs.Any(d => nkComponents.ContainsKey(d.ColumnName));
     }
 
     /// <summary>

@@ -1,12 +1,13 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 
 namespace Solsarel.Domain.MaterialProfiles;
 
 public static class ProfileCodeHelpers
 {
     /// <summary>
-    /// The suffix match ignores case, but the number is parsed with the current culture, so a
-    /// comma-decimal culture can misread "1.5W".
+    /// The suffix match ignores case, and the number is parsed with the invariant culture, so
+    /// "1.5W" reads the same under any current culture.
     /// </summary>
     public static (bool, double) ParseEncodedDouble(string encodedValue, string suffix)
     {
@@ -14,7 +15,7 @@ public static class ProfileCodeHelpers
             return (false, 0);
 
         //try to parse the value while stripping off the suffix - 'W', 'H', 'OD' etc...
-        if (!double.TryParse(encodedValue.AsSpan()[..^suffix.Length], out var value))
+        if (!double.TryParse(encodedValue.AsSpan()[..^suffix.Length], NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
             return (false, 0);
 
         return (true, value);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Solsarel.Core.Extensions;
 
 namespace Solsarel.Domain.MaterialProfiles;
@@ -87,18 +88,18 @@ public class RectangularProfile : IProfile
     {
         // Width and height are always written, even when zero; the optional parts follow in T,
         // OCR, ICR order.
-        var result = $"{ProfileTypeCode}_{ProfileLengthUnitAbbreviation}_{Width.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat)}W" +
-                     $"_{Height.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat)}H";
+        var result = $"{ProfileTypeCode}_{ProfileLengthUnitAbbreviation}_{Width.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat, CultureInfo.InvariantCulture)}W" +
+                     $"_{Height.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat, CultureInfo.InvariantCulture)}H";
 
         // Zero or negative values are left out, so a parse of the output leaves these at 0.
         if (!WallThickness.FuzzyEquals(0) && WallThickness > 0)
-            result += "_" + WallThickness.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat) + "T";
+            result += "_" + WallThickness.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat, CultureInfo.InvariantCulture) + "T";
 
         if (!OuterCornerRadius.FuzzyEquals(0) && OuterCornerRadius > 0)
-            result += "_" + OuterCornerRadius.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat) + "OCR";
+            result += "_" + OuterCornerRadius.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat, CultureInfo.InvariantCulture) + "OCR";
 
         if (!InnerCornerRadius.FuzzyEquals(0) && InnerCornerRadius > 0)
-            result += "_" + InnerCornerRadius.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat) + "ICR";
+            result += "_" + InnerCornerRadius.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat, CultureInfo.InvariantCulture) + "ICR";
 
         return result;
     }

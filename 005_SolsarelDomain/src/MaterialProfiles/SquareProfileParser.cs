@@ -37,7 +37,10 @@ public class SquareProfileParser : IProfileParser
             result.Width = width;
 
         if (length < 4)
+        {
+            result.Height = result.Width;
             return result;
+        }
 
         var (resultParseHeight, height) = ProfileCodeHelpers.ParseEncodedDouble(profileValues[3], "H");
 

@@ -197,6 +197,8 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
             // CalibratePot is written before auto polling starts. The value 1023 is sent as given.
             // The 002 object dictionary has no CalibratePot object, so this write is left out:
             // await AssignObjectValue(Cs9010ObjectIndex.CalibratePot, 1023u);
+            if (!IsActive)
+                return;
             M50Service.StartAutoPoll();
         }
         finally

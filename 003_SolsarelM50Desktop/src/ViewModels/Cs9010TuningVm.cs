@@ -595,7 +595,8 @@ public partial class Cs9010TuningVm : ViewModelBase
             LogEntries = Cs9010TraceLogEntry.ParseEntriesFromFile(data);
         }
 
-        _m50Service.StartAutoPoll();
+        if (IsActive)
+            _m50Service.StartAutoPoll();
         Message = message;
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Solsarel.Core.Extensions;
@@ -158,7 +159,7 @@ namespace Solsarel.M50.Desktop.ViewModels
 
             if (RectangularProfile.Width > 0)
             {
-                sb += "_" + RectangularProfile.Width.ToString("0.0#####") + "W";
+                sb += "_" + RectangularProfile.Width.ToString("0.0#####", CultureInfo.InvariantCulture) + "W";
             }
             else
             {
@@ -170,7 +171,7 @@ namespace Solsarel.M50.Desktop.ViewModels
             {
                 if (RectangularProfile.Height > 0)
                 {
-                    sb += "_" + RectangularProfile.Height.ToString("0.0#####") + "H";
+                    sb += "_" + RectangularProfile.Height.ToString("0.0#####", CultureInfo.InvariantCulture) + "H";
                 }
                 else
                 {
@@ -180,7 +181,7 @@ namespace Solsarel.M50.Desktop.ViewModels
 
             if (RectangularProfile.WallThickness > 0)
             {
-                sb += "_" + RectangularProfile.WallThickness.ToString("0.0#####") + "T";
+                sb += "_" + RectangularProfile.WallThickness.ToString("0.0#####", CultureInfo.InvariantCulture) + "T";
             }
             else
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Solsarel.Core.Extensions;
@@ -154,7 +155,7 @@ namespace Solsarel.M50.Desktop.ViewModels
 
             if (RoundProfile.OutsideDiameter > 0)
             {
-                sb += "_" + RoundProfile.OutsideDiameter.ToString("0.0#####") + "OD";
+                sb += "_" + RoundProfile.OutsideDiameter.ToString("0.0#####", CultureInfo.InvariantCulture) + "OD";
             }
             else
             {
@@ -163,7 +164,7 @@ namespace Solsarel.M50.Desktop.ViewModels
             
             if (RoundProfile.WallThickness > 0)
             {
-                sb += "_" + RoundProfile.WallThickness.ToString("0.0#####") + "T";
+                sb += "_" + RoundProfile.WallThickness.ToString("0.0#####", CultureInfo.InvariantCulture) + "T";
             }
             else
             {

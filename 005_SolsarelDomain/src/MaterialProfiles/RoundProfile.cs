@@ -1,3 +1,4 @@
+using System.Globalization;
 using Solsarel.Core.Extensions;
 
 namespace Solsarel.Domain.MaterialProfiles;
@@ -47,11 +48,11 @@ public class RoundProfile : IProfile
     public string GetEncodedProfile()
     {
         // No length check is done here; RoundProfileParser reads the wall only from index 3.
-        var result = $"{ProfileTypeCode}_{ProfileLengthUnitAbbreviation}_{OutsideDiameter.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat)}OD";
+        var result = $"{ProfileTypeCode}_{ProfileLengthUnitAbbreviation}_{OutsideDiameter.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat, CultureInfo.InvariantCulture)}OD";
 
         // A zero or negative wall is left out, giving for example "R_IN_2.0OD".
         if (!WallThickness.FuzzyEquals(0) && WallThickness > 0)
-            result += "_" + WallThickness.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat) + "T";
+            result += "_" + WallThickness.ToString(ProfileCodeDefaults.ProfileCodeLengthFormat, CultureInfo.InvariantCulture) + "T";
 
         return result;
     }

@@ -457,10 +457,12 @@ public partial class App : Application
             2048);
 
         // Use the simulator in debug modes, or when the configured port does not exist outside the designer.
-        if (_debugFirmwareMode || _debugAppUpdatesMode || (!File.Exists(serialConfig.PortName) && !Avalonia.Controls.Design.IsDesignMode))
+        if (_debugFirmwareMode || _debugAppUpdatesMode || (!File.Exists(serialConfig.PortName)
+                && !SerialPort.GetPortNames().Contains(serialConfig.PortName, StringComparer.OrdinalIgnoreCase)
+                && !Avalonia.Controls.Design.IsDesignMode))
         {
-            // On Windows a port name like COM3 is not a file, so File.Exists is false there and
-            // the simulator is picked unless running in the designer.
+            // On Windows a port name like COM3 is not a file, so it is looked up among the
+            // available serial port names as well.
             _endpoint = new SimulatedPacketEndpoint(packetSerializer)
             {
                 SimulateFirmwareUpdateFailure = _debugSimulateFirmwareFailure

@@ -152,6 +152,8 @@ public partial class TubeBendsVm : ViewModelBase
         adjustDialog.StartingSpringAngle = _tubeController.ActiveState.SpringAngle;
         adjustDialog.AdjustedSpringAngle = _tubeController.ActiveState.SpringAngle;
 
+        var bendNumber = _tubeController.ActiveState.Bend.BendNumber;
+
         await _dialogService.ShowDialogAsync(adjustDialog);
 
         // Any other result applies no override, but RebuildStateParameters still runs afterwards.
@@ -161,7 +163,7 @@ public partial class TubeBendsVm : ViewModelBase
             TubeControllerBendCommandArgs<double?> args =
                 new ()
                 {
-                    BendNumber = _tubeController.ActiveState.Bend.BendNumber,
+                    BendNumber = bendNumber,
                     Argument = adjustDialog.AdjustedSpringAngle
                 };
 

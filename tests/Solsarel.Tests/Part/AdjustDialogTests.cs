@@ -16,8 +16,10 @@ namespace Solsarel.Tests.Part;
 
 public class AdjustDialogTests
 {
-    [AvaloniaFact]
-    public async Task Springback_adjusted_from_the_measured_angle_in_the_Adjust_dialog_reaches_the_bend()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Springback_adjusted_from_the_measured_angle_in_the_Adjust_dialog_reaches_the_bend(bool bendMovesOnWhileOpen)
     {
         using var part = await PartFixture.StartAsync();
         using var db = new DataFixture();
@@ -54,18 +56,20 @@ public class AdjustDialogTests
         var bends = part.NewBendsVm(controller, dialogs,
             new TubeBendSelectVm(new ApplicationSettings(), part.BendProgramController, controller, part.Drive),
             new Factory<AdjustDialogVm>(() => new AdjustDialogVm(dieSets, new CalculatorParser(), formatter, new VirtualKeyboardVm())));
-        dialogs.OnDialog = dialog =>
+        dialogs.OnDialog = async dialog =>
         {
             // The first bend came out at 88: the springback grows by the 2 degrees it fell short.
             var adjust = (AdjustDialogVm)dialog;
             adjust.MeasuredBendAngleVm.Value = "88";
             adjust.AdjustBendCommand.Execute(null);
-            return Task.CompletedTask;
+            // The part moves on to bend 2 while the dialog is open; the correction still belongs to bend 1.
+            if (bendMovesOnWhileOpen)
+                await controller.SelectNextBend();
         };
 
         await bends.AdjustCommand.ExecuteAsync(null);
 
         Assert.Equal([4.0, null], controller.ActiveState.Tube!.Bends.Select(b => b.OverrideSpringBackAngleDegrees));
-        Assert.Equal(94, controller.ActiveState.TargetAngle);
+        Assert.Equal(bendMovesOnWhileOpen ? 92 : 94, controller.ActiveState.TargetAngle);
     }
 }

@@ -272,9 +272,9 @@ public class PumpSettingsVm : SettingsBaseVm
     /// </summary>
     private (bool IsValid, uint DelayMs) ParseAndVerifyDelayMs(string title, string value, uint min, uint max, int parsedConversionToMs)
     {
-        string Format(uint ms)
+        string Format(double ms)
         {
-            return parsedConversionToMs == 1 ? ms.ToString() : GetSecondStringFromMs(ms);
+            return parsedConversionToMs == 1 ? ms.ToString() : (ms * 0.001).ToString("F3");
         }
         
         var valueParseSuccess = _stringValueParser!.TryParseDouble(value, out var parsedValue);
@@ -284,21 +284,21 @@ public class PumpSettingsVm : SettingsBaseVm
             return (false, 0);
         }
 
-        var parsedRoundedUint = (uint)Math.Round(parsedConversionToMs * parsedValue);
+        var parsedRoundedMs = Math.Round(parsedConversionToMs * parsedValue);
         var secondOrMs = parsedConversionToMs == 1 ? "ms" : "s";
-        if (parsedRoundedUint > max)
+        if (parsedRoundedMs > max)
         {
-            Message = $"Error: {title} value {Format(parsedRoundedUint)} {secondOrMs} is greater than max {Format(max)} {secondOrMs}";
+            Message = $"Error: {title} value {Format(parsedRoundedMs)} {secondOrMs} is greater than max {Format(max)} {secondOrMs}";
             return (false, 0);
         }
 
-        if (parsedRoundedUint < min)
+        if (parsedRoundedMs < min)
         {
-            Message = $"Error: {title} value {Format(parsedRoundedUint)} {secondOrMs} is less than min {Format(min)} {secondOrMs}";
+            Message = $"Error: {title} value {Format(parsedRoundedMs)} {secondOrMs} is less than min {Format(min)} {secondOrMs}";
             return (false, 0);
         }
         
-        return (true, parsedRoundedUint);
+        return (true, (uint)parsedRoundedMs);
     }
 
     private async Task<int> AssignObjectValueMs(Cs9010ObjectIndex index, uint value)

@@ -77,6 +77,12 @@ public sealed class SettingsTests : IDisposable
         var (response, value) = await service.TryReadObjectAsync(Cs9010ObjectIndex.MotorOnDelay);
         Assert.Equal(0, response);
         Assert.Equal(2500u, value);
+
+        // A negative delay is refused with the range message; the saved delay stays.
+        vm.MotorOnDelayVm.Value = "-1";
+        await WaitUntilAsync(() => vm.Message.StartsWith("Error"));
+        Assert.Equal("Error: Motor On Delay value -1.000 s is less than min 0.000 s", vm.Message);
+        Assert.Equal(2500u, settings.Get<PumpSettings>().MotorOnDelay);
     }
 
     [Fact]

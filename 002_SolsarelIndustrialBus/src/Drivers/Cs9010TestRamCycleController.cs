@@ -61,7 +61,7 @@ namespace Solsarel.Industrial.Bus.Drivers
 				return false;
 			}
 			_cs9010Service.StartAutoPoll();
-			await _cs9010Service.TryWriteRamTestExtendRetract(false, true);
+			await _cs9010Service.TryWriteRamTestExtendRetract(true, false);
 
 			CycleState = Cs9010TestRamCycleState.Loading;
 			CycleCount = 0;
@@ -113,7 +113,7 @@ namespace Solsarel.Industrial.Bus.Drivers
 				{
 					// Reset the start time so the next cycle's Loading phase is timed from now.
 					_cycleStartTime = DateTime.Now;
-					await _cs9010Service.TryWriteRamTestExtendRetract(false, true);
+					await _cs9010Service.TryWriteRamTestExtendRetract(true, false);
 					CycleState = Cs9010TestRamCycleState.Loading;
 				}
 				else

@@ -8,6 +8,7 @@ using Solsarel.Industrial.Bus.Drivers;
 using Microsoft.Extensions.Logging;
 using System.Timers;
 using System.Threading;
+using Avalonia.Threading;
 
 namespace Solsarel.M50.Desktop.ViewModels;
 
@@ -45,9 +46,13 @@ public partial class CommunicationDiagnosticsVm : ViewModelBase
     private void StatisticsTimerOnElapsed(object? sender, ElapsedEventArgs e)
     {
         // Runs on a thread-pool thread once a second; the rate is the received count minus the
-        // count saved at the previous tick.
-        RxPacketsPerSecond = RxPacketCount - _rxPacketCountStats;
-        _rxPacketCountStats = RxPacketCount;
+        // count saved at the previous tick. The update is posted to the UI thread, where the count
+        // itself changes.
+        Dispatcher.UIThread.Post(() =>
+        {
+            RxPacketsPerSecond = RxPacketCount - _rxPacketCountStats;
+            _rxPacketCountStats = RxPacketCount;
+        });
     }
 
     public override async Task OnDeactivatedAsync()

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -372,7 +373,16 @@ public partial class AboutVm : ViewModelBase
         if (string.IsNullOrWhiteSpace(removableDrivePath))
             return;
         
-        _fileService.EjectRemovableDrive(removableDrivePath);
+        try
+        {
+            _fileService.EjectRemovableDrive(removableDrivePath);
+        }
+        catch (Exception ex)
+            when (ex is IOException || ex is UnauthorizedAccessException || ex is Win32Exception)
+        {
+            await _dialogService.ShowMessage("Eject failed", _fileService.Problem(ex), "Okay", "Cancel", false);
+            return;
+        }
 
         await _dialogService.ShowMessage("Device ejected", "Removable drive ejected successfully.", "Okay", "Cancel", false);
 

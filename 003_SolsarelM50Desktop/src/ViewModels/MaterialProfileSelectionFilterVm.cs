@@ -342,15 +342,15 @@ public partial class MaterialProfileSelectionFilterVm :
             if (version != Volatile.Read(ref _filterVersion))
                 return;
 
-            // An inner join. A profile appears once per matching category mapping, so a profile
-            // mapped to several sub-categories can appear more than once. Profiles with no mapping
-            // are left out.
+            // An inner join. A profile matches once per matching category mapping, so a profile
+            // mapped to several sub-categories matches more than once; repeats are dropped.
+            // Profiles with no mapping are left out.
             var materialProfileNodes = from m in filteredMaterialProfiles
                 join mc in materialProfileCategoryMaps on m.Entity.Guid equals mc.MaterialProfileGuid
                 join c in subCategories on mc.CategoryGuid equals c.Guid
                 select CreateMaterialProfileNode(m.Entity, category, m.IsFavorite);
 
-            ClearAndAddMaterialProfiles(materialProfileNodes.OrderBy(x => x.MaterialProfile.FullDescription));
+            ClearAndAddMaterialProfiles(materialProfileNodes.DistinctBy(x => x.MaterialProfile.Guid).OrderBy(x => x.MaterialProfile.FullDescription));
 
             if (selectedMaterialProfileSaved != null)
             {

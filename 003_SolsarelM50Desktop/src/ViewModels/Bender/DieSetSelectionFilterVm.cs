@@ -29,6 +29,7 @@ public partial class DieSetSelectionFilterVm : ViewModelBase, ISelectionViewMode
     private readonly ILogger<DieSetSelectionFilterVm>? _logger;
     private readonly Lock _filterLock = new();
     private bool _blockCollectionUpdates;
+    private int _filterVersion;
 
     [ObservableProperty] private DieSetEntityNode? _selectedDieSet;
 
@@ -132,7 +133,12 @@ public partial class DieSetSelectionFilterVm : ViewModelBase, ISelectionViewMode
     {
         var selectedSaved = SelectedDieSet?.DieSet;
         var partNumber = !string.IsNullOrWhiteSpace(PartNumberVm.Value) ? PartNumberVm.Value : null;
+        var filterVersion = Interlocked.Increment(ref _filterVersion);
         var dieSets = await _dieSetService.SearchDieSetsAsync(partNumber, null, null, null, FavoriteOnly);
+        if (filterVersion != Volatile.Read(ref _filterVersion))
+        {
+            return;
+        }
 
         // The profile editor gives a SQL LIKE pattern ('%' any run, '_' one character); it is
         // matched here against each die set's encoded profile.

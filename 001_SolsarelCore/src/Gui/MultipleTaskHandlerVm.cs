@@ -50,6 +50,7 @@ namespace Solsarel.Core.Gui
                     .DisposeMany()
                     .Subscribe()
                     .DisposeWith(disposables);
+                this.RaisePropertyChanged(nameof(Tasks));
             });
         }
     }

@@ -87,6 +87,7 @@ namespace Solsarel.Core.Gui
                         SelectedValue = x.Sender.ValueObject;
                     })
                     .DisposeWith(disposables);
+                this.RaisePropertyChanged(nameof(Buttons));
 
                 // This sync runs the other way: setting SelectedValue in code turns on the
                 // matching button, and the handler above then clears the rest.

@@ -44,6 +44,7 @@ namespace Solsarel.Core.Gui.Tabs
 					Bind(out tabVmsRo_).
 					Subscribe().
 					DisposeWith(disposables);
+				this.RaisePropertyChanged(nameof(TabVmsCollection));
 			});
 		}
 

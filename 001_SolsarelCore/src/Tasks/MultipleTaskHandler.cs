@@ -39,11 +39,12 @@ namespace Solsarel.Core.Tasks
                     // Owner is matched by reference, name by string value.
                     var existing = innerlist.FirstOrDefault((x) => (x.TaskOwner == command.TaskOwner) && (x.TaskName == command.TaskName));
 
-                    // A new pair is added even when RemoveTask is set, so a remove for an unknown
-                    // task leaves an entry behind.
+                    // A new pair is added only when RemoveTask is not set, so a remove for an
+                    // unknown task leaves nothing behind.
                     if (null == existing)
                     {
-                        innerlist.Add(command);
+                        if (!command.RemoveTask)
+                        { innerlist.Add(command); }
                     }
                     else
                     {

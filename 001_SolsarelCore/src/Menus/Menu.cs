@@ -85,7 +85,9 @@ namespace Solsarel.Core.Menus
         /// </summary>
         private SourceList<MenuGroup> groups_ = new SourceList<MenuGroup>();
 
-        public IObservableList<MenuGroup> Groups => groups_.AsObservableList();
+        private IObservableList<MenuGroup> groupsRo_;
+
+        public IObservableList<MenuGroup> Groups => groupsRo_ ?? (groupsRo_ = groups_.AsObservableList());
 
         public void AddMenuGroup(MenuGroup group)
         {

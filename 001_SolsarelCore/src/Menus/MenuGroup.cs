@@ -59,7 +59,9 @@ namespace Solsarel.Core.Menus
             set => this.RaiseAndSetIfChanged(ref tooltipDetails_, value);
         }
 
-        public IObservableList<IMenuEntry> GroupEntries => groupEntryList_.AsObservableList();
+        private IObservableList<IMenuEntry> groupEntries_;
+
+        public IObservableList<IMenuEntry> GroupEntries => groupEntries_ ?? (groupEntries_ = groupEntryList_.AsObservableList());
         public string GroupName { get; }
 
         /// <summary>

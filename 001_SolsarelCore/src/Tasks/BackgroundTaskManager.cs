@@ -23,7 +23,9 @@ namespace Solsarel.Core.Tasks
 
         public IObservable<bool> EnabledObs => Observable.Return(true);
         public bool Enabled => true;
-        public IObservableList<BackgroundTask> ActiveTasks => activeTasks_.AsObservableList();
+        private IObservableList<BackgroundTask> activeTasksRo_;
+
+        public IObservableList<BackgroundTask> ActiveTasks => activeTasksRo_ ?? (activeTasksRo_ = activeTasks_.AsObservableList());
 
         #endregion Properties
 

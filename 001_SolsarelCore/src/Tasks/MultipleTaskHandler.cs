@@ -22,7 +22,9 @@ namespace Solsarel.Core.Tasks
 
         public IObservable<bool> EnabledObs => Observable.Return(true);
         public bool Enabled => true;
-        public IObservableList<TaskCommand> TaskList => taskList_.AsObservableList();
+        private IObservableList<TaskCommand> taskListRo_;
+
+        public IObservableList<TaskCommand> TaskList => taskListRo_ ?? (taskListRo_ = taskList_.AsObservableList());
 
         #endregion Properties
 

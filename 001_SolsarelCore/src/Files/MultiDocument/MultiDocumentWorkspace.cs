@@ -38,7 +38,9 @@ namespace Solsarel.Core.Files.MultiDocument
             set => this.RaiseAndSetIfChanged(ref title_, value);
         }
 
-        public IObservableList<T> Documents => documentsList_.AsObservableList();
+        private IObservableList<T> documents_;
+
+        public IObservableList<T> Documents => documents_ ?? (documents_ = documentsList_.AsObservableList());
 
         public T ActiveDocument
         {

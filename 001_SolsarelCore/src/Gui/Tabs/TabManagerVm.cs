@@ -23,7 +23,9 @@ namespace Solsarel.Core.Gui.Tabs
 			set { this.RaiseAndSetIfChanged(ref activeTabVm_, value); }
 		}
 
-		public IObservableList<TabVm> TabVms => tabVms_.AsObservableList();
+		private IObservableList<TabVm> tabVmsList_;
+
+		public IObservableList<TabVm> TabVms => tabVmsList_ ?? (tabVmsList_ = tabVms_.AsObservableList());
 
 		public ReadOnlyObservableCollection<TabVm> TabVmsCollection => tabVmsRo_;
 

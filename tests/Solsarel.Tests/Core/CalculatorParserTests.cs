@@ -9,6 +9,10 @@ public class CalculatorParserTests
     {
         Assert.True(new CalculatorParser().TryParseDouble("1 1/2 + 2 1/4", out var value));
         Assert.Equal(3.75, value, 9);
+
+        // The mixed number is one operand for the operator after it.
+        Assert.True(new CalculatorParser().TryParseDouble("2 1/2 * 2", out value));
+        Assert.Equal(5, value, 9);
     }
 
     [Theory]
@@ -17,5 +21,11 @@ public class CalculatorParserTests
     public void RejectsMalformedInput(string input)
     {
         Assert.False(new CalculatorParser().TryParseDouble(input, out _));
+    }
+
+    [Fact]
+    public void RejectsAnIntegerOutsideTheIntRange()
+    {
+        Assert.False(new CalculatorParser().TryParseInt("3000000000", out _));
     }
 }

@@ -55,6 +55,22 @@ public class CsvExchangeTests
     }
 
     [Fact]
+    public async Task Part_number_changed_under_lower_case_headers_is_previewed_and_applied()
+    {
+        using var db = new DataFixture();
+        db.Repository<DieSet>().Insert(DieSetData.SampleData.Select(d => d.GetDeepCopy()));
+        var service = CreateService(db);
+        var lines = (await service.ExportCsvAsync(EntityKind.DieSet)).TrimEnd().Split('\n').ToList();
+        lines[0] = lines[0].ToLowerInvariant();
+
+        var plan = (await service.PlanImportAsync(EntityKind.DieSet, string.Join("\n", lines).Replace("4444-ABC123", "4444-NEW"), "dies.csv")).Plan!;
+
+        Assert.Contains(Assert.Single(plan.Rows).FieldDiffs, d => d.ColumnName == "PartNumber");
+        await service.ApplyImportAsync(plan);
+        Assert.Contains(db.Repository<DieSet>().GetAll(), d => d.PartNumber == "4444-NEW");
+    }
+
+    [Fact]
     public async Task Reimport_with_numbers_written_differently_matches_the_local_die_sets()
     {
         using var db = new DataFixture();

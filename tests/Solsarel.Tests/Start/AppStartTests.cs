@@ -97,6 +97,21 @@ public class AppStartTests
         }
     }
 
+    // A part made in Part > Browse, its name typed in the entry dialog.
+    private static async Task<Tube> MakePartAsync(Started started, string name)
+    {
+        await started.Services.GetRequiredService<IUrlNavigationService>().NavigateToUrl("part/tube-select");
+        var browse = (TubeSelectVm)started.Services.GetRequiredService<WorkspaceService>().Workspaces.First(w => w.Id == "part")
+            .NavigationService!.ActiveTarget.ViewModel!;
+        var making = browse.NewFileCommand.ExecuteAsync(null);
+        var shell = started.Shell;
+        await WaitUntil(() => shell.ActiveDialogVm is SingleVirtualKeyboardEntryDialogVm, "the part's name is asked");
+        ((SingleVirtualKeyboardEntryDialogVm)shell.ActiveDialogVm!).EntryText = name;
+        ((SingleVirtualKeyboardEntryDialogVm)shell.ActiveDialogVm!).OkaySelectedCommand.Execute(null);
+        await making;
+        return started.Services.GetRequiredService<TubeController>().ActiveState.Tube!;
+    }
+
     private static void FreshDataFolder()
     {
         // An earlier start in this process left pooled connections to its database file; a new file
@@ -146,19 +161,9 @@ public class AppStartTests
             await WaitUntil(() => drive.ConnectionState == Cs9010ConnectionState.Ready, "the first start is done");
             // A setting changed in memory only: the shutdown's save is what writes it.
             first.Services.GetRequiredService<ApplicationSettings>().Get<UserConfig>().LengthDecimalPlaces = 1;
-            // A part made in Part > Browse (its name typed in the entry dialog), then its Bends page.
-            var navigation = first.Services.GetRequiredService<IUrlNavigationService>();
-            await navigation.NavigateToUrl("part/tube-select");
-            var browse = (TubeSelectVm)first.Services.GetRequiredService<WorkspaceService>().Workspaces.First(w => w.Id == "part")
-                .NavigationService!.ActiveTarget.ViewModel!;
-            var making = browse.NewFileCommand.ExecuteAsync(null);
-            var shell = first.Shell;
-            await WaitUntil(() => shell.ActiveDialogVm is SingleVirtualKeyboardEntryDialogVm, "the part's name is asked");
-            ((SingleVirtualKeyboardEntryDialogVm)shell.ActiveDialogVm!).EntryText = "Bracket";
-            ((SingleVirtualKeyboardEntryDialogVm)shell.ActiveDialogVm!).OkaySelectedCommand.Execute(null);
-            await making;
-            partPath = first.Services.GetRequiredService<TubeController>().ActiveState.Tube!.FileInfo!.FullName;
-            await navigation.NavigateToUrl("part/tube-bends");
+            // A part made in Part > Browse, then its Bends page.
+            partPath = (await MakePartAsync(first, "Bracket")).FileInfo!.FullName;
+            await first.Services.GetRequiredService<IUrlNavigationService>().NavigateToUrl("part/tube-bends");
         }
         finally
         {
@@ -179,6 +184,22 @@ public class AppStartTests
         {
             await ExitAsync(second);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Exit_ends_the_program_also_when_the_open_part_cannot_be_saved()
+    {
+        FreshDataFolder();
+        var started = Start();
+        var drive = started.Services.GetRequiredService<Cs9010Service>();
+        await WaitUntil(() => drive.ConnectionState == Cs9010ConnectionState.Ready, "the start is done");
+        var tube = await MakePartAsync(started, "Bracket");
+        tube.Description = "changed";
+        // A folder now stands where the part's file was, so the shutdown's save of the part throws.
+        File.Delete(tube.FileInfo!.FullName);
+        Directory.CreateDirectory(tube.FileInfo.FullName);
+
+        await ExitAsync(started);
     }
 
     [AvaloniaFact]

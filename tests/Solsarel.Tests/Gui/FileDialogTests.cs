@@ -1,5 +1,3 @@
-// Parked until Solsarel.Core.Files.FileBrowserNode exists (the file dialog files of 004 are parked
-// for it too): unpark them and drop this #if.
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;

@@ -53,7 +53,7 @@ public class LibraryViewsTests
     [InlineData(typeof(DataExchangeVm))]
     // A dialog whose view has no compiled bindings, so only this run checks its names.
     [InlineData(typeof(DieSetEditDialogVm))]
-    // Views brought in from the parked list, which nothing opens; StockSelectionDialogView's bindings are not compiled.
+    // Views that nothing in the program opens; StockSelectionDialogView's bindings are not compiled.
     [InlineData(typeof(DataBackupVm))]
     [InlineData(typeof(SerialConfigVm))]
     [InlineData(typeof(StockSelectionDialogVm))]

@@ -69,7 +69,7 @@ public partial class UserConfigVm : ViewModelBase
     public string[] CylinderOptions { get; private set; } = [];
 
     /// <summary>
-    /// The names App's start-up navigation understands (App.3.axaml.cs).
+    /// The names App's start-up navigation understands (App.Startup.cs).
     /// </summary>
     public string[] StartupNavigationOptions { get; } = ["Last", "Part", "Single Bend"];
 

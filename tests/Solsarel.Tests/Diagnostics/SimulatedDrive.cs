@@ -5,7 +5,7 @@ using Solsarel.Industrial.Bus.Serial;
 namespace Solsarel.Tests.Diagnostics;
 
 /// <summary>
-/// The drive service on the program's simulator, wired as App.2.axaml.cs does, with packet capture
+/// The drive service on the program's simulator, wired as App.Services.cs does, with packet capture
 /// subscribed.
 /// </summary>
 public sealed class SimulatedDrive

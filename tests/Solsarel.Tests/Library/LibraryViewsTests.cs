@@ -42,8 +42,8 @@ public class LibraryViewsTests
     }
 
     /// <summary>
-    /// The Library workspace's tabs (App.2.cs CreateTechDataWorkspace) and a dialog: each view model comes from a
-    /// container wired as App.cs does it, and the ViewLocator gives it the view registered for it.
+    /// The Library workspace's tabs (App.Workspaces.cs CreateTechDataWorkspace) and a dialog: each view model comes from a
+    /// container wired as App.DataAndUi.cs does it, and the ViewLocator gives it the view registered for it.
     /// </summary>
     [AvaloniaTheory]
     [InlineData(typeof(DieSetManagementVm))]

@@ -133,7 +133,7 @@ public class AppStartTests
             Assert.Equal(Avalonia.Controls.WindowState.FullScreen, windowVm.WindowState);
             var shell = Assert.IsType<SingleWindowApplicationMainWindowVm>(windowVm.SingleWindowApplicationMainWindowVm);
 
-            // The 16 main-grid slots in App.cs's order: work, manage, seven dormant, system.
+            // The 16 main-grid slots in App.DataAndUi.cs's order: work, manage, seven dormant, system.
             Assert.Equal(
                 ["single", "part", "library", "calculator", "clock", "", "", "", "", "", "", "", "settings", "diagnostics", "elabels", "shutdown"],
                 started.Services.GetRequiredService<WorkspaceService>().Workspaces.Select(w => w.Id));

@@ -289,7 +289,7 @@ public partial class AboutVm : ViewModelBase
             return;
         }
 
-        // The update server's description (001 UpdateDescription) names one application package and
+        // The update server's description (Solsarel.Core UpdateDescription) names one application package and
         // has no component list, so the application branch is the only one; system updates are planned
         // apart (IUpdateManager.PlanSystemUpdateAsync). The found update goes to the update dialog, as
         // App's start-up check does.

@@ -195,7 +195,7 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
         {
             await SyncDeviceWithSettingsAsync();
             // CalibratePot is written before auto polling starts. The value 1023 is sent as given.
-            // The 002 object dictionary has no CalibratePot object, so this write is left out:
+            // The Solsarel.Industrial.Bus object dictionary has no CalibratePot object, so this write is left out:
             // await AssignObjectValue(Cs9010ObjectIndex.CalibratePot, 1023u);
             if (!IsActive)
                 return;

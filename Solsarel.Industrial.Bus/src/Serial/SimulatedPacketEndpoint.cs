@@ -3,6 +3,7 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO.Hashing;
 using System.Threading.Tasks;
+using Solsarel.Industrial.Bus.Drivers;
 
 namespace Solsarel.Industrial.Bus.Serial;
 
@@ -16,28 +17,26 @@ namespace Solsarel.Industrial.Bus.Serial;
 /// </summary>
 public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
 {
-    private const byte ObjectReadCommand = 0x10;
-    private const byte ObjectWriteCommand = 0x11;
-    private const byte ProcessDataCommand = 0x20;
-    private const byte ImageOpenCommand = 0xA1;
-    private const byte ImageWriteCommand = 0xA2;
-    private const byte FileReadCommand = 0xA3;
-    private const byte ImageCloseCommand = 0xA4;
-    private const byte ImageReadCommand = 0xA5;
-    private const byte NodeResetCommand = 0xEE;
-    private const byte CommunicationTestCommand = 0xFF;
-
-    private const byte ControlWordIndex = 0x65;
-    private const byte StorageStatusIndex = 0xFC;
-    private const byte FirmwareVersionIndex = 0xFF;
-    private const byte ProcessDataMaskIndex = 0x66;
+    private const byte ObjectReadCommand = (byte)CakeMessageType.ReadObject;
+    private const byte ObjectWriteCommand = (byte)CakeMessageType.WriteObject;
+    private const byte ProcessDataCommand = (byte)CakeMessageType.ReadProcessData;
+    private const byte FileOpenCommand = (byte)CakeMessageType.FileOpen;
+    private const byte FileWriteCommand = (byte)CakeMessageType.FileWrite;
+    private const byte FileReadCommand = (byte)CakeMessageType.FileRead;
+    private const byte FileCloseCommand = (byte)CakeMessageType.FileClose;
+    private const byte FileCrcCommand = (byte)CakeMessageType.FileCrc;
+    private const byte ChangeStateCommand = (byte)CakeMessageType.ChangeState;
+    private const byte CommunicationTestCommand = (byte)CakeMessageType.ComTest;
 
     /// <summary>
     /// Objects carried by process data, in the order of their mask bits (bit 0 first): spindle
     /// position, PWM duty, inputs, outputs, current, temperature, input power, encoder power,
     /// encoder sensor position, encoder calibration offset.
     /// </summary>
-    private static readonly byte[] ProcessDataObjects = [0x20, 0x2A, 0x3C, 0x46, 0x47, 0x49, 0x51, 0x50, 0x23, 0x1F];
+    private static readonly Cs9010ObjectIndex[] ProcessDataObjects = [Cs9010ObjectIndex.SpindlePosition, Cs9010ObjectIndex.PwmDutyCount,
+        Cs9010ObjectIndex.Inputs, Cs9010ObjectIndex.Outputs, Cs9010ObjectIndex.OutputCurrent, Cs9010ObjectIndex.OutputTemperature,
+        Cs9010ObjectIndex.InputPowerStatus, Cs9010ObjectIndex.EncoderPowerStatus, Cs9010ObjectIndex.EncoderSensorPosition,
+        Cs9010ObjectIndex.EncoderCalibrationOffset];
 
     /// <summary>
     /// Objects of one trace_log record, in the order Cs9010TraceLogEntry reads them: tolerance, gains,
@@ -46,9 +45,20 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
     /// inputs, outputs, current, voltage, temperature, power status, control word, status word (as
     /// process data reports it), boot count, firmware version (both as stored, so 0 unless written).
     /// </summary>
-    private static readonly byte[] TraceLogObjects = [0x01, 0x02, 0x03, 0x04, 0x05, 0x0A, 0x0B, 0x0C, 0x0D, 0x14, 0x1E, 0x1F,
-        0x20, 0x2F, 0x21, 0x22, 0x28, 0x29, 0x2A, 0x2B, 0x2C, 0x2D, 0x2E, 0x30, 0x31, 0x3C, 0x46, 0x47, 0x48, 0x49, 0x50, 0x51,
-        0x64, 0x65, 0xFE, 0xFF];
+    private static readonly Cs9010ObjectIndex[] TraceLogObjects = [
+        Cs9010ObjectIndex.TargetTolerance, Cs9010ObjectIndex.Kp, Cs9010ObjectIndex.Ki, Cs9010ObjectIndex.Kd,
+        Cs9010ObjectIndex.PwmControlBand, Cs9010ObjectIndex.MotorOnDelay, Cs9010ObjectIndex.MotorOffDelay,
+        Cs9010ObjectIndex.ValveInterlockDelay, Cs9010ObjectIndex.MotorIdleOffDelay, Cs9010ObjectIndex.ProgramTarget,
+        Cs9010ObjectIndex.EncoderSensorOffset, Cs9010ObjectIndex.EncoderCalibrationOffset,
+        Cs9010ObjectIndex.SpindlePosition, Cs9010ObjectIndex.SpindlePositionM1, Cs9010ObjectIndex.SpindleModuloMax,
+        Cs9010ObjectIndex.SpindleModuloMin, Cs9010ObjectIndex.PwmMaxDutyCount, Cs9010ObjectIndex.PwmMinDutyCount,
+        Cs9010ObjectIndex.PwmDutyCount, Cs9010ObjectIndex.SpindleError, Cs9010ObjectIndex.SpindleErrorIntegral,
+        Cs9010ObjectIndex.SpindleErrorDerivative, Cs9010ObjectIndex.SpindleErrorIntegralLimit,
+        Cs9010ObjectIndex.SpindleControlDt, Cs9010ObjectIndex.ValveTimeConstantMs, Cs9010ObjectIndex.Inputs,
+        Cs9010ObjectIndex.Outputs, Cs9010ObjectIndex.OutputCurrent, Cs9010ObjectIndex.OutputVoltage,
+        Cs9010ObjectIndex.OutputTemperature, Cs9010ObjectIndex.EncoderPowerStatus, Cs9010ObjectIndex.InputPowerStatus,
+        Cs9010ObjectIndex.ControlWord, Cs9010ObjectIndex.StatusWord, Cs9010ObjectIndex.BootCount,
+        Cs9010ObjectIndex.FirmwareVersion];
 
     /// <summary>Spindle counts (4096 a turn) moved toward the program target each process-data exchange.</summary>
     private const int SpindleStepCounts = 8;
@@ -73,7 +83,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
     /// Values written with object writes, returned by later reads and in process data. Unwritten
     /// objects read 0; the process data mask starts with every process-data field.
     /// </summary>
-    private readonly Dictionary<byte, uint> _objects = new() { [ProcessDataMaskIndex] = 0x3FFu };
+    private readonly Dictionary<Cs9010ObjectIndex, uint> _objects = new() { [Cs9010ObjectIndex.ProcessDataMask] = 0x3FFu };
 
     /// <inheritdoc/>
     public event EventHandler<PacketWithWireData<ChecksumPacket>>? PacketReceived;
@@ -238,9 +248,9 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
         if (command == ObjectReadCommand)
         {
             // Object read response: echo packetId, command, errorCode=0, reserved, object index, then 4-byte value
-            var objIdx = request.PacketData.Length > 2 ? request.PacketData[2] : (byte)0;
+            var objIdx = (Cs9010ObjectIndex)(request.PacketData.Length > 2 ? request.PacketData[2] : 0);
 
-            if (objIdx == ControlWordIndex)
+            if (objIdx == Cs9010ObjectIndex.StatusWord)
             {
                 // Report active flash bank bit after a completed firmware write
                 responseData = new byte[13]; // 4 header + object index + 4 value + 4 CRC
@@ -248,29 +258,29 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 responseData[1] = command;
                 responseData[2] = 0;
                 responseData[3] = 0;
-                responseData[4] = objIdx;
+                responseData[4] = (byte)objIdx;
                 // After an odd number of completed image writes the word is 0x28000000, sent as 00
                 // 00 00 28.
-                uint ctrlWord = GetStatusWord();
-                responseData[5] = (byte)(ctrlWord & 0xFF);
-                responseData[6] = (byte)((ctrlWord >> 8) & 0xFF);
-                responseData[7] = (byte)((ctrlWord >> 16) & 0xFF);
-                responseData[8] = (byte)((ctrlWord >> 24) & 0xFF);
+                uint statusWord = GetStatusWord();
+                responseData[5] = (byte)(statusWord & 0xFF);
+                responseData[6] = (byte)((statusWord >> 8) & 0xFF);
+                responseData[7] = (byte)((statusWord >> 16) & 0xFF);
+                responseData[8] = (byte)((statusWord >> 24) & 0xFF);
             }
-            else if (objIdx == StorageStatusIndex)
+            else if (objIdx == Cs9010ObjectIndex.StorageStatus)
             {
                 responseData = new byte[13];
                 responseData[0] = packetId;
                 responseData[1] = command;
                 responseData[2] = 0;
                 responseData[3] = 0;
-                responseData[4] = objIdx;
+                responseData[4] = (byte)objIdx;
                 responseData[5] = (byte)(SimulatedStorageStatus & 0xFF);
                 responseData[6] = (byte)((SimulatedStorageStatus >> 8) & 0xFF);
                 responseData[7] = (byte)((SimulatedStorageStatus >> 16) & 0xFF);
                 responseData[8] = (byte)((SimulatedStorageStatus >> 24) & 0xFF);
             }
-            else if (objIdx == FirmwareVersionIndex)
+            else if (objIdx == Cs9010ObjectIndex.FirmwareVersion)
             {
                 // Report the simulated firmware version (M.N.B)
                 responseData = new byte[13];
@@ -278,7 +288,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 responseData[1] = command;
                 responseData[2] = 0;
                 responseData[3] = 0;
-                responseData[4] = objIdx;
+                responseData[4] = (byte)objIdx;
                 // "1.5.0" packs to 0x01050000 (major << 24, minor << 16, build in the low 16
                 // bits, as the object dictionary decodes it) and is sent as 00 00 05 01. A part
                 // that fails to parse adds nothing, and a minor above 255 spills into the next field.
@@ -299,7 +309,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 responseData[1] = command;
                 responseData[2] = 0; // error code
                 responseData[3] = 0; // reserved
-                responseData[4] = objIdx;
+                responseData[4] = (byte)objIdx;
                 // Value bytes [5..8]: the last value written to this object, or 0
                 BinaryPrimitives.WriteUInt32LittleEndian(responseData.AsSpan(5, 4), GetObject(objIdx));
             }
@@ -308,26 +318,27 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
         {
             // Stores the value and echoes it like the device: id, command, error code, reserved,
             // object index, value in bytes 5 to 8, then the placeholder.
-            var objIdx = request.PacketData[2];
+            var objIdx = (Cs9010ObjectIndex)request.PacketData[2];
             var value = BinaryPrimitives.ReadUInt32LittleEndian(request.PacketData.AsSpan(3, 4));
             lock (_objects) _objects[objIdx] = value;
 
             // Motor on and off are one-shot bits: the pump stays as the last of them left it. The
             // arm bit arms the trace unless one is being logged.
-            if (objIdx == 0x64)
+            if (objIdx == Cs9010ObjectIndex.ControlWord)
             {
                 lock (_objects)
                 {
-                    if ((value & 0x1u) != 0) _motorOn = true;
-                    if ((value & 0x2u) != 0) _motorOn = false;
-                    if ((value & 0x80000000u) != 0 && !_logging) _logArmed = true;
+                    var bits = (ControlWordBits)value;
+                    if (bits.HasFlag(ControlWordBits.MotorOn)) _motorOn = true;
+                    if (bits.HasFlag(ControlWordBits.MotorOff)) _motorOn = false;
+                    if (bits.HasFlag(ControlWordBits.ArmLog) && !_logging) _logArmed = true;
                 }
             }
 
             responseData = new byte[13];
             responseData[0] = packetId;
             responseData[1] = command;
-            responseData[4] = objIdx;
+            responseData[4] = (byte)objIdx;
             BinaryPrimitives.WriteUInt32LittleEndian(responseData.AsSpan(5, 4), value);
         }
         else if (command == CommunicationTestCommand)
@@ -336,7 +347,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             responseData = new byte[request.PacketData.Length + 4];
             request.PacketData.CopyTo(responseData, 0);
         }
-        else if (command == ImageOpenCommand)
+        else if (command == FileOpenCommand)
         {
             responseData = new byte[8];
             responseData[0] = packetId;
@@ -346,7 +357,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             _firmwareFileBytes.Clear(); // Start a fresh accumulation for this upload session
             _traceReadOffset = 0; // File reads start at the beginning of the trace
         }
-        else if (command == ImageWriteCommand)
+        else if (command == FileWriteCommand)
         {
             responseData = new byte[8];
             responseData[0] = packetId;
@@ -386,7 +397,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 _firmwareWriteInProgress = true;
             }
         }
-        else if (command == ImageCloseCommand)
+        else if (command == FileCloseCommand)
         {
             responseData = new byte[8];
             responseData[0] = packetId;
@@ -418,7 +429,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
                 _traceReadOffset += count;
             }
         }
-        else if (command == ImageReadCommand)
+        else if (command == FileCrcCommand)
         {
             responseData = new byte[13]; // header(4) + result(1) + crc32(4) + checksum placeholder
             responseData[0] = packetId;
@@ -446,7 +457,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             // id, command, error code 0, reserved, status word, mask, then one 4-byte value for
             // each set mask bit in ProcessDataObjects order, then the placeholder.
             StepSpindle();
-            var mask = GetObject(ProcessDataMaskIndex);
+            var mask = GetObject(Cs9010ObjectIndex.ProcessDataMask);
             var reply = new List<byte> { packetId, command, 0, 0 };
             reply.AddRange(BitConverter.GetBytes(GetStatusWord()));
             reply.AddRange(BitConverter.GetBytes(mask));
@@ -458,7 +469,7 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             reply.AddRange(new byte[4]);
             responseData = reply.ToArray();
         }
-        else if (command == NodeResetCommand)
+        else if (command == ChangeStateCommand)
         {
             responseData = new byte[8];
             responseData[0] = packetId;
@@ -498,9 +509,10 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
     /// done (bit 0) while enabled (control word bit 7) at the program target; log armed (bit 31),
     /// then logging (bit 30).
     /// </summary>
-    private uint GetStatusWord() => (_activeFlashBank ? 0x28000000u : 0x20000000u) | (_motorOn ? 0x2u : 0u)
-        | ((GetObject(0x64) & 0x80u) != 0 && GetObject(0x20) == GetObject(0x14) ? 0x1u : 0u)
-        | (_logArmed ? 0x80000000u : 0u) | (_logging ? 0x40000000u : 0u);
+    private uint GetStatusWord() => (uint)(StatusWordBits.ApplicationCrcOkay
+        | (_activeFlashBank ? StatusWordBits.ApplicationActiveFlashBank : 0) | (_motorOn ? StatusWordBits.MotorIsOn : 0)
+        | (((ControlWordBits)GetObject(Cs9010ObjectIndex.ControlWord)).HasFlag(ControlWordBits.Enable) && GetObject(Cs9010ObjectIndex.SpindlePosition) == GetObject(Cs9010ObjectIndex.ProgramTarget) ? StatusWordBits.MoveDone : 0)
+        | (_logArmed ? StatusWordBits.LogArmed : 0) | (_logging ? StatusWordBits.Logging : 0));
 
     /// <summary>
     /// One process-data exchange of the spindle: while enabled with the motor on it moves up to
@@ -512,16 +524,17 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
     {
         lock (_objects)
         {
-            var position = (int)GetObject(0x20);
-            var target = (int)GetObject(0x14);
-            var moving = (GetObject(0x64) & 0x80u) != 0 && _motorOn && position != target;
+            var position = (int)GetObject(Cs9010ObjectIndex.SpindlePosition);
+            var target = (int)GetObject(Cs9010ObjectIndex.ProgramTarget);
+            var moving = ((ControlWordBits)GetObject(Cs9010ObjectIndex.ControlWord)).HasFlag(ControlWordBits.Enable) && _motorOn && position != target;
             // The output word reports the drive's own outputs: motor (bit 2) while the pump is on,
             // extend (bit 0) or retract (bit 1) while this exchange moves the spindle up or down.
-            _objects[0x46] = (_motorOn ? 0x4u : 0u) | (!moving ? 0u : target > position ? 0x1u : 0x2u);
+            _objects[Cs9010ObjectIndex.Outputs] = (uint)((_motorOn ? OutputWordBits.MotorOutput : 0)
+                | (!moving ? 0 : target > position ? OutputWordBits.ExtendOutput : OutputWordBits.RetractOutput));
             if (moving)
                 position += Math.Clamp(target - position, -SpindleStepCounts, SpindleStepCounts);
-            _objects[0x20] = (uint)position;
-            _objects[0x2B] = (uint)(target - position);
+            _objects[Cs9010ObjectIndex.SpindlePosition] = (uint)position;
+            _objects[Cs9010ObjectIndex.SpindleError] = (uint)(target - position);
 
             if (_logArmed && moving)
             {
@@ -532,13 +545,13 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
             if (_logging)
             {
                 foreach (var index in TraceLogObjects)
-                    _traceLog.AddRange(BitConverter.GetBytes(index == 0x65 ? GetStatusWord() : GetObject(index)));
+                    _traceLog.AddRange(BitConverter.GetBytes(index == Cs9010ObjectIndex.StatusWord ? GetStatusWord() : GetObject(index)));
                 _logging = moving;
             }
         }
     }
 
-    private uint GetObject(byte index)
+    private uint GetObject(Cs9010ObjectIndex index)
     {
         lock (_objects) return _objects.TryGetValue(index, out var value) ? value : 0u;
     }

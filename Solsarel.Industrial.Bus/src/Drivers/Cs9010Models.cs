@@ -306,7 +306,7 @@ namespace Solsarel.Industrial.Bus.Drivers
                 case Cs9010ObjectIndex.ControlWord:
                     // Bits 0 and 1 are always cleared before storing, so 0x20000003 is kept as
                     // 0x20000000.
-                    ControlWord = value & ~0x3U;
+                    ControlWord = value & ~(uint)(ControlWordBits.MotorOn | ControlWordBits.MotorOff);
                     break;
 
                 case Cs9010ObjectIndex.StatusWord:

@@ -724,7 +724,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         public Task<int> TrySetMotorState(bool state, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
         {
             // appState, 0x000000xx
-            uint value = state ? ObjectDictionary.ControlWord | 0x00000001 : ObjectDictionary.ControlWord | 0x00000002;
+            uint value = state ? ObjectDictionary.ControlWord | (uint)ControlWordBits.MotorOn : ObjectDictionary.ControlWord | (uint)ControlWordBits.MotorOff;
             return TryWriteObjectAsyncInternal(Cs9010ObjectIndex.ControlWord, value, FormatCallerTag(callerMember, callerFile));
         }
 
@@ -738,7 +738,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         private Task<int> TryWriteEnableInternal(bool enable, string? callerTag = null)
         {
             // Control Enable Sets bit 7 of the control word.
-            uint value = enable ? ObjectDictionary.ControlWord | 0x00000080 : ObjectDictionary.ControlWord & 0xFFFFFF7F;
+            uint value = enable ? ObjectDictionary.ControlWord | (uint)ControlWordBits.Enable : ObjectDictionary.ControlWord & ~(uint)ControlWordBits.Enable;
             return TryWriteObjectAsyncInternal(Cs9010ObjectIndex.ControlWord, value, callerTag ?? nameof(TryWriteEnableInternal));
         }
 
@@ -747,8 +747,8 @@ namespace Solsarel.Industrial.Bus.Drivers
         /// </summary>
         public Task<int> TryWriteRamTestEnable(bool enable, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
         {
-            // 0xFFFEFFFF clears only bit 16.
-            uint value = enable ? ObjectDictionary.ControlWord | 0x00010000 : ObjectDictionary.ControlWord & 0xFFFEFFFF;
+            // Clearing touches only bit 16.
+            uint value = enable ? ObjectDictionary.ControlWord | (uint)ControlWordBits.TestRamEnable : ObjectDictionary.ControlWord & ~(uint)ControlWordBits.TestRamEnable;
             return TryWriteObjectAsyncInternal(Cs9010ObjectIndex.ControlWord, value, FormatCallerTag(callerMember, callerFile));
         }
 
@@ -758,10 +758,9 @@ namespace Solsarel.Industrial.Bus.Drivers
         /// </summary>
         public Task<int> TryWriteRamTestExtendRetract(bool extend, bool retract, [CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
         {
-            // 0xFFFF7FFF clears bit 15 and 0xFFFFBFFF clears bit 14. The two flags are applied
-            // independently.
-            uint value = extend ? ObjectDictionary.ControlWord | 0x00008000 : ObjectDictionary.ControlWord & 0xFFFF7FFF;
-            value = retract ? value | 0x00004000 : value & 0xFFFFBFFF;
+            // Extend is bit 15 and retract bit 14. The two flags are applied independently.
+            uint value = extend ? ObjectDictionary.ControlWord | (uint)ControlWordBits.TestRamExtend : ObjectDictionary.ControlWord & ~(uint)ControlWordBits.TestRamExtend;
+            value = retract ? value | (uint)ControlWordBits.TestRamRetract : value & ~(uint)ControlWordBits.TestRamRetract;
             return TryWriteObjectAsyncInternal(Cs9010ObjectIndex.ControlWord, value, FormatCallerTag(callerMember, callerFile));
         }
 
@@ -784,7 +783,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         public Task<int> TryArmLog([CallerMemberName] string callerMember = "", [CallerFilePath] string callerFile = "")
         {
             // Setting bit 31 keeps all other control bits as last known.
-            uint value = ObjectDictionary.ControlWord | 0x80000000;
+            uint value = ObjectDictionary.ControlWord | (uint)ControlWordBits.ArmLog;
             return TryWriteObjectAsyncInternal(Cs9010ObjectIndex.ControlWord, value, FormatCallerTag(callerMember, callerFile));
         }
 
@@ -797,7 +796,7 @@ namespace Solsarel.Industrial.Bus.Drivers
                 return -5;
 
             var callerTag = FormatCallerTag(callerMember, callerFile);
-            byte[] data = new byte[] { GetPacketId(), 0x15 };
+            byte[] data = new byte[] { GetPacketId(), (byte)CakeMessageType.NonvolatileSaveObjects };
             // This request allows 20 s for a reply, much longer than ordinary object writes.
             var responsePacket = await SendMessageAndWaitForResponseAsync(new CakeMessage(data, 20000, callerTag));
             int errorCode = -5;
@@ -836,7 +835,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             Array.Copy(testData, data, testData.Length);
 
             data[0] = GetPacketId();
-            data[1] = 0xFF;
+            data[1] = (byte)CakeMessageType.ComTest;
 
             var callerTag = FormatCallerTag(callerMember, callerFile);
 
@@ -872,7 +871,7 @@ namespace Solsarel.Industrial.Bus.Drivers
                 return -5;
 
             var callerTag = FormatCallerTag(callerMember, callerFile);
-            byte[] data = new byte[] { GetPacketId(), 0x20 };
+            byte[] data = new byte[] { GetPacketId(), (byte)CakeMessageType.ReadProcessData };
             var responsePacket = await SendMessageAndWaitForResponseAsync(new CakeMessage(data, timeoutMs, callerTag));
             int errorCode = -5;
             if (responsePacket == null || !responsePacket.ChecksumOk)
@@ -997,7 +996,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         {
             byte[] data = new byte[3];
             data[0] = GetPacketId();
-            data[1] = 0x10;
+            data[1] = (byte)CakeMessageType.ReadObject;
             data[2] = (byte)objectIndex;
             var responsePacket = await SendMessageAndWaitForResponseAsync(new CakeMessage(data, 1000, callerTag));
             uint outputValue = 0;
@@ -1060,7 +1059,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             byte[] data = new byte[7];
             Span<byte> dataSpan = new Span<byte>(data);
             data[0] = GetPacketId();
-            data[1] = 0x11;
+            data[1] = (byte)CakeMessageType.WriteObject;
             data[2] = (byte)objectIndex;
             BinaryPrimitives.WriteUInt32LittleEndian(dataSpan.Slice(3, 4), value);
 
@@ -1116,7 +1115,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             byte[] data = new byte[7];
             Span<byte> dataSpan = new Span<byte>(data);
             data[0] = GetPacketId();
-            data[1] = 0xF0;
+            data[1] = (byte)CakeMessageType.Reset;
 
             var message = new CakeMessage(data, 250, callerTag);
 
@@ -1139,7 +1138,7 @@ namespace Solsarel.Industrial.Bus.Drivers
         private async Task<int> TryChangeStateAsync(CakeAppState newstate, string? callerTag = null)
         {
             var message = new CakeMessage(
-                new byte[] { GetPacketId(), 0xEE, (byte)newstate },
+                new byte[] { GetPacketId(), (byte)CakeMessageType.ChangeState, (byte)newstate },
                 1000,
                 callerTag
                 );
@@ -1171,7 +1170,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             Span<byte> span = new Span<byte>(data);
 
             data[0] = GetPacketId();
-            data[1] = 0xA1;
+            data[1] = (byte)CakeMessageType.FileOpen;
             data[2] = readOnly ? (byte)0x01 : (byte)0x00;
             data[3] = (byte)fileName.Length;
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(4, 4), password);
@@ -1207,7 +1206,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             Span<byte> span = new Span<byte>(data);
 
             data[0] = GetPacketId();
-            data[1] = 0xA4;
+            data[1] = (byte)CakeMessageType.FileClose;
             data[2] = (byte)fileName.Length;
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(3, 4), password);
 
@@ -1240,7 +1239,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             Span<byte> span = new Span<byte>(data);
 
             data[0] = GetPacketId();
-            data[1] = 0xA2;
+            data[1] = (byte)CakeMessageType.FileWrite;
             // The chunk length is written as a 16-bit value, so a chunk above 65535 bytes would
             // wrap. Upload keeps chunks at 256.
             BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(2, 2), (ushort)(dataToWrite.Length));
@@ -1270,7 +1269,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             Span<byte> span = new Span<byte>(data);
 
             data[0] = GetPacketId();
-            data[1] = 0xA3;
+            data[1] = (byte)CakeMessageType.FileRead;
             BinaryPrimitives.WriteUInt16LittleEndian(span.Slice(2, 2), maxLength); // maximum return size
 
             var message = new CakeMessage(data, 30000, callerTag);
@@ -1314,7 +1313,7 @@ namespace Solsarel.Industrial.Bus.Drivers
             Span<byte> span = new Span<byte>(data);
 
             data[0] = GetPacketId();
-            data[1] = 0xA5;
+            data[1] = (byte)CakeMessageType.FileCrc;
             data[2] = (byte)(fileName.Length);
             BinaryPrimitives.WriteUInt32LittleEndian(span.Slice(3, 4), password);
 

@@ -370,7 +370,7 @@ public partial class App : Application
       singleBendVm.ManualTubePath = tubeBendPathProvider.Path;
       // The cast throws InvalidCastException if the "programs" entry is not a
       // FileSystemPathProviderItem.
-      singleBendVm.LocalProgramsRootDirectoryPath = ((FileSystemPathProviderItem)pathProvider.GetDirectory("programs")).Path;
+      singleBendVm.LocalProgramsRootDirectoryPath = pathProvider.GetDirectory("programs").Path;
 
       // Define the workspace sub-navigation
       NavigationService workspaceNavigationService = new NavigationService();

@@ -37,7 +37,7 @@ public partial class App : Application
         var tubeController = serviceProvider.GetRequiredService<TubeController>();
         // The cast throws InvalidCastException if the "programs" entry is not a
         // FileSystemPathProviderItem, so building this workspace depends on that entry's type.
-        tubeSelectViewModel.LocalProgramsRootDirectoryPath = ((FileSystemPathProviderItem)fileSystemPathProvider.GetDirectory("programs")).Path;
+        tubeSelectViewModel.LocalProgramsRootDirectoryPath = fileSystemPathProvider.GetDirectory("programs").Path;
         
         NavigationService nav = new NavigationService();
 

@@ -321,8 +321,7 @@ namespace Solsarel.Core.Gui
                 DisplayValue = newValue;
             }
 
-            // A non-short-circuit &, so both flags are evaluated; the result is the same as &&.
-            if (force & selectAll)
+            if (force && selectAll)
             {
                 SelectAll?.Invoke(this, EventArgs.Empty);
             }

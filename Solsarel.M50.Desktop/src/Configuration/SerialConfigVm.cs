@@ -90,7 +90,6 @@ public partial class SerialConfigVm : ViewModelBase
         {
             return null;
         }
-        var result = new SerialConfig() { Baud = baud, PortName = PortName };
-        return result;
+        return new SerialConfig() { Baud = baud, PortName = PortName };
     }
 }

@@ -19,8 +19,8 @@ public class PartGlVm : ViewModelBase
 	/// Casts the directory item to FileSystemPathProviderItem, so this throws if the provider
 	/// returns another item type.
 	/// </summary>
-	public string OpenGlShaderDirectoryPath => _pathProvider.GetDeTokenizedPath(((FileSystemPathProviderItem)_pathProvider.GetDirectory("shaders-gl")).Path);
-	public string OpenGlEsShaderDirectoryPath => _pathProvider.GetDeTokenizedPath(((FileSystemPathProviderItem)_pathProvider.GetDirectory("shaders-gles")).Path);
+	public string OpenGlShaderDirectoryPath => _pathProvider.GetDeTokenizedPath(_pathProvider.GetDirectory("shaders-gl").Path);
+	public string OpenGlEsShaderDirectoryPath => _pathProvider.GetDeTokenizedPath(_pathProvider.GetDirectory("shaders-gles").Path);
 	public List<TubeControlPoint> ControlPoints { get; private set; } = new();
 
 	public PartGlVm(IFileSystemPathProvider pathProvider, TubeController tubeController)

@@ -139,9 +139,9 @@ public partial class CommunicationDiagnosticsVm : ViewModelBase
             randomGenerator_.NextBytes(_currentData);
             // The first two bytes are fixed to 0 and 0xff and only the rest is random.
             _currentData[0] = 0;
-            _currentData[1] = 0xff;
+            _currentData[1] = (byte)CakeMessageType.ComTest;
             // The 1000 passed here is handed to the service with each packet.
-            var (sendSuccess, responseRecived, byartes) = await _m50Service.TryCommunicationTestAsync(_currentData, 1000);
+            var (sendSuccess, responseReceived, _) = await _m50Service.TryCommunicationTestAsync(_currentData, 1000);
             // A failed send counts only as a timeout; a sent packet counts as received, and also
             // as an error when no response came back.
             if (!sendSuccess) //timeout
@@ -149,7 +149,7 @@ public partial class CommunicationDiagnosticsVm : ViewModelBase
             else
             {
                 RxPacketCount++;
-                if (!responseRecived)
+                if (!responseReceived)
                     ErrorPacketCount++;
             }
 

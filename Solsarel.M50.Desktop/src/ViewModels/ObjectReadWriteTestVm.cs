@@ -32,8 +32,8 @@ public partial class ObjectReadWriteTestVm : ViewModelBase
     {
         // The entered index is cast straight to Cs9010ObjectIndex with no range check, so any
         // integer reaches the bus call as an object index.
-        var result = await _m50Service .TryReadObjectAsync(
-            (Cs9010ObjectIndex) (int) ObjectIndex);
+        var result = await _m50Service.TryReadObjectAsync(
+            (Cs9010ObjectIndex)ObjectIndex);
         
         // rc is shown raw so a failing access keeps its device code next to the generic message;
         // only zero counts as success.
@@ -56,7 +56,7 @@ public partial class ObjectReadWriteTestVm : ViewModelBase
     private async Task WriteObject()
     {
         int result = await _m50Service.TryWriteObjectAsync(
-            (Cs9010ObjectIndex) (int) ObjectIndex,
+            (Cs9010ObjectIndex)ObjectIndex,
             ObjectValue);
 
         ObjectEditResponse = result;

@@ -119,7 +119,7 @@ public partial class ImportRestoreVm : DialogViewModelBase
             // and the lookup both sit inside the try, so a failure in either is reported like a
             // failed restore.
             var directory = _pathProvider.GetDeTokenizedPath(
-                ((FileSystemPathProviderItem)_pathProvider.GetDirectory("backup-to-restore")).Path);
+                _pathProvider.GetDirectory("backup-to-restore").Path);
             await provider.RestoreDatabaseAsync(selected.BackupFilePath, directory);
         }
         catch (Exception ex)

@@ -377,11 +377,10 @@ namespace Solsarel.Core.Gui
         private void UpdateDisplayValue(bool force)
         {
             string newValue = Value.ToString();
-            // Despite its name, "changed" is true when both texts parse to the same number.
-            bool changed = CheckStringEq(DisplayValue, newValue);
+            bool sameNumber = CheckStringEq(DisplayValue, newValue);
 
             // Without force, the text is only rewritten when it does not already stand for Value.
-            if (force || !changed)
+            if (force || !sameNumber)
             {
                 DisplayValue = newValue;
             }

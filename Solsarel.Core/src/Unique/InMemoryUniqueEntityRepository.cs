@@ -65,13 +65,13 @@ namespace Solsarel.Core.Unique
 			// An id is used up even when the original entity is added unchanged.
 			int newId = GetNextId();
 			int startingSubEntityId = 1;
-			T addent = entity;
-			while (existingEquivalents.Contains(addent))
+			T toAdd = entity;
+			while (existingEquivalents.Contains(toAdd))
 			{
-				addent = entity.GetUniqueCopy(newId, startingSubEntityId++);
+				toAdd = entity.GetUniqueCopy(newId, startingSubEntityId++);
 			}
 
-			return AddOrUpdate(addent);
+			return AddOrUpdate(toAdd);
 		}
 
 		/// <summary>
@@ -82,16 +82,16 @@ namespace Solsarel.Core.Unique
 		{
 			int newId = GetNextId();
 			int startingSubEntityId = 1;
-			T addent;
+			T toAdd;
 			IEnumerable<T> existingEquivalents;
 			do
 			{
 				var rawNew = new T();
-				addent = rawNew.GetUniqueCopy(newId, startingSubEntityId++);
-				existingEquivalents = EntityList.Items.Where(x => x.CouldCollide(addent));
+				toAdd = rawNew.GetUniqueCopy(newId, startingSubEntityId++);
+				existingEquivalents = EntityList.Items.Where(x => x.CouldCollide(toAdd));
 			} while (existingEquivalents.Count() > 0);
 
-			return AddOrUpdate(addent);
+			return AddOrUpdate(toAdd);
 		}
 
 		public T GetById(int id)

@@ -155,10 +155,10 @@ namespace Solsarel.Core.Units
             int revision = JsonHelpers.ReadProperty(jo, "Revision", 0);
             string name = JsonHelpers.ReadProperty(jo, "Name", string.Empty);
             string abbreviation = JsonHelpers.ReadProperty(jo, "Abbreviation", string.Empty);
-            double covnerttobase = JsonHelpers.ReadProperty(jo, "ConversionToBase", 1.0);
+            double conversionToBase = JsonHelpers.ReadProperty(jo, "ConversionToBase", 1.0);
             UnitDetailType type = (UnitDetailType)JsonHelpers.ReadProperty(jo, "UnitType", 0);
 
-            return new UnitDetail(id, revision, type, name, abbreviation, covnerttobase);
+            return new UnitDetail(id, revision, type, name, abbreviation, conversionToBase);
         }
 
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)

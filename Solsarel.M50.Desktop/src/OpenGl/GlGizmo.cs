@@ -450,20 +450,20 @@ public class GlGizmo : IDisposable
         }
 
         // Compute per-letter scale along X (rightWorld) so letter height == labelScale
-        var (uvMinperp, uvMaxperp) = _characterUVs[chars[i]];
-        var uWidthperp = uvMaxperp.X - uvMinperp.X;   // glyph UV width
-        var vHeightperp = uvMaxperp.Y - uvMinperp.Y;  // glyph UV height
+        var (uvMin, uvMax) = _characterUVs[chars[i]];
+        var uvWidth = uvMax.X - uvMin.X;   // glyph UV width
+        var uvHeight = uvMax.Y - uvMin.Y;  // glyph UV height
         // A zero UV height falls back to a square aspect to avoid dividing by zero.
-        float aspectperp = vHeightperp > 0 ? uWidthperp / vHeightperp : 1.0f; // glyph aspect (w/h)
+        float glyphAspect = uvHeight > 0 ? uvWidth / uvHeight : 1.0f; // glyph aspect (w/h)
         // The order with row vectors is scale first, then align with the camera, then translate.
         // This keeps the quad facing the camera at any position.
-        var modelA = Matrix4x4.CreateScale(labelScale * aspectperp, labelScale, 1.0f) * cameraRotation * Matrix4x4.CreateTranslation(positions[i] + perpOffset);
+        var modelA = Matrix4x4.CreateScale(labelScale * glyphAspect, labelScale, 1.0f) * cameraRotation * Matrix4x4.CreateTranslation(positions[i] + perpOffset);
         _labelTechnique.SetModel(modelA);
 
         _labelTechnique.SetView(view);
         _labelTechnique.SetProjection(projection);
-        _labelTechnique.SetUvOffset(new Vector2(uvMinperp.X, uvMinperp.Y));
-        _labelTechnique.SetUvScale(new Vector2(uWidthperp, vHeightperp));
+        _labelTechnique.SetUvOffset(new Vector2(uvMin.X, uvMin.Y));
+        _labelTechnique.SetUvScale(new Vector2(uvWidth, uvHeight));
         _gl.DrawElements(PrimitiveType.Triangles, 6, DrawElementsType.UnsignedInt, (void*)0);
       }
 

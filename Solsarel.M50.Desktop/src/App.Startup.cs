@@ -35,7 +35,7 @@ namespace Solsarel.M50.Desktop
         /// Runs the system update check on the UI thread, then the rest of the startup.
         /// </summary>
         private async Task CheckStartupSystemUpdatesAsync(
-            TaskCompletionSource<(bool UpdatesAvailable, bool FullInstallRequested)> startupSystemCheck,
+            TaskCompletionSource<(bool ContinueStartup, bool ControllerCheckCompleted)> startupSystemCheck,
             SingleWindowApplicationMainWindowVm mainVm)
         {
             try
@@ -57,10 +57,10 @@ namespace Solsarel.M50.Desktop
         /// <summary>
         /// Everything after the first await runs while the application is already live.
         /// </summary>
-        private async Task ContinueStartupAsync(TaskCompletionSource<(bool UpdatesAvailable, bool FullInstallRequested)> startupSystemCheck)
+        private async Task ContinueStartupAsync(TaskCompletionSource<(bool ContinueStartup, bool ControllerCheckCompleted)> startupSystemCheck)
         {
-            (bool dependencyOk, bool clockSystemCheckOk) startupCheck = await startupSystemCheck.Task;
-            if (startupCheck.dependencyOk)
+            (bool continueStartup, bool controllerCheckCompleted) startupCheck = await startupSystemCheck.Task;
+            if (startupCheck.continueStartup)
             {
                 var userConfig = _applicationSettings.Get<UserConfig>();
                 var tubeController = _serviceProvider.GetRequiredService<TubeController>();
@@ -169,10 +169,10 @@ namespace Solsarel.M50.Desktop
                         {
                             var updateManager = _serviceProvider.GetRequiredService<IUpdateManager>();
                             // Wait for controller connection before checking for updates
-                            if (!startupCheck.clockSystemCheckOk)
+                            if (!startupCheck.controllerCheckCompleted)
                             {
-                                // This connects the controller here only when the startup clock
-                                // check failed.
+                                // This connects the controller here only when the startup update
+                                // check did not complete its controller check.
                                 await WaitForControllerForUpdatesAsync();
                             }
                             

@@ -114,7 +114,7 @@ namespace Solsarel.M50.Desktop
 			Exception? fatalErrorException = null;
 			// Continuations run asynchronously so whoever completes this source never runs the
 			// awaiting code inline on its own thread.
-			var startupSystemCheck = new TaskCompletionSource<(bool UpdatesAvailable, bool FullInstallRequested)>(TaskCreationOptions.RunContinuationsAsynchronously);
+			var startupSystemCheck = new TaskCompletionSource<(bool ContinueStartup, bool ControllerCheckCompleted)>(TaskCreationOptions.RunContinuationsAsynchronously);
 			SingleWindowApplicationMainWindowVm singleWindowApplicationMainWindowVm;
 
 			base.OnFrameworkInitializationCompleted();

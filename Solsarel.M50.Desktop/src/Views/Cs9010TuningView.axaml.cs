@@ -25,7 +25,7 @@ public partial class Cs9010TuningView : UserControl, IViewFor<Cs9010TuningVm>
         
         // Cleared before the empty check, so a download with no entries leaves a blank plot
         // instead of the previous trace.
-        AvaPlot1.Plot.Clear();
+        TracePlot.Plot.Clear();
         // A null list makes the comparison false, so it is handled like an empty one.
         if (!(vm.LogEntries?.Count > 0))
         {
@@ -43,19 +43,19 @@ public partial class Cs9010TuningView : UserControl, IViewFor<Cs9010TuningVm>
             errAll[i] = vm.LogEntries[i].SpindleError;
         }
 
-        var pwmLine = AvaPlot1.Plot.Add.Signal(pwmAll);
+        var pwmLine = TracePlot.Plot.Add.Signal(pwmAll);
         pwmLine.LineWidth = 3;
         pwmLine.Color = new("#FF0000");
 
-        var errLine = AvaPlot1.Plot.Add.Signal(errAll);
+        var errLine = TracePlot.Plot.Add.Signal(errAll);
         errLine.LineWidth = 3;
         errLine.Color = new("#000000");
         
-        AvaPlot1.Plot.Grid.XAxisStyle.MinorLineStyle.Width = 1;
-        AvaPlot1.Plot.Grid.YAxisStyle.MinorLineStyle.Width = 1;
-        AvaPlot1.Plot.ShowLegend(Alignment.UpperCenter);
-        AvaPlot1.Plot.Axes.Margins(0.05, 0.05, 0.07, 0.50);
+        TracePlot.Plot.Grid.XAxisStyle.MinorLineStyle.Width = 1;
+        TracePlot.Plot.Grid.YAxisStyle.MinorLineStyle.Width = 1;
+        TracePlot.Plot.ShowLegend(Alignment.UpperCenter);
+        TracePlot.Plot.Axes.Margins(0.05, 0.05, 0.07, 0.50);
 
-        AvaPlot1.Refresh();
+        TracePlot.Refresh();
     }
 }

@@ -12,13 +12,13 @@ public class MotorToggleTests
         var toggle = new MotorToggleVm(part.Drive);
 
         await toggle.OnActivatedAsync();
-        Assert.Equal(0x1, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & 0x3);
+        Assert.Equal((uint)ControlWordBits.MotorOn, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & (uint)(ControlWordBits.MotorOn | ControlWordBits.MotorOff));
 
         // The drive reports the pump running in its status word (read as the poll does), and the
         // next tap switches it off.
         Assert.Equal(0, await part.Drive.TryReadProcessDataAsync(1000));
         Assert.True(part.Drive.ProcessData.MotorOn);
         await toggle.OnActivatedAsync();
-        Assert.Equal(0x2, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & 0x3);
+        Assert.Equal((uint)ControlWordBits.MotorOff, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & (uint)(ControlWordBits.MotorOn | ControlWordBits.MotorOff));
     }
 }

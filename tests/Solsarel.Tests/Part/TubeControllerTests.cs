@@ -39,7 +39,7 @@ public class TubeControllerTests
         await controller.EnableControl(true);
 
         Assert.Equal(M50Helpers.ConvertDegreesToEncoder(92.5), await part.ReadDriveAsync(Cs9010ObjectIndex.ProgramTarget));
-        Assert.NotEqual(0, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & 0x80);
+        Assert.NotEqual(0u, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & (uint)ControlWordBits.Enable);
 
         await controller.SelectNextBend();
 
@@ -57,7 +57,7 @@ public class TubeControllerTests
         await part.ConnectAsync();
 
         Assert.Equal(M50Helpers.ConvertDegreesToEncoder(45), await part.WaitForTargetAsync(M50Helpers.ConvertDegreesToEncoder(45)));
-        Assert.NotEqual(0, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & 0x80);
+        Assert.NotEqual(0u, await part.ReadDriveAsync(Cs9010ObjectIndex.ControlWord) & (uint)ControlWordBits.Enable);
     }
 
     [Fact]

@@ -511,7 +511,8 @@ public class SimulatedPacketEndpoint : IPacketEndpoint<ChecksumPacket>
     /// </summary>
     private uint GetStatusWord() => (uint)(StatusWordBits.ApplicationCrcOkay
         | (_activeFlashBank ? StatusWordBits.ApplicationActiveFlashBank : 0) | (_motorOn ? StatusWordBits.MotorIsOn : 0)
-        | (((ControlWordBits)GetObject(Cs9010ObjectIndex.ControlWord)).HasFlag(ControlWordBits.Enable) && GetObject(Cs9010ObjectIndex.SpindlePosition) == GetObject(Cs9010ObjectIndex.ProgramTarget) ? StatusWordBits.MoveDone : 0)
+        | (((ControlWordBits)GetObject(Cs9010ObjectIndex.ControlWord)).HasFlag(ControlWordBits.Enable)
+            && GetObject(Cs9010ObjectIndex.SpindlePosition) == GetObject(Cs9010ObjectIndex.ProgramTarget) ? StatusWordBits.MoveDone : 0)
         | (_logArmed ? StatusWordBits.LogArmed : 0) | (_logging ? StatusWordBits.Logging : 0));
 
     /// <summary>

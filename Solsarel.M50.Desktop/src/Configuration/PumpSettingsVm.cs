@@ -248,7 +248,7 @@ public class PumpSettingsVm : SettingsBaseVm
         _ = FlushPendingWritesAsync();
     }
 
-    private string GetSecondStringFromMs(uint ms)
+    private string GetSecondStringFromMs(double ms)
     {
         // For example, 1500 ms becomes "1.500".
         return (ms * 0.001).ToString("F3");
@@ -274,7 +274,7 @@ public class PumpSettingsVm : SettingsBaseVm
     {
         string Format(double ms)
         {
-            return parsedConversionToMs == 1 ? ms.ToString() : (ms * 0.001).ToString("F3");
+            return parsedConversionToMs == 1 ? ms.ToString() : GetSecondStringFromMs(ms);
         }
         
         var valueParseSuccess = _stringValueParser!.TryParseDouble(value, out var parsedValue);

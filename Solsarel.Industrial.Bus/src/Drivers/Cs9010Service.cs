@@ -885,9 +885,9 @@ namespace Solsarel.Industrial.Bus.Drivers
             }
 
             // The length is compared against the decoded error code. A negative code is rejected
-            // and a positive one raises the bar. With code 0, at least 5 bytes are needed before
-            // the two header words at offsets 4 and 8 are read.
-            if (errorCode >= 0 && responsePacket.PacketData.Length > errorCode + 4)
+            // and a positive one raises the bar. With code 0, the two header words at offsets 4
+            // and 8 need at least 12 bytes.
+            if (errorCode >= 0 && responsePacket.PacketData.Length >= errorCode + 12)
             {
                 int offset = 4;
 

@@ -255,7 +255,7 @@ public class Cs9010Service
             // The status code sits at offsets 2 to 3 and the fields start at offset 4. The status
             // word and mask are always present, and after them come only the fields whose mask bit
             // is set, each 4 bytes, in the fixed order below.
-            if (response.PacketData.Length > result+4)
+            if (response.PacketData.Length >= result+12)
             {
                 //Set spindle position from start of message, will need to convert to degrees, even though that will need cake unit conversion
                 var span = new Span<byte>(response.PacketData);

@@ -11,9 +11,9 @@ namespace Solsarel.Tests.Bus;
 /// </summary>
 public class Cs9010ServiceSimulatorTests
 {
-    static async Task<Cs9010Service> ConnectToSimulatorAsync()
+    static async Task<Cs9010Service> ConnectToSimulatorAsync(IPacketEndpoint<ChecksumPacket>? endpoint = null)
     {
-        var simulator = new SimulatedPacketEndpoint(new FramedPacketSerializer(0xFE, 0xFD, 0xAA, [], 2048));
+        var simulator = endpoint ?? new SimulatedPacketEndpoint(new FramedPacketSerializer(0xFE, 0xFD, 0xAA, [], 2048));
         var transactions = new PacketTransactionEndpoint<ChecksumPacket>(
             simulator, packet => packet.PacketData.Length > 0 ? packet.PacketData[0] : (byte)0);
         var service = new Cs9010Service(transactions, NullLogger<Cs9010Service>.Instance);
@@ -51,6 +51,41 @@ public class Cs9010ServiceSimulatorTests
 
         Assert.Equal(0, await service.TryReadProcessDataAsync(200));
         Assert.Equal(-1234, service.ProcessData.EncoderCalibrationOffsetCounts);
+    }
+
+    [Fact]
+    public async Task ProcessDataReplyEndingAfterTheStatusWordIsNotRead()
+    {
+        var service = await ConnectToSimulatorAsync(new ShortProcessDataEndpoint());
+
+        Assert.Equal(-1, await service.TryReadProcessDataAsync(200));
+    }
+
+    /// <summary>
+    /// The simulator, with its process-data replies ending after the status word (8 bytes, no mask).
+    /// </summary>
+    sealed class ShortProcessDataEndpoint : IPacketEndpoint<ChecksumPacket>
+    {
+        readonly SimulatedPacketEndpoint _simulator = new(new FramedPacketSerializer(0xFE, 0xFD, 0xAA, [], 2048));
+
+        public ShortProcessDataEndpoint() => _simulator.PacketReceived += (_, e) => PacketReceived?.Invoke(this,
+            e.Packet.PacketData[1] == (byte)CakeMessageType.ReadProcessData
+                ? new(new ChecksumPacket(e.Packet.PacketData[..8], true), e.WireData) : e);
+
+        public event EventHandler<PacketWithWireData<ChecksumPacket>>? PacketReceived;
+        public event EventHandler<bool>? ConnectionStatusChanged
+        {
+            add => _simulator.ConnectionStatusChanged += value;
+            remove => _simulator.ConnectionStatusChanged -= value;
+        }
+        public bool Connected => _simulator.Connected;
+        public bool WireBufferEnabled { get => _simulator.WireBufferEnabled; set => _simulator.WireBufferEnabled = value; }
+        public byte[] Send(ChecksumPacket data) => _simulator.Send(data);
+        public void SendRaw(byte[] data) => _simulator.SendRaw(data);
+        public byte[] GetWireBufferSnapshot() => _simulator.GetWireBufferSnapshot();
+        public byte[] FlushWireBuffer() => _simulator.FlushWireBuffer();
+        public Task ConnectAsync(int mstimeout) => _simulator.ConnectAsync(mstimeout);
+        public Task DisconnectAsync() => _simulator.DisconnectAsync();
     }
 
     [Fact]

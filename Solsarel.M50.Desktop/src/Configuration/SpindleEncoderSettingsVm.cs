@@ -97,6 +97,15 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
 
     [ObservableProperty] private string _targetCalibratedPosition = "45.0";
 
+    // A newly selected angle replaces the cached target counts, and Measure Offset's window check
+    // is evaluated again against it.
+    partial void OnTargetCalibratedPositionChanged(string value)
+    {
+        if (_stringValueParser.TryParseDouble(value, out var calibrateableDegrees))
+            _targetCalibratedPositionCounts = M50Helpers.ConvertDegreesToEncoder(calibrateableDegrees);
+        MeasureOffsetCommand.NotifyCanExecuteChanged();
+    }
+
     public TitledTextBoxEntryVm EncoderCalibrationOffsetVm { get; }
     public TitledTextBoxEntryVm RawEncoderPositionVm { get; }
     public TitledTextBoxEntryVm SpindlePositionVm { get; }
@@ -127,8 +136,9 @@ public partial class SpindleEncoderSettingsVm : SettingsBaseVm
     public override async Task OnActivatedAsync()
     {
         await base.OnActivatedAsync();
-        // The target counts are cached here because CanMeasureOffset compares against them on
-        // every process data update. If parsing fails, the previous value is kept.
+        // The target counts are cached here and on each change of the angle, because
+        // CanMeasureOffset compares against them on every process data update. If parsing fails,
+        // the previous value is kept.
         if (_stringValueParser.TryParseDouble(TargetCalibratedPosition, out var calibrateableDegrees))
             _targetCalibratedPositionCounts = M50Helpers.ConvertDegreesToEncoder(calibrateableDegrees);
         LoadOffsetFromSettings();

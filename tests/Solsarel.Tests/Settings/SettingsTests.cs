@@ -86,6 +86,23 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
+    public async Task MeasureOffsetFollowsTheSelectedCalibrationAngle()
+    {
+        var settings = new ApplicationSettings();
+        settings.Update(new UserConfig());
+        settings.Update(new SpindleEncoderSettings());
+        var vm = new SpindleEncoderSettingsVm(await ConnectToSimulatorAsync(), settings, new M50StringFormatter(settings),
+            new CalculatorParser(), NullLogger<SpindleEncoderSettingsVm>.Instance);
+        await vm.OnActivatedAsync();
+        vm.RawEncoderPositionVm.Value = "88.0";
+        Assert.False(vm.MeasureOffsetCommand.CanExecute(null));
+
+        vm.TargetCalibratedPosition = "90.0";
+
+        Assert.True(vm.MeasureOffsetCommand.CanExecute(null));
+    }
+
+    [Fact]
     public async Task TuningGainsAssignedToTheDriveAreReadBack()
     {
         var service = await ConnectToSimulatorAsync();

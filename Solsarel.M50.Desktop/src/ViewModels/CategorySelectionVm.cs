@@ -279,11 +279,11 @@ public partial class CategorySelectionVm : ViewModelBase, ISelectionViewModel<Ca
 
     async Task<bool> VerifyCategoryEdit(Category category)
     {
-        // Any existing category at the target path counts as a collision, including one at the
-        // unchanged path of the category being edited.
+        // Another category at the target path counts as a collision; the category being edited,
+        // found at its own unchanged path, does not.
         var hasCollision = await _categoryService.GetCategoryByPathAsync(category.Path);
 
-        if (string.IsNullOrEmpty(category.Path) || hasCollision != null)
+        if (string.IsNullOrEmpty(category.Path) || (hasCollision != null && hasCollision.Guid != category.Guid))
         {
             await _dialogService.ShowMessage("Error", $"Category {category.GetCategoryName()} already exists.", "Okay", "Cancel", false);
             return false;
@@ -356,10 +356,9 @@ public partial class CategorySelectionVm : ViewModelBase, ISelectionViewModel<Ca
             // get the category + all children's and replace the old path with the new path
             var categories = await _categoryService.GetCategoryAndChildrenAsync(selectedCategory.Path);
             // Rewrites the path prefix of the category and every descendant so the children move
-            // along with it. Replace substitutes every occurrence of the old path, not only the
-            // leading one.
+            // along with it. Only the leading old path is replaced.
             foreach (var category in categories)
-                category.Path = category.Path.Replace(selectedCategory.Path, editedCategory.Path);
+                category.Path = editedCategory.Path + category.Path.Substring(selectedCategory.Path.Length);
 
             // update all the categories
             await _categoryService.UpdateCategoriesAsync(categories);

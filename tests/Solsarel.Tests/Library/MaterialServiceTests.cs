@@ -55,4 +55,30 @@ public class MaterialServiceTests
 
         Assert.Equal(material.Guid, Assert.Single(filter.MaterialGridSource.Items).Material.Guid);
     }
+
+    [AvaloniaFact]
+    public async Task Category_saved_unchanged_then_renamed_moves_only_its_own_path_prefix()
+    {
+        using var db = new DataFixture();
+        var (categories, _) = Services(db);
+        var dialogs = new OperatorDialogService();
+        var selection = new CategorySelectionVm(categories, dialogs, new Factory<CategoryEditDialogVm>(() =>
+            new CategoryEditDialogVm(new Factory<CategorySelectionVm>(() => new CategorySelectionVm(categories, dialogs, null!)))))
+        { RootCategory = "Material" };
+        foreach (var path in new[] { "Material/Al", "Material/Al/Material", "Material/Al/Material/Al" })
+            await categories.InsertCategoryAsync(new Category { Path = path });
+        await selection.PopulateCategoryListAsync();
+        selection.SelectCategory(await categories.GetCategoryByPathAsync("Material/Al"));
+        var shown = 0;
+
+        // Okay with nothing changed closes the dialog: the category at its own path is no collision.
+        dialogs.Fill = _ => { Assert.Equal(1, ++shown); return Task.CompletedTask; };
+        await selection.EditCategoryCommand.ExecuteAsync(null);
+        shown = 0;
+        dialogs.Fill = vm => { Assert.Equal(1, ++shown); ((CategoryEditDialogVm)vm).NameVm.Value = "Alu"; return Task.CompletedTask; };
+        await selection.EditCategoryCommand.ExecuteAsync(null);
+
+        Assert.Equal(["Material/Alu", "Material/Alu/Material", "Material/Alu/Material/Al"],
+            (await categories.GetCategoryAndChildrenAsync("Material/Alu")).Select(c => c.Path).Order());
+    }
 }

@@ -189,6 +189,9 @@ public partial class CategorySelectionVm : ViewModelBase, ISelectionViewModel<Ca
             var nodeHierarchy = new Stack<CategoryNode>();
             for (var currentNode = nodeToFind; currentNode != null; currentNode = currentNode.Parent)
                 nodeHierarchy.Push(currentNode);
+            // A hidden root is no row, so the path starts at its child.
+            if (!ShowRootCategory)
+                nodeHierarchy.Pop();
 
             if (nodeHierarchy.Count == 0)
             {
@@ -199,9 +202,7 @@ public partial class CategorySelectionVm : ViewModelBase, ISelectionViewModel<Ca
             // Start with the root node (first in the hierarchy)
             var currentNodeInStep = nodeHierarchy.Pop();
             var findNode = currentNodeInStep;
-            // Assumes the top of the hierarchy is a top-level row. If it is not in Categories, for
-            // example the hidden root, FindIndex returns -1 and that negative index goes into the
-            // IndexPath.
+            // The top of the hierarchy is a top-level row.
             var index = Categories.FindIndex(x => x == findNode);
             var indexPath = new IndexPath(index);
 

@@ -379,9 +379,9 @@ public partial class CategorySelectionVm : ViewModelBase, ISelectionViewModel<Ca
         if (SelectedCategoryNode?.Category == null)
             return;
 
-        // Deletion is only allowed for leaf nodes in the currently built tree. Children filtered
-        // out by EditingCategory are not counted.
-        if (SelectedCategoryNode.Children.Any())
+        // Deletion is only allowed for categories with no sub-categories in storage, counting
+        // children that EditingCategory filtered out of the tree.
+        if ((await _categoryService.GetCategoryAndChildrenAsync(SelectedCategoryNode.Category.Path)).Count > 1)
         {
             await _dialogService.ShowMessage("Error", "Category is not empty.", "Okay", "Cancel", false);
             return;

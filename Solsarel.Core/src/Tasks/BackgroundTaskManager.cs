@@ -38,11 +38,10 @@ namespace Solsarel.Core.Tasks
 
             var newtask = new BackgroundTask(command.TaskName, RemoveTask);
 
-            // The task is started before it is added to the list, so a very short job may call
-            // RemoveTask before Add; the Contains check then skips the removal and the task stays
-            // listed.
-            var runthread = Task.Run(() => command.TaskFunc.Invoke(command.TaskArgs, newtask.CancellationToken, newtask));
+            // The task is added to the list before it is started, so even a very short job finds
+            // itself listed when it calls RemoveTask.
             activeTasks_.Add(newtask);
+            var runthread = Task.Run(() => command.TaskFunc.Invoke(command.TaskArgs, newtask.CancellationToken, newtask));
         }
 
         #endregion Command Handling

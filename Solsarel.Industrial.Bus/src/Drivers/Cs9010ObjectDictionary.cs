@@ -52,12 +52,11 @@ public class Cs9010ObjectDictionary
     /// </summary>
     public string GetFirmwareVersionString()
     {
-        // Reads the top byte as major, the next as minor and the low 16 bits as patch, e.g.
-        // 0x01050003 gives "1.5.3". The simulator's identify reply encodes major in bits 16..23,
-        // so 0x00010500 reads here as "0.1.1280".
-        uint major = (FirmwareVersion >> 24) & 0xFF;
-        uint minor = (FirmwareVersion >> 16) & 0xFF;
-        uint patch = FirmwareVersion & 0xFFFF;
+        // Reads bits 16..23 as major, 8..15 as minor and the low byte as patch, as the simulator's
+        // identify reply encodes them, so 0x00010500 reads as "1.5.0".
+        uint major = (FirmwareVersion >> 16) & 0xFF;
+        uint minor = (FirmwareVersion >> 8) & 0xFF;
+        uint patch = FirmwareVersion & 0xFF;
         return $"{major}.{minor}.{patch}";
     }
 

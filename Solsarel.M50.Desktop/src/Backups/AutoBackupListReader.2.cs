@@ -59,7 +59,7 @@ public class AutoBackupListReader : IAutoBackupListReader
                 cancellationToken.ThrowIfCancellationRequested();
                 var manifest = await TryReadManifestAsync(zipFile.FullName, dbRelative);
                 if (manifest != null)
-                    results.Add(new AutoBackupArchive(zipFile.FullName, manifest, BackupSource.OnDevice));
+                    results.Add(new AutoBackupArchive(zipFile.FullName, manifest, BackupSource.OnDevice, null));
             }
         }
 

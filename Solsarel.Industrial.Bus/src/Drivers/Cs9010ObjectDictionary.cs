@@ -52,8 +52,9 @@ public class Cs9010ObjectDictionary
     /// </summary>
     public string GetFirmwareVersionString()
     {
-        // Reads bits 16..23 as major, 8..15 as minor and the low byte as patch, as the simulator's
-        // identify reply encodes them, so 0x00010500 reads as "1.5.0".
+        // Reads bits 16..23 as major, 8..15 as minor and the low byte as patch, as the identify
+        // reply of the simulator beside it (SimulatedPacketEndpoint.2.cs) encodes them, so
+        // 0x00010500 reads as "1.5.0".
         uint major = (FirmwareVersion >> 16) & 0xFF;
         uint minor = (FirmwareVersion >> 8) & 0xFF;
         uint patch = FirmwareVersion & 0xFF;

@@ -381,7 +381,7 @@ public partial class CategorySelectionVm : ViewModelBase, ISelectionViewModel<Ca
 
         // Deletion is only allowed for categories with no sub-categories in storage, counting
         // children that EditingCategory filtered out of the tree.
-        if ((await _categoryService.GetCategoryAndChildrenAsync(SelectedCategoryNode.Category.Path)).Count > 1)
+        if ((await GetSubCategoriesAsync(SelectedCategoryNode)).Count > 1)
         {
             await _dialogService.ShowMessage("Error", "Category is not empty.", "Okay", "Cancel", false);
             return;

@@ -63,7 +63,7 @@ namespace Solsarel.M50.Desktop.ViewModels
             fileDialog.ExtensionFilters = [ ".csv" ];
             fileDialog.LocalProgramsRootDirectoryPath =
                 _pathProvider.GetDeTokenizedPath(_pathProvider.GetDirectory("programs").Path);
-            // Lower-cased kind plus a UTC timestamp, e.g. EntityKind.DieSets gives "diesets_"
+            // Lower-cased kind plus a UTC timestamp, e.g. EntityKind.DieSet gives "dieset_"
             // followed by yyyyMMdd_HHmmss.
             fileDialog.NameVm.Value = $"{kind.ToString().ToLowerInvariant()}_{DateTime.UtcNow:yyyyMMdd_HHmmss}";
 
@@ -159,7 +159,7 @@ namespace Solsarel.M50.Desktop.ViewModels
                 return;
             }
 
-            // Singular label, e.g. EntityKind.Profile gives "Material Profile Import".
+            // Singular label, e.g. EntityKind.MaterialProfile gives "Material Profile Import".
             string title = SingularKindLabel(kind.Value) + " Import";
 
             ImportPlanResult planResult;
@@ -340,9 +340,9 @@ namespace Solsarel.M50.Desktop.ViewModels
             // A null or unknown selection falls back to Material.
             return SelectedDataType switch
             {
-                "Die Sets" => EntityKind.DieSets,
+                "Die Sets" => EntityKind.DieSet,
                 "Materials" => EntityKind.Material,
-                "Profiles" => EntityKind.Profile,
+                "Profiles" => EntityKind.MaterialProfile,
                 _ => EntityKind.Material
             };
         }
@@ -355,8 +355,8 @@ namespace Solsarel.M50.Desktop.ViewModels
             return kind switch
             {
                 EntityKind.Material => "Materials",
-                EntityKind.Profile => "Profiles",
-                EntityKind.DieSets => "Die Sets",
+                EntityKind.MaterialProfile => "Profiles",
+                EntityKind.DieSet => "Die Sets",
                 _ => kind.ToString()
             };
         }
@@ -366,8 +366,8 @@ namespace Solsarel.M50.Desktop.ViewModels
             return kind switch
             {
                 EntityKind.Material => "Material",
-                EntityKind.Profile => "Material Profile",
-                EntityKind.DieSets => "Die Set",
+                EntityKind.MaterialProfile => "Material Profile",
+                EntityKind.DieSet => "Die Set",
                 _ => kind.ToString()
             };
         }
